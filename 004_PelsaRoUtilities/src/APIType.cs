@@ -1,0 +1,13 @@
+namespace PelsaRo.Utilities
+{
+    /// <summary>
+    /// Names which kind of call to make. The order of the members sets their integer values.
+    /// </summary>
+    public enum APIType
+    {
+        PostJSONPostAsJsonAsync,
+        GetAsync,
+        GetAsync2,
+        GetAsync3
+    }
+}
