@@ -106,6 +106,8 @@ namespace PelsaRo.Vision
                 Data = null
             };
         }
+        public Result<string> GetResearchRecord(string patientId) => ManagerDefaults.GetResearchRecord(patientId);
+
         public Result<string> GetRxClinData(string PID)
         {
             return new Result<string>()

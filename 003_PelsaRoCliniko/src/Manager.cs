@@ -294,6 +294,8 @@ namespace PelsaRo.Cliniko
             }
         }
 
+        public Result<string> GetResearchRecord(string patientId) => ManagerDefaults.GetResearchRecord(patientId);
+
         public Result<string> GetRxClinData(string PID)
         {
             // Always returns a failure, so callers must treat medication data as unavailable.

@@ -214,6 +214,8 @@ namespace PelsaRo.Test
             return result;
         }
 
+        public Result<string> GetResearchRecord(string patientId) => ManagerDefaults.GetResearchRecord(patientId);
+
         public Result<string> GetRxClinData(string PID)
         {
             var result = new Result<string>

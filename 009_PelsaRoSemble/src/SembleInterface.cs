@@ -247,6 +247,8 @@ namespace PelsaRo.Semble
             }
         }
 
+        public Result<string> GetResearchRecord(string patientId) => ManagerDefaults.GetResearchRecord(patientId);
+
         public Result<string> GetRxClinData(string PID)
         {
             return new Result<string> { Success = false, ErrorMessage = "Not implemented." };

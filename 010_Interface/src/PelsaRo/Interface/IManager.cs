@@ -85,10 +85,19 @@ public interface IManager
     Result<string> GetRxClinData(string PID);
 
     /// <summary>
-    /// Default implementation always fails with a fixed message, so systems without research
-    /// analysis need not implement it; callers must check Success.
+    /// Systems without research analysis answer with ManagerDefaults.GetResearchRecord, which
+    /// always fails with a fixed message; callers must check Success.
     /// </summary>
-    public Result<string> GetResearchRecord(string patientId) => new Result<string>
+    public Result<string> GetResearchRecord(string patientId);
+}
+
+/// <summary>
+/// The default answer of IManager.GetResearchRecord: net48 has no default interface members, so
+/// the systems without research analysis return this.
+/// </summary>
+public static class ManagerDefaults
+{
+    public static Result<string> GetResearchRecord(string patientId) => new Result<string>
     {
         Success = false,
         ErrorMessage = "Research Analysis is not available for this clinical system."
