@@ -40,3 +40,31 @@ internal static class TestEnvironment
         return Process.Start(info)!;
     }
 }
+
+/// <summary>A stand-in from stubs/ (a net10.0 program) running for the life of a test class.</summary>
+public sealed class StandIn : IDisposable
+{
+    readonly Process process;
+
+    public StandIn(string name, params string[] arguments)
+    {
+        var dll = TestEnvironment.ProgramPath("stubs/" + name, name, "net10.0").Replace(".exe", ".dll");
+        var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + string.Join(" ", arguments))
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+        };
+        process = Process.Start(info)!;
+        // Each stand-in prints one line once it is listening.
+        Ready = process.StandardOutput.ReadLine();
+    }
+
+    public string? Ready { get; }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill();
+        process.WaitForExit();
+        process.Dispose();
+    }
+}

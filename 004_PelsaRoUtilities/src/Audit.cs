@@ -10,6 +10,31 @@ namespace PelsaRo.Utilities
 		public virtual void Add(Code code, string details) { }
 		public virtual void Error(Code code, string error, Exception e) { }
 		/// <summary>
+		/// The names the TPP client-request handler reports its outcomes under, each one of the TPP
+		/// interface codes.
+		/// </summary>
+		public static class AuditConstCodes
+		{
+			public const Code Interface = Code.InterfaceReturnNominal;
+			public const Code ClinReqHandlerIsCliniclAliveNoKey = Code.TPPNoAPIKey;
+			public const Code ClinReqHandlerPtSearchError = Code.TPPSearchPatientError;
+			public const Code ClinReqHandlerPtSearchClientFailure = Code.TPPSearchError;
+			public const Code ClinReqHandlerPtSearchNothingReturned = Code.TPPPatientNotFound;
+			public const Code ClinReqHandlerSearchPatientSuccess = Code.TPPSearchPatientSuccess;
+			public const Code ClinReqHandlerPracticeDetailsNothingReturned = Code.TPPPracticeDataError;
+			public const Code ClinReqHandlerGetCurrentPtErrorCode = Code.TPPCurrentSelectionError;
+			public const Code ClinReqHandlerGetCurrentPtError = Code.TPPGetCurrentPatientError;
+			public const Code ClinReqHandlerGetCurrentPtSuccess = Code.TPPGetCurrentPatientSuccess;
+			public const Code ClinReqHandlerGetCurrentReminderError = Code.TPPRemindersError;
+			public const Code ClinReqHandlerGetPtinfoError = Code.TPPGetDemographicsError;
+			public const Code ClinReqHandlerGetPtinfoSuccess = Code.TPPGetDemographicsSuccess;
+			public const Code ClinReqHandlerGetPtinfoNoPelsaRoClinData = Code.TPPGetMRNoPreviousPelsaRoData;
+			public const Code ClinReqHandlerGetPtinfoNoPelsaRoUser = Code.TPPGetMRNotPelsaRoUser;
+			public const Code ClinReqHandlerWriteRecordError = Code.TPPUpdateRecordError;
+			public const Code ClinReqHandlerWriteRecordSuccess = Code.TPPUpdateRecordSuccess;
+			public const Code ClinReqHandlerWriteRecordWarning = Code.TPPUpdateRecordWarning;
+		}
+		/// <summary>
 		/// Each member has an explicit value, so adding or reordering members never shifts existing
 		/// codes. Keep new codes inside their area's numeric band.
 		/// </summary>
@@ -63,7 +88,10 @@ namespace PelsaRo.Utilities
 			TPPGetMRError = 3021,
 			TPPGetCurrentPatientSuccess = 3022,
 			TPPGetCurrentPatientError = 3023,
+			TPPGetMRNoPreviousPelsaRoData = 3024,
+			TPPGetMRNotPelsaRoUser = 3025,
 			TPPUpdateRecordSuccess = 3030,
+			TPPUpdateRecordWarning = 3031,
 			TPPSearchPatientError = 3035,
 			TPPSearchPatientSuccess = 3036,
 			TPPGetDemographicsSuccess = 3037,
