@@ -21,7 +21,7 @@ internal static class TestEnvironment
     /// <summary>The built program of a part, e.g. ("011_Utilities", "PelsaRo-Listener", "net48").</summary>
     public static string ProgramPath(string part, string name, string framework = "net48")
     {
-        var here = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        var here = Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location)!;
         var configuration = new DirectoryInfo(here).Parent!.Name;
         var root = new DirectoryInfo(here).Parent!.Parent!.Parent!.Parent!.FullName;
         return Path.Combine(root, part, "bin", configuration, framework, name + ".exe");

@@ -49,7 +49,8 @@ public class UtilitiesTests
 
 public class MedicationCatalogTests
 {
-    const string Catalog = "{\"data\":{\"version\":\"v7\",\"medications\":[{\"id\":\"m1\",\"name\":\"Amlodipine\"},{\"id\":\"m2\",\"name\":\"Felodipine M/R\"},{\"id\":\"m3\",\"name\":\"Lercanidipine Hydrochloride\"}]}}";
+    const string Catalog = "{\"data\":{\"version\":\"v7\",\"medications\":[{\"id\":\"m1\",\"name\":\"Amlodipine\"},{\"id\":\"m2\",\"name\":\"Felodipine M/R\"},{\"id\":\"m3\",\"name\":\"Lercanidipine Hydrochloride\"},{\"id\":\"m4\",\"name\":\"Ramipril\"}]}}";
+    // Other tests match Amlodipine and Ramipril against whichever catalogue is loaded, so this one keeps them.
 
     [Fact]
     public void Catalog_LoadsSavesMatchesAndReadsDose()

@@ -1,6 +1,6 @@
 using EM_PACC;
 using PelsaRo.Utilities;
-using PelsaRo.Utilities.Audit;
+using static PelsaRo.Utilities.Audit;
 using PelsaRo.Utilities.Classes;
 using PelsaRo.Utilities.Security;
 using System;
@@ -101,8 +101,7 @@ namespace PelsaRo.Emis
         {
             try
             {
-                client = (EM_PACC.PatientAccessEMISWebV4_3)Activator.CreateInstance(
-                    Marshal.GetTypeFromCLSID(new Guid("A89DCB7B-2E8E-464C-ADBE-91AC13590F1D")));
+                client = (EM_PACC.PatientAccessEMISWebV4_3)Activator.CreateInstance(ClientType());
 
                 exception = null;
                 return true;
@@ -112,6 +111,22 @@ namespace PelsaRo.Emis
                 client = null;
                 exception = ex;
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// The COM class from its CLSID; where the runtime has no COM activation (Mono), the class
+        /// that the EM_PACC assembly itself holds.
+        /// </summary>
+        private static Type ClientType()
+        {
+            try
+            {
+                return Marshal.GetTypeFromCLSID(new Guid("A89DCB7B-2E8E-464C-ADBE-91AC13590F1D"));
+            }
+            catch (PlatformNotSupportedException)
+            {
+                return typeof(EM_PACC.PatientAccessEMISWebV4_3);
             }
         }
 

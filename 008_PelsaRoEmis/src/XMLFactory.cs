@@ -53,7 +53,11 @@ namespace PelsaRo.Emis
         /// filing the earlier date.
         /// </summary>
         private static DateTime dateTime = DateTime.Today;
-        private static string rootpath = System.AppContext.BaseDirectory;
+        /// <summary>
+        /// Ends with a separator even where the host gives the base directory without one (a
+        /// program hosted in another AppDomain), so the template paths below stay inside it.
+        /// </summary>
+        private static string rootpath = System.AppContext.BaseDirectory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 
 
         #region Call methods
@@ -68,9 +72,9 @@ namespace PelsaRo.Emis
 
         public static XElement GetDiary(DateTime? start = null, DateTime? end = null, string siteName = null, bool? appointmentsOnly = null, bool? visitsOnly = null) => NewClientIntegration();
 
-        public static XElement ArriveAppointment(string NHS, string slot) => SetAppointmentStatus(NHS, slot, AppointmentStatus.arrived);
+        public static XElement ArriveAppointment(string NHS, string slot) => SetAppointmentStatus(NHS, slot, AppointmentStatus.Arrived);
 
-        public static XElement SendInAppointment(string NHS, string slot) => SetAppointmentStatus(NHS, slot, AppointmentStatus.sent);
+        public static XElement SendInAppointment(string NHS, string slot) => SetAppointmentStatus(NHS, slot, AppointmentStatus.SendIn);
 
         public static XElement SetAppointmentStatus(string NHS, string slotID, AppointmentStatus status) => NewClientIntegration();
 
