@@ -18,13 +18,24 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
     }
 
+    public static string Root => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location)!, "..", "..", "..", ".."));
+
+    /// <summary>The certificate the https stand-ins serve, made and trusted once (stubs/make-cert.sh).</summary>
+    public static string Certificate()
+    {
+        using (var script = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(Root, "stubs", "make-cert.sh") + "\"") { UseShellExecute = false }))
+        {
+            script!.WaitForExit();
+            if (script.ExitCode != 0) throw new InvalidOperationException("stubs/make-cert.sh failed");
+        }
+        return Path.Combine(Root, "stubs", ".cert", "standin.pfx");
+    }
+
     /// <summary>The built program of a part, e.g. ("011_Utilities", "PelsaRo-Listener", "net48").</summary>
     public static string ProgramPath(string part, string name, string framework = "net48")
     {
-        var here = Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location)!;
-        var configuration = new DirectoryInfo(here).Parent!.Name;
-        var root = new DirectoryInfo(here).Parent!.Parent!.Parent!.Parent!.FullName;
-        return Path.Combine(root, part, "bin", configuration, framework, name + ".exe");
+        var configuration = new DirectoryInfo(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location)!).Parent!.Name;
+        return Path.Combine(Root, part, "bin", configuration, framework, name + ".exe");
     }
 
     public static Process StartProgram(string exe, string monoOptions = "")
