@@ -3,8 +3,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
 using PelsaRo.Utilities;
-using PelsaRo.Utilities.Audit;
-using PelsaRo.Utilities.BizService;
+using static PelsaRo.Utilities.Audit;
 using PelsaRo.Utilities.Classes;
 
 namespace PelsaRo.Cliniko
@@ -177,7 +176,7 @@ namespace PelsaRo.Cliniko
                     // are filtered; the body is passed through EncryptGlobal before logging.
                     if (clinDebug)
                     {
-                        Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, "DEBUG Cliniko Interface Data Return:" + Security.Crypto.EncryptGlobal(responseContent));
+                        Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, "DEBUG Cliniko Interface Data Return:" + Utilities.Security.Crypto.EncryptGlobal(responseContent));
                     }
                     return new Result<string>
                     {
