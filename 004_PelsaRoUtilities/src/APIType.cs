@@ -8,6 +8,17 @@ namespace PelsaRo.Utilities
         PostJSONPostAsJsonAsync,
         GetAsync,
         GetAsync2,
-        GetAsync3
+        GetAsync3,
+        PostData,
+        GetWithParameter,
+        GetData,
+        NotifyCount,
+        // The names callers use for the same kinds of request.
+        POST = PostData,
+        APIPOST = PostData,
+        GET = GetWithParameter,
+        Get = GetData,
+        APIGET = GetData,
+        Read = NotifyCount
     }
 }

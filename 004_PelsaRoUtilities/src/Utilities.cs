@@ -5,7 +5,19 @@ public enum SystemType {
     TPP,
     Vision,
     Semble,
-    Cliniko
+    Cliniko,
+    /// <summary>
+    /// Systems reached only through the browser extension: the floating-bar actions for the
+    /// clinical system are not used with them.
+    /// </summary>
+    ViewerApp,
+    ExternalBrowser,
+    Google,
+    Script,
+    /// <summary>
+    /// No clinical system chosen yet.
+    /// </summary>
+    None
 }
 
 /// <summary>

@@ -11,5 +11,9 @@ namespace PelsaRo.Desktop
         Warning = 3,
         Skipped = 4,
         Failed = 5,
+        /// <summary>
+        /// A self-sign-up patient matched and filed: done, as Success.
+        /// </summary>
+        Ready = Success,
     }
 }

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using PelsaRo.Desktop.Navigation;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -12,12 +11,8 @@ using System.Windows;
 using System.Windows.Controls;
 using MessageBox = System.Windows.MessageBox;
 using PelsaRo.Utilities;
-using PelsaRo.Utilities.Audit;
+using static PelsaRo.Utilities.Audit;
 using PelsaRo.Utilities.Classes;
-using static PelsaRo.Utilities.Audit.Audit;
-using static PelsaRo.Utilities.Classes.Enums;
-using static PelsaRo.Utilities.Constants;
-using static PelsaRo.Utilities.SmartcardPin;
 
 namespace PelsaRo.Desktop
 {

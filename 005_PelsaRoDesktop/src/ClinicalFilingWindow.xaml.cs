@@ -1,8 +1,6 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PelsaRo.Data;
-using PelsaRo.GPSoC;
 using PelsaRo.Utilities;
 using PelsaRo.Utilities.Classes;
 using System;
@@ -21,10 +19,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Emis;
-using Semble;
-using Vision;
-using Cliniko;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Extensions.Logging;
 
@@ -607,7 +601,7 @@ namespace PelsaRo.Desktop
 
             // Only these two system types are handled here. Other systems stop before any patient
             // is touched or the busy state is set.
-            if (Settings.Current.SystemType is not (SystemType.SystmOne or SystemType.EMISWebV1))
+            if (Settings.Current.SystemType is not (SystemType.TPP or SystemType.Emis))
             {
                 StatusText.Text = "Automatic coded lifestyle filing is currently available for SystmOne and EMIS only.";
                 return;
@@ -644,7 +638,7 @@ namespace PelsaRo.Desktop
                     // SystmOne also needs the clinical-system id; other supported systems only
                     // need the NHS number.
                     if (string.IsNullOrWhiteSpace(candidate.NhsNumber)
-                        || (Settings.Current.SystemType == SystemType.SystmOne && string.IsNullOrWhiteSpace(candidate.ClinicalSystemId)))
+                        || (Settings.Current.SystemType == SystemType.TPP && string.IsNullOrWhiteSpace(candidate.ClinicalSystemId)))
                     {
                         candidate.Status = ClinicalFilingStatus.Skipped;
                         candidate.ResultMessage = "Missing clinical-system identifier";

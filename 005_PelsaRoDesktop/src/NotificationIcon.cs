@@ -88,7 +88,7 @@ namespace PelsaRo.Desktop
                 // Any value not listed, including an unset system type, gets the Test manager.
                 Manager = Settings.Current.SystemType switch
                 {
-                    Utilities.SystemType.EMIS => new Emis.Manager(),
+                    Utilities.SystemType.Emis => new Emis.Manager(),
                     Utilities.SystemType.TPP => new TPP.Manager(),
                     Utilities.SystemType.Vision => new Vision.Manager(),
                     Utilities.SystemType.Semble => new Semble.Manager(),
@@ -96,7 +96,7 @@ namespace PelsaRo.Desktop
                     _ => new Test.Manager()
                 };
             }
-            catch (Exception ex) when (Settings.Current.SystemType == Utilities.SystemType.EMIS)
+            catch (Exception ex) when (Settings.Current.SystemType == Utilities.SystemType.Emis)
             {
                 // Set before the fallback so the constructor can warn the user and open Settings
                 // even though a manager now exists.
@@ -515,7 +515,7 @@ namespace PelsaRo.Desktop
                 return;
 
             // Only EMIS uses these organisation settings; other systems keep theirs unchanged.
-            if (Settings.Current.SystemType != Utilities.SystemType.EMIS)
+            if (Settings.Current.SystemType != Utilities.SystemType.Emis)
                 return;
 
             // Example: ODS code B12345 gives CDB "B12345" and both organisation fields "AB12345".

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
-using PelsaRo.Util;
+using System.Windows.Forms;
 using PelsaRo.Utilities;
 using Serilog;
 using Log = PelsaRo.Utilities.Log;

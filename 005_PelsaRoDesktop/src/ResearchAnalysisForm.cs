@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
 using System.Globalization;
 using System.IO;
 using System.Text;

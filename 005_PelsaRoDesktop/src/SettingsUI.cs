@@ -15,7 +15,6 @@ using System.Windows.Forms;
 using PelsaRo.Desktop.Controls;
 using PelsaRo.Emis;
 using PelsaRo.Utilities;
-using PelsaRo.Utilities.API;
 using PelsaRo.Utilities.Classes;
 using ProgressBar = System.Windows.Forms.ProgressBar;
 

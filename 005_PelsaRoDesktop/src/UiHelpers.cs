@@ -23,25 +23,37 @@ namespace PelsaRo.Desktop
 
 		/// <summary>
 		/// Shows a modal message box without an owner (uses a hidden top-most holder form).
+		/// useEmbeddedDialog asks for that holder even when makeMessageBoxTopMost is false.
+		/// suppressSoftwareNotice is accepted for its callers; these boxes carry no software
+		/// notice, so there is nothing to leave out.
 		/// </summary>
 		public static DialogResult ShowForegroundMessage(
 			string message,
 			string title,
 			MessageBoxButtons buttons = MessageBoxButtons.OK,
 			MessageBoxIcon icon = MessageBoxIcon.None,
-			bool makeMessageBoxTopMost = true)
+			bool makeMessageBoxTopMost = true,
+			bool suppressSoftwareNotice = false,
+			bool useEmbeddedDialog = false)
 		{
-			return ShowForegroundMessageInternal(null, message, title, buttons, icon, false, makeMessageBoxTopMost);
+			return ShowForegroundMessageInternal(null, message, title, buttons, icon, false, makeMessageBoxTopMost || useEmbeddedDialog);
 		}
 
+		/// <summary>
+		/// setTag leaves the message in the owner's Tag, so a form hidden after the warning keeps
+		/// why.
+		/// </summary>
 		public static void ShowForegroundWarning(
 			IWin32Window owner,
 			string message,
 			string title,
 			bool ensureOwnerVisible = true,
-			bool makeMessageBoxTopMost = true)
+			bool topMost = true,
+			bool setTag = false)
 		{
-			ShowForegroundMessageInternal(owner, message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning, ensureOwnerVisible, makeMessageBoxTopMost);
+			if (setTag && owner is Control ownerControl && !ownerControl.IsDisposed)
+				ownerControl.Tag = message;
+			ShowForegroundMessageInternal(owner, message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning, ensureOwnerVisible, topMost);
 		}
 
 		private static DialogResult ShowForegroundMessageInternal(

@@ -16,13 +16,9 @@ using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.WebView2.Core;
 
-using PelsaRo.Desktop.Authentication;
-using PelsaRo.Desktop.Services;
-using PelsaRo.Library.DataModels.DTO_s.Microsoft;
 using PelsaRo.Utilities;
 using PelsaRo.Utilities.Classes;
 
-using AppStyle = TPP.Style;
 using Newtonsoft.Json.Linq;
 
 namespace PelsaRo.Desktop;

@@ -17,6 +17,15 @@ namespace PelsaRo.Utilities.Classes
         public Audit.Code ResultCode { get; set; }
         public HttpStatusCode? StatusCode { get; set; }
 
+        public Result() { }
+
+        public Result(bool success, string errorMessage, T data)
+        {
+            Success = success;
+            ErrorMessage = errorMessage;
+            Data = data;
+        }
+
         public override string ToString()
         {
             return JsonConvert.SerializeObject(this);
