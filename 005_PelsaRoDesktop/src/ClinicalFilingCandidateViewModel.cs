@@ -734,8 +734,8 @@ public sealed class ClinicalFilingCandidateViewModel : INotifyPropertyChanged
         // Average and TimeTaken are replaced only when both parts of the detailed average are
         // numeric. Blank targets keep the summary values. The detailed data is stored either way,
         // and its NoReadingsSinceMedicationChange affects IsCurrentAverageUnavailable.
-        var hasUsableAverage = ClinicalFilingWindow.HasNumericBpPart(clinicalData.AvSBP)
-            && ClinicalFilingWindow.HasNumericBpPart(clinicalData.AvDBP);
+        var hasUsableAverage = CoreClinicalData.HasNumericBpPart(clinicalData.AvSBP)
+            && CoreClinicalData.HasNumericBpPart(clinicalData.AvDBP);
 
         _detailedClinicalData = clinicalData;
 
@@ -839,8 +839,8 @@ public sealed class ClinicalFilingCandidateViewModel : INotifyPropertyChanged
         var hasCoreFilingPreview = !string.IsNullOrWhiteSpace(CoreClinicalFilingPreview);
         var displayText = BuildClinicalFilingText();
         var hasUsableAverage = _detailedClinicalData is not null
-            && ClinicalFilingWindow.HasNumericBpPart(_detailedClinicalData.AvSBP)
-            && ClinicalFilingWindow.HasNumericBpPart(_detailedClinicalData.AvDBP);
+            && CoreClinicalData.HasNumericBpPart(_detailedClinicalData.AvSBP)
+            && CoreClinicalData.HasNumericBpPart(_detailedClinicalData.AvDBP);
         // Time falls back from the detailed reading time, to the summary TimeTaken, to now.
         var timeTaken = hasUsableAverage && _detailedClinicalData!.TimeTaken != default
             ? _detailedClinicalData.TimeTaken
@@ -951,8 +951,8 @@ public sealed class ClinicalFilingCandidateViewModel : INotifyPropertyChanged
 
         if (!string.IsNullOrWhiteSpace(_detailedClinicalData?.DisplayString)
             && (IsCurrentAverageUnavailable
-                || (ClinicalFilingWindow.HasNumericBpPart(_detailedClinicalData.AvSBP)
-                    && ClinicalFilingWindow.HasNumericBpPart(_detailedClinicalData.AvDBP))))
+                || (CoreClinicalData.HasNumericBpPart(_detailedClinicalData.AvSBP)
+                    && CoreClinicalData.HasNumericBpPart(_detailedClinicalData.AvDBP))))
         {
             return _detailedClinicalData.DisplayString;
         }
@@ -1023,7 +1023,7 @@ public sealed class ClinicalFilingCandidateViewModel : INotifyPropertyChanged
     }
 
     private bool HasUsableAverage =>
-        ClinicalFilingWindow.HasNumericBpPart(AvSBP) && ClinicalFilingWindow.HasNumericBpPart(AvDBP);
+        CoreClinicalData.HasNumericBpPart(AvSBP) && CoreClinicalData.HasNumericBpPart(AvDBP);
 
     private static string JoinBp(string systolic, string diastolic) =>
         string.IsNullOrWhiteSpace(systolic) || string.IsNullOrWhiteSpace(diastolic)

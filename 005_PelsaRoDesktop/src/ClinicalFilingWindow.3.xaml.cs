@@ -23,7 +23,10 @@ namespace PelsaRo.Desktop
         {
             Off = 0,
             NeedsFiling = 1,
-            FilingCurrent = 2
+            FilingCurrent = 2,
+            // The other names callers use for "no filter".
+            All = Off,
+            None = Off
         }
 
         /// <summary>
@@ -419,7 +422,7 @@ namespace PelsaRo.Desktop
             return viewOrder.Count > 0 ? viewOrder : DisplayedCandidates.ToList();
         }
 
-        private void SelectVisibleCandidate(ClinicalFilingCandidateViewModel candidate, bool focusGrid = false)
+        private void SelectVisibleCandidate(ClinicalFilingCandidateViewModel candidate, bool focusGrid = false, bool navigate = true)
         {
             SelectedCandidate = candidate;
             CandidatesGrid.SelectedItem = candidate;
@@ -444,7 +447,8 @@ namespace PelsaRo.Desktop
                 // sorted rows the operator sees.
                 var visible = GetVisibleCandidatesInCurrentOrder();
                 var viewIndex = visible.IndexOf(candidate);
-                if (viewIndex >= 0)
+                // navigate false (a refreshed list keeping its row) leaves the status line as it is.
+                if (viewIndex >= 0 && navigate)
                 {
                     StatusText.Text = $"Viewing {viewIndex + 1} of {visible.Count}: {candidate.PatientName}";
                 }

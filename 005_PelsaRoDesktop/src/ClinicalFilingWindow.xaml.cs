@@ -124,7 +124,7 @@ namespace PelsaRo.Desktop
         }
 
 
-        private async Task RefreshCandidatesAsync(bool refreshPracticeData = false)
+        private async Task RefreshCandidatesAsync(bool refreshPracticeData = false, bool showMessageIfEmpty = true)
         {
             if (_isBusy)
             {
@@ -154,7 +154,7 @@ namespace PelsaRo.Desktop
                     UpdateModeToggles();
                 }
 
-                Result<ClinicalFilingCandidateViewModel[]> result = await GetCandidatesAsync();
+                Result<ClinicalFilingCandidateViewModel[]> result = _currentMode == ClinicalFilingViewMode.Lifestyle ? await LoadFilingCandidatesAsync() : await GetCandidatesAsync();
                 if (!result.Success)
                 {
                     StatusText.Text = "Unable to load " + CurrentModeLabel + " patients: " + (result.ErrorMessage ?? "Unknown error");
@@ -178,6 +178,8 @@ namespace PelsaRo.Desktop
                     CandidatesGrid.Focus();
                     Keyboard.Focus(CandidatesGrid);
                 }), System.Windows.Threading.DispatcherPriority.Background);
+                // Without showMessageIfEmpty an empty list leaves the status line to the caller.
+                if (Candidates.Count > 0 || showMessageIfEmpty)
                 StatusText.Text = Candidates.Count == 0
                     ? _currentMode == ClinicalFilingViewMode.BelowTarget
                         ? "No " + CurrentModeLabel + " patients were returned by Optimise BP Core."

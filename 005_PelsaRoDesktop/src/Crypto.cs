@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using PelsaRo.Utilities;
 using System;
 using System.Management;
 using System.Security.Cryptography;

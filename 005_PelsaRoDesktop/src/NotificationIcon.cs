@@ -36,6 +36,10 @@ namespace PelsaRo.Desktop
         public static string OptBPC = null;
         public static string OptBPU = null;
         public static string OptBPTExp = null;
+        /// <summary>
+        /// The PelsaRo Core API that filings are reported to.
+        /// </summary>
+        public static string Core => Settings.Current.ServerAPI.URL;
         public static event EventHandler<ConnectionEventArgs> OnEvent; //Allows the sub prgrams to invoke notifications, ie Exception notification to user.
         public static int FormNewPtProgress { get; set; }
         public static int FormFileSummaryProgress { get; set; }
@@ -717,7 +721,7 @@ namespace PelsaRo.Desktop
             };
         }
 
-        static async Task<Result<FileSummaryClinPt>> GetClinSysCurrentPt(string PID_BrowserExt = null)
+        internal static async Task<Result<FileSummaryClinPt>> GetClinSysCurrentPt(string PID_BrowserExt = null)
         {
             Result<string> PID;
 

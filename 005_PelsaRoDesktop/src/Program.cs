@@ -25,7 +25,6 @@ namespace PelsaRo.Desktop
         [STAThread]
         static void Main()
         {
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             //Ensure single instance. 

@@ -22,7 +22,7 @@ namespace PelsaRo.Desktop
             Controls.Add(webView);
             webView.NavigationStarting += (_, e) =>
             {
-                if (!RestrictedWebViewLauncher.IsAllowedNavigation(e.Uri, out _))
+                if (!RestrictedWebViewLauncher.IsAllowedNavigation(e.Uri, out Uri _))
                 {
                     e.Cancel = true;
                     RestrictedWebViewLauncher.WriteDebug("WebView navigation blocked: " + RestrictedWebViewLauncher.RedactUrl(e.Uri));

@@ -24,13 +24,6 @@ using Newtonsoft.Json.Linq;
 namespace PelsaRo.Desktop;
 public partial class ClinicalFilingWindow : Window, INotifyPropertyChanged
 {
-    private enum ClinicalFilingVisualFilter
-    {
-        All,
-        NeedsFiling,
-        FilingCurrent
-    }
-
     private enum RxVisualFilter
     {
         All,
@@ -38,7 +31,9 @@ public partial class ClinicalFilingWindow : Window, INotifyPropertyChanged
         Orange,
         Purple,
         White,
-        None
+        // No badge, which is also "no filter".
+        None = All,
+        Off = All
     }
 
     private async Task<Result<ClinicalFilingCandidateViewModel[]>> LoadFilingCandidatesAsync()

@@ -90,13 +90,13 @@ namespace PelsaRo.Desktop
         /// without a status code, such as a read failure inside CallApiGet, is never retried.
         /// Transport exceptions from the HTTP send are not caught here and reach the caller.
         /// </summary>
-        public static async Task< Utilities.Classes.Result<string>> TryAPI(string API_Function, APIType APIType, object? API_Post_Data, IProgress<int> progress)
+        public static async Task< Utilities.Classes.Result<string>> TryAPI(string API_Function, APIType APIType, object? body, IProgress<int> progress)
         {
             progress.Report(30);
             //try 1
 
             //SWITCH TO API REQ TYPE
-            Utilities.Classes.Result<string> Result = await SwitchAPIType(API_Function, APIType, API_Post_Data);
+            Utilities.Classes.Result<string> Result = await SwitchAPIType(API_Function, APIType, body);
 
             if (Result.Success)
             {
@@ -123,7 +123,7 @@ namespace PelsaRo.Desktop
                     Log.Write(LogLevel.Trace, "Refresh Auth Token.");
                     // The retried result replaces the first one, so the checks below see only the
                     // latest attempt.
-                    Result = await SwitchAPIType(API_Function, APIType, API_Post_Data);
+                    Result = await SwitchAPIType(API_Function, APIType, body);
                 }
 
                 AuthenticationFailure = IsAuthenticationError(Result);
@@ -158,7 +158,7 @@ namespace PelsaRo.Desktop
                 {
                     progress.Report(90);
                     //BE OPTIMISTIC - TRY AGAIN                  
-                    Result = await SwitchAPIType(API_Function, APIType, API_Post_Data); //Try 3  
+                    Result = await SwitchAPIType(API_Function, APIType, body); //Try 3  
                     progress.Report(100);
                     // The third attempt is returned as it is. A further 401 or 403 does not start
                     // another login.
@@ -180,6 +180,12 @@ namespace PelsaRo.Desktop
 
 
         }
+
+        /// <summary>
+        /// A GET of a path whose query is part of it, through TryAPI.
+        /// </summary>
+        public static Task<Utilities.Classes.Result<string>> CallGetAPI(string API_Function) =>
+            TryAPI(API_Function, APIType.GetData, "", new Progress<int>());
 
         /// <summary>
         /// Downloads the full catalogue only when needed. The status is loaded into the cache
