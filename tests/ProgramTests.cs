@@ -4,6 +4,7 @@ using Xunit;
 
 namespace PelsaRo.Tests;
 
+[Collection("Desktop")]
 public class ProgramTests
 {
     [Fact]

@@ -11,11 +11,17 @@ internal static class TestEnvironment
 {
     public static readonly string AppData = Path.Combine(Path.GetTempPath(), "pelsaro-tests-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>The desktop's web API, sign-in service and web app, as its settings file names them.</summary>
+    public const string ServerApi = "http://127.0.0.1:7470/";
+
     [ModuleInitializer]
     internal static void Initialise()
     {
-        Directory.CreateDirectory(AppData);
+        Directory.CreateDirectory(Path.Combine(AppData, "PelsaRo"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+        File.WriteAllText(Path.Combine(AppData, "PelsaRo", "Settings.json"),
+            "{ \"User\": { \"Username\": \"TEST-SITE\" }, \"SystemType\": \"Test\", \"ServerAPI\": { \"URL\": \"" + ServerApi + "\" }, " +
+            "\"ServerAuth\": { \"URL\": \"http://127.0.0.1:7471\" }, \"Server\": { \"URL\": \"https://127.0.0.1:7472/\" } }");
     }
 
     public static string Root => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location)!, "..", "..", "..", ".."));

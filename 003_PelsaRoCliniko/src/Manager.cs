@@ -350,8 +350,9 @@ namespace PelsaRo.Cliniko
 
             // Date priority is finalized_at, then created_at, then updated_at. The date is parsed
             // as UTC and printed like "05/Mar/2024 14:30", with a month name that depends on the
-            // current culture.
-            var finalized = note["finalized_at"]?.ToString() ?? note["created_at"]?.ToString() ?? note["updated_at"]?.ToString();
+            // current culture. Json.NET has already read the value as a date, and the string cast
+            // writes it back in the invariant form that the parse below expects.
+            var finalized = (string?)note["finalized_at"] ?? (string?)note["created_at"] ?? (string?)note["updated_at"];
             if (DateTime.TryParse(finalized, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var date))
             {
                 lines.Add(date.ToString("dd/MMM/yyyy HH:mm"));

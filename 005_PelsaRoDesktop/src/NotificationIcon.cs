@@ -256,27 +256,27 @@ namespace PelsaRo.Desktop
         {
             if (!string.IsNullOrEmpty(Settings.Current.OptBPT))
             {
-                OptBPT = Crypto.Decrypt(Settings.Current.OptBPT);
+                OptBPT = Utilities.Security.Crypto.Decrypt(Settings.Current.OptBPT);
             }
 
             if (!string.IsNullOrEmpty(Settings.Current.OptBPR))
             {
-                OptBPR = Crypto.Decrypt(Settings.Current.OptBPR);
+                OptBPR = Utilities.Security.Crypto.Decrypt(Settings.Current.OptBPR);
             }
 
             if (!string.IsNullOrEmpty(Settings.Current.OptBPC))
             {
-                OptBPC = Crypto.Decrypt(Settings.Current.OptBPC);
+                OptBPC = Utilities.Security.Crypto.Decrypt(Settings.Current.OptBPC);
             }
 
             if (!string.IsNullOrEmpty(Settings.Current.OptBPU))
             {
-                OptBPU = Crypto.Decrypt(Settings.Current.OptBPU);
+                OptBPU = Utilities.Security.Crypto.Decrypt(Settings.Current.OptBPU);
             }
 
             if (!string.IsNullOrEmpty(Settings.Current.OptBPTExp))
             {
-                OptBPTExp = Crypto.Decrypt(Settings.Current.OptBPTExp);
+                OptBPTExp = Utilities.Security.Crypto.Decrypt(Settings.Current.OptBPTExp);
             }
 
             // Loads the cached demographics so the practice menu can be built before the startup

@@ -71,10 +71,11 @@ namespace PelsaRo.Desktop
         public Dictionary<SystemType, Dictionary<string, string>> Clinical { get; set; } = [];
 
         /// <summary>
-        /// True until a clinical system is chosen in Settings.
+        /// True when EMIS is chosen but can't be used on this machine, so another system must be
+        /// chosen in Settings.
         /// </summary>
         [JsonIgnore]
-        public bool RequiresClinicalSystemSelection => SystemType == SystemType.None;
+        public bool RequiresClinicalSystemSelection => SystemType == SystemType.Emis && !Emis.Manager.IsAvailable(out _);
 
         [JsonIgnore]
         public bool ClinicalDebugEnabled => ClinDebug;

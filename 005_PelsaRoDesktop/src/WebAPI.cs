@@ -1175,28 +1175,28 @@ namespace PelsaRo.Desktop
             if (!String.IsNullOrEmpty(resultAccessToken))
             {
                 NotificationIcon.OptBPT = resultAccessToken;
-                Settings.Current.OptBPT = Crypto.Encrypt(resultAccessToken);
+                Settings.Current.OptBPT = Utilities.Security.Crypto.Encrypt(resultAccessToken);
                 changed = true;
             }
                         
             if (!String.IsNullOrEmpty(resultRefreshToken))
             {
                 NotificationIcon.OptBPR = resultRefreshToken;
-                Settings.Current.OptBPR = Crypto.Encrypt(resultRefreshToken);
+                Settings.Current.OptBPR = Utilities.Security.Crypto.Encrypt(resultRefreshToken);
                 changed = true;
             }
 
             if (!String.IsNullOrEmpty(resultIdentityToken))
             {
                 NotificationIcon.OptBPU = resultIdentityToken;
-                Settings.Current.OptBPU = Crypto.Encrypt(resultIdentityToken);
+                Settings.Current.OptBPU = Utilities.Security.Crypto.Encrypt(resultIdentityToken);
                 changed = true;
             }
 
             if (!string.IsNullOrEmpty(resultTokenExp))
             {
                 NotificationIcon.OptBPTExp = resultTokenExp;
-                Settings.Current.OptBPTExp = Crypto.Encrypt(resultTokenExp);
+                Settings.Current.OptBPTExp = Utilities.Security.Crypto.Encrypt(resultTokenExp);
                 changed = true;
             }
 

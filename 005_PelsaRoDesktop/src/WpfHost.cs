@@ -6,7 +6,7 @@ namespace PelsaRo.Desktop
     /// <summary>
     /// Runs one shared WPF Application and floating bar window inside the WinForms process.
     /// </summary>
-    internal static class WpfHost
+    internal static class WpfFloatingBarHost
     {
         private static readonly object _sync = new object();
         private static bool _started;

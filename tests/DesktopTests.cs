@@ -1,0 +1,219 @@
+using System.Net;
+using System.Text;
+using System.Windows.Forms;
+using PelsaRo.Desktop;
+using PelsaRo.Utilities;
+using Xunit;
+
+namespace PelsaRo.Tests;
+
+/// <summary>The desktop keeps process-wide state (Settings.Current, the tray, the UrlPipe server), so these run one at a time.</summary>
+[CollectionDefinition("Desktop", DisableParallelization = true)]
+public class DesktopState { }
+
+[Collection("Desktop")]
+public class DesktopSettingsTests
+{
+    [Fact]
+    public void Settings_SaveAndLoad_KeepEachSystemsClinicalKeys()
+    {
+        var settings = Settings.Current;
+        Assert.Equal("TEST-SITE", settings.User.Username);
+        Assert.Equal(TestEnvironment.ServerApi, settings.ServerAPI.URL);
+
+        settings.SystemType = SystemType.TPP;
+        settings.ClinicalSet(new Dictionary<string, string> { ["APIKey"] = "TPP-KEY" });
+        settings.SystemType = SystemType.Cliniko;
+        settings.ClinicalSet(new Dictionary<string, string> { ["APIKey"] = "CLINIKO-KEY", ["tbWebServerAddress"] = "http://127.0.0.1:7480" });
+        settings.SetClinicalDebug(true);
+        settings.Position("FormNewPt").Point = new System.Drawing.Point(40, 50);
+        settings.Save(false);
+        settings.Save(backup: true);
+
+        var loaded = Settings.Load();
+        Assert.Equal(SystemType.Cliniko, loaded.SystemType);
+        Assert.Equal("CLINIKO-KEY", loaded.ClinicalGet()["APIKey"]);
+        Assert.Equal("TPP-KEY", loaded.ClinicalGet(SystemType.TPP)["APIKey"]);
+        Assert.Equal("True", loaded.ClinicalGet(SystemType.TPP)["ClinDebug"]);
+        Assert.Empty(loaded.ClinicalGet(SystemType.Semble));
+        Assert.Equal(new System.Drawing.Point(40, 50), loaded.Position("FormNewPt").Point);
+        Assert.Equal(-1, loaded.Position("Never saved").X);
+        Assert.True(File.Exists(Settings.FilePath + ".bak"));
+
+        settings.SetClinicalDebug(false);
+        settings.SystemType = SystemType.Test;
+        settings.Save(false);
+    }
+
+    [Fact]
+    public void Server_HostProtocolAndPort_FollowTheUrl()
+    {
+        var server = new Settings.TServer { URL = "https://clin.example.org:8443/app/" };
+        Assert.Equal(("clin.example.org", "https", 8443), (server.Host, server.Protocol, server.Port));
+        server.URL = "https://clin.example.org/";
+        Assert.Null(server.Port);
+        server.URL = "not a url";
+        Assert.Equal("", server.Host);
+    }
+
+    [Fact]
+    public void TargetBp_PracticeAgeRuleAndPersonalOverride()
+    {
+        var practice = new Settings.TPracticeSelection
+        {
+            DefaultTargetSystolic = 140, DefaultTargetDiastolic = 90,
+            TargetBpOverAge = 80, OverAgeTargetSystolic = 150,
+        };
+        var fallback = new Settings.TTargetBP();
+        Assert.Equal((135, 85), (fallback.Systolic, fallback.Diastolic));
+        var young = practice.GetTargetBP(fallback, DateTime.Today.AddYears(-50));
+        Assert.Equal((140, 90), (young.Systolic, young.Diastolic));
+        var justEighty = practice.GetTargetBP(fallback, DateTime.Today.AddYears(-80));
+        Assert.Equal((150, 90), (justEighty.Systolic, justEighty.Diastolic));
+        var notYetEighty = practice.GetTargetBP(fallback, DateTime.Today.AddYears(-80).AddDays(1));
+        Assert.Equal(140, notYetEighty.Systolic);
+        var unset = new Settings.TPracticeSelection().GetTargetBP(fallback, DateTime.Today.AddYears(-90));
+        Assert.Equal((135, 85), (unset.Systolic, unset.Diastolic));
+
+        var settings = Settings.Current;
+        settings.SetCurrentPractice("p1", "Oak", "B12345", 130, 80, null, null, null);
+        Assert.Equal(130, settings.GetEffectiveTargetBP(DateTime.Today.AddYears(-40)).Systolic);
+        settings.DefaultPatientTargetBP = new Settings.TTargetBP { Systolic = 125, Diastolic = 75 };
+        Assert.Equal(130, settings.GetEffectiveTargetBP(DateTime.Today.AddYears(-40)).Systolic);
+        settings.UsePersonalTargetBPOverride = true;
+        Assert.Equal((125, 75), (settings.GetEffectiveTargetBP(DateTime.Today).Systolic, settings.GetEffectiveTargetBP(DateTime.Today).Diastolic));
+        Assert.Equal(130, settings.GetPracticeTargetBP().Systolic);
+
+        settings.UsePersonalTargetBPOverride = false;
+        settings.DefaultPatientTargetBP = null;
+        settings.ClearPracticeContext();
+        Assert.Equal("", settings.CurrentPractice.Id);
+    }
+}
+
+[Collection("Desktop")]
+public class DesktopWebApiTests
+{
+    /// <summary>One request as the server saw it, answered with the given status.</summary>
+    static async Task<(string Method, string Path, string Body, string Practice)> Serve(HttpStatusCode status, Func<Task> call)
+    {
+        using var server = new HttpListener();
+        server.Prefixes.Add(TestEnvironment.ServerApi);
+        server.Start();
+        var seen = server.GetContextAsync().ContinueWith(t =>
+        {
+            var request = t.Result.Request;
+            var body = new StreamReader(request.InputStream).ReadToEnd();
+            t.Result.Response.StatusCode = (int)status;
+            var answer = Encoding.UTF8.GetBytes("{\"ok\":true}");
+            t.Result.Response.OutputStream.Write(answer, 0, answer.Length);
+            t.Result.Response.Close();
+            return (request.HttpMethod, request.Url.PathAndQuery, body, request.Headers["X-Selected-Practice-Id"]);
+        });
+        await call();
+        return await seen;
+    }
+
+    [Fact]
+    public async Task EveryApiTypeName_ReachesTheHandlerThatMakesItsRequest()
+    {
+        var progress = new Progress<int>();
+        Settings.Current.SetCurrentPractice("practice-7", "Oak", "B1", null, null, null, null, null);
+        var cases = new (APIType Type, object Data, string Method, string Path)[]
+        {
+            (APIType.POST, new { a = 1 }, "POST", "/api/x"),
+            (APIType.APIPOST, new { a = 1 }, "POST", "/api/x"),
+            (APIType.PostData, new { a = 1 }, "POST", "/api/x"),
+            (APIType.GET, "?patientId=5", "GET", "/api/x?patientId=5"),
+            (APIType.GetWithParameter, "?patientId=5", "GET", "/api/x?patientId=5"),
+            (APIType.Get, "", "GET", "/api/x"),
+            (APIType.APIGET, "{}", "GET", "/api/x"),
+            (APIType.GetData, "{}", "GET", "/api/x"),
+            (APIType.Read, "", "GET", "/api/x"),
+            (APIType.NotifyCount, "", "GET", "/api/x"),
+        };
+        foreach (var c in cases)
+        {
+            PelsaRo.Utilities.Classes.Result<string> result = null!;
+            var seen = await Serve(HttpStatusCode.OK, async () => result = await WebAPI.TryAPI("api/x", c.Type, c.Data, progress));
+            Assert.True(result.Success, c.Type.ToString());
+            Assert.Equal((c.Method, c.Path, "practice-7"), (seen.Method, seen.Path, seen.Practice));
+            if (c.Method == "POST") Assert.Equal("{\"a\":1}", seen.Body);
+        }
+        Settings.Current.ClearPracticeContext();
+    }
+
+    [Fact]
+    public async Task UnauthorisedNotificationCount_StopsWithoutSignIn_AndServerErrorsComeBack()
+    {
+        PelsaRo.Utilities.Classes.Result<string> result = null!;
+        await Serve(HttpStatusCode.Unauthorized, async () => result = await WebAPI.TryAPI("api/clinician/notifications/count", APIType.Read, "", new Progress<int>()));
+        Assert.False(result.Success);
+        Assert.Equal(PelsaRo.Utilities.Audit.Code.Unauthorized, result.ResultCode);
+
+        await Serve(HttpStatusCode.InternalServerError, async () => result = await WebAPI.CallGetAPI("api/clinician/patient/BasicModePatients?pageNumber=1"));
+        Assert.False(result.Success);
+        Assert.Equal(HttpStatusCode.InternalServerError, result.StatusCode);
+    }
+}
+
+[Collection("Desktop")]
+public class DesktopTrayTests
+{
+    [Fact]
+    public void NativeMessaging_HandsThePatientFromTheListenerOn()
+    {
+        var received = new TaskCompletionSource<(string, string)>();
+        NativeMessagingService.OpenPatient = (id, route) => received.TrySetResult((id, route));
+        NativeMessagingService.Start();
+        try
+        {
+            var url = Encoding.UTF8.GetBytes("{\"url\": \"https://clin.example.org/patient/3f2a/medication/new\"}");
+            using var listener = TestEnvironment.StartProgram(TestEnvironment.ProgramPath("011_Utilities", "PelsaRo-Listener"));
+            listener.StandardInput.BaseStream.Write(BitConverter.GetBytes(url.Length), 0, 4);
+            listener.StandardInput.BaseStream.Write(url, 0, url.Length);
+            listener.StandardInput.Close();
+            Assert.True(received.Task.Wait(30000));
+            Assert.Equal(("3f2a", "medication/new"), received.Task.Result);
+        }
+        finally
+        {
+            NativeMessagingService.Stop();
+        }
+
+        Assert.True(NativeMessagingService.TryGetPatient("https://ext.example/open?patientId=77&route=blood-pressure", out var id, out var route));
+        Assert.Equal(("77", "blood-pressure"), (id, route));
+        Assert.False(NativeMessagingService.TryGetPatient("https://clin.example.org/patients", out _, out _));
+        Assert.False(NativeMessagingService.TryGetPatient("not a url", out _, out _));
+    }
+
+    [Fact]
+    public void Tray_StartsWithTheTestManager_WithoutWpf()
+    {
+        NativeMessagingService.OpenPatient = (_, _) => { };
+        var tray = new NotificationIcon();
+        try
+        {
+            Assert.IsType<PelsaRo.Test.Manager>(NotificationIcon.Manager);
+            Assert.IsType<AuditDesktop>(NotificationIcon.Manager.Audit);
+            var items = NotificationIcon.TrayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToList();
+            Assert.Contains("Launch PelsaRo", items);
+            Assert.Contains("Settings", items);
+            Assert.Contains("Exit", items);
+
+            Click("Show Floating Window");
+            Click("Hide Floating Window");
+            Click("Settings");
+            var settingsForm = Application.OpenForms.OfType<SettingsUI>().Single();
+            settingsForm.Close();
+        }
+        finally
+        {
+            NotificationIcon.TrayIcon.Visible = false;
+            NativeMessagingService.Stop();
+        }
+    }
+
+    static void Click(string text) =>
+        NotificationIcon.TrayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
+}
