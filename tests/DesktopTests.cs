@@ -191,27 +191,39 @@ public class DesktopTrayTests
     public void Tray_StartsWithTheTestManager_WithoutWpf()
     {
         NativeMessagingService.OpenPatient = (_, _) => { };
-        var tray = new NotificationIcon();
-        try
+        var items = new List<string>();
+        var settingsOpened = false;
+        // As Program.Main runs it: the tray in its own message loop.
+        var ui = new Thread(() =>
         {
-            Assert.IsType<PelsaRo.Test.Manager>(NotificationIcon.Manager);
-            Assert.IsType<AuditDesktop>(NotificationIcon.Manager.Audit);
-            var items = NotificationIcon.TrayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToList();
-            Assert.Contains("Launch PelsaRo", items);
-            Assert.Contains("Settings", items);
-            Assert.Contains("Exit", items);
+            var tray = new NotificationIcon();
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (_, _) =>
+            {
+                timer.Stop();
+                items.AddRange(NotificationIcon.TrayIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+                Click("Show Floating Window");
+                Click("Hide Floating Window");
+                Click("Settings");
+                var settingsForm = Application.OpenForms.OfType<SettingsUI>().SingleOrDefault();
+                settingsOpened = settingsForm != null;
+                settingsForm?.Close();
+                NotificationIcon.TrayIcon.Visible = false;
+                // Exit's Application.Exit would end every later message loop of this test process.
+                Application.ExitThread();
+            };
+            timer.Start();
+            Application.Run(tray);
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(60000));
 
-            Click("Show Floating Window");
-            Click("Hide Floating Window");
-            Click("Settings");
-            var settingsForm = Application.OpenForms.OfType<SettingsUI>().Single();
-            settingsForm.Close();
-        }
-        finally
-        {
-            NotificationIcon.TrayIcon.Visible = false;
-            NativeMessagingService.Stop();
-        }
+        Assert.IsType<PelsaRo.Test.Manager>(NotificationIcon.Manager);
+        Assert.IsType<AuditDesktop>(NotificationIcon.Manager.Audit);
+        Assert.Contains("Launch PelsaRo", items);
+        Assert.Contains("Exit", items);
+        Assert.True(settingsOpened);
     }
 
     static void Click(string text) =>

@@ -58,6 +58,7 @@ public class ProgramTests
     }
 }
 
+[Collection("Desktop")]
 public class MachineConfigStoreTests
 {
     static readonly string ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PelsaRo", "Config", "machine-config.json");

@@ -21,7 +21,9 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
         File.WriteAllText(Path.Combine(AppData, "PelsaRo", "Settings.json"),
             "{ \"User\": { \"Username\": \"TEST-SITE\" }, \"SystemType\": \"Test\", \"ServerAPI\": { \"URL\": \"" + ServerApi + "\" }, " +
-            "\"ServerAuth\": { \"URL\": \"http://127.0.0.1:7471\" }, \"Server\": { \"URL\": \"https://127.0.0.1:7472/\" } }");
+            "\"ServerAuth\": { \"URL\": \"http://127.0.0.1:7470\" }, \"Server\": { \"URL\": \"" + ServerApi + "\" } }");
+        // The user's browser is the xdg-open stand-in.
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "browser") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
 
     public static string Root => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location)!, "..", "..", "..", ".."));

@@ -284,12 +284,7 @@ namespace PelsaRo.Desktop
 
         private static void OpenUrl(string url)
         {
-            var psi = new ProcessStartInfo(url)
-            {
-                UseShellExecute = true,
-                Verb = "open"
-            };
-            Process.Start(psi);
+            SystemBrowser.OpenBrowser(url);
         }
 
         private static string AddDesktopViewFlag(string route)

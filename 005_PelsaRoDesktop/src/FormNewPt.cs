@@ -961,13 +961,7 @@ namespace PelsaRo.Desktop
 
         private static void OpenURL(string url)
         {
-            var psi = new ProcessStartInfo(url)
-            {
-                UseShellExecute = true,
-                Verb = "open"  // Explicitly open in default browser
-            };
-
-            Process.Start(psi);
+            SystemBrowser.OpenBrowser(url);
         }
 
         private void listViewDetails_KeyUp(object? sender, KeyEventArgs e)

@@ -274,7 +274,7 @@ public class SettingsUI : Form
         // The path is appended directly, so it resolves correctly only when the server URL ends
         // with "/".
         string url = $"{Settings.Current.Server.URL}Forgotten";
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        SystemBrowser.OpenBrowser(url);
     }
 
     /// <summary>
@@ -587,13 +587,7 @@ public class SettingsUI : Form
         var baseUri = new Uri(Settings.Current.Server.URL);
         var logoutUri = new UriBuilder(new Uri(baseUri, "logoutapp"));
 
-        var psi = new ProcessStartInfo
-        {
-            FileName = logoutUri.Uri.ToString(),
-            UseShellExecute = true
-        };
-
-        Process.Start(psi);
+        SystemBrowser.OpenBrowser(logoutUri.Uri.ToString());
     }
 
     /// <summary>

@@ -70,13 +70,21 @@ public sealed class SystemBrowser : IBrowser
 
 	public static void OpenBrowser(string url)
 	{
-		// UseShellExecute lets the shell open the URL in the default browser. Without it,
-		// Process.Start treats the URL as an executable path.
-		Process.Start(new System.Diagnostics.ProcessStartInfo
+		try
 		{
-			FileName = url,
-			UseShellExecute = true,
-		});
+			// UseShellExecute lets the shell open the URL in the default browser. Without it,
+			// Process.Start treats the URL as an executable path.
+			Process.Start(new System.Diagnostics.ProcessStartInfo
+			{
+				FileName = url,
+				UseShellExecute = true,
+			});
+		}
+		catch (System.ComponentModel.Win32Exception) when (!OperatingSystem.IsWindows())
+		{
+			// Mono can't hand a URL to the shell; xdg-open gives it to the desktop's browser.
+			Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+		}
 	}
 }
 }

@@ -104,7 +104,7 @@ namespace PelsaRo.Utilities.Security
 				return "Error";
 			}
 		}
-		private static string cpuID()
+		public static string cpuID()
 		{
 			// Safeguard for non-Windows environments
 			if(!OperatingSystem.IsWindows())

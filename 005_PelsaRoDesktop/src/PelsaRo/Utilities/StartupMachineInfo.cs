@@ -48,7 +48,7 @@ namespace PelsaRo.Utilities
                     OptBPUID = IdentityTokenHelper.GetSubject(),
                     AppVersion = machineConfig.AppVersion,
                     UpdaterVersion = machineConfig.UpdaterVersion,
-                    cpuId = Crypto.cpuID(),
+                    cpuId = Security.Crypto.cpuID(),
                     UUID = GetUniqueId(),
                     MachineName = Environment.MachineName,
                     UserName = Environment.UserName,

@@ -1,0 +1,230 @@
+using System.Text;
+using Newtonsoft.Json.Linq;
+using PelsaRo.Desktop;
+using PelsaRo.Utilities;
+using PelsaRo.Utilities.Classes;
+using Xunit;
+
+namespace PelsaRo.Tests;
+
+public sealed class PelsaRoServerStandIn : IDisposable
+{
+    readonly StandIn standIn = new("PelsaRoServer", "7470");
+
+    public PelsaRoServerStandIn()
+    {
+        AuditDesktop.Logger ??= Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
+        NotificationIcon.Manager ??= new PelsaRo.Test.Manager { Settings = new Interface.Settings(), Audit = new AuditDesktop() };
+        // Signed in once for the class, through the sign-in service and the browser stand-in.
+        var login = WebAPI.Login().GetAwaiter().GetResult();
+        if (!login.Success) throw new InvalidOperationException(login.ErrorMessage);
+    }
+
+    public static string OpenedUrls => Path.Combine(TestEnvironment.AppData, "PelsaRo", "opened-urls.txt");
+
+    /// <summary>The next URL handed to the browser stand-in that contains the text.</summary>
+    public static string WaitForOpenedUrl(string contains, int after)
+    {
+        for (var i = 0; i < 300; i++)
+        {
+            var opened = File.Exists(OpenedUrls) ? File.ReadAllLines(OpenedUrls).Skip(after).FirstOrDefault(u => u.Contains(contains)) : null;
+            if (opened != null) return opened;
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("No URL containing " + contains + " was opened.");
+    }
+
+    public static int OpenedCount => File.Exists(OpenedUrls) ? File.ReadAllLines(OpenedUrls).Length : 0;
+
+    public void Dispose() => standIn.Dispose();
+}
+
+[Collection("Desktop")]
+public class DesktopFileSummaryTests(PelsaRoServerStandIn server) : IClassFixture<PelsaRoServerStandIn>
+{
+    [Fact]
+    public void FileRecordSummary_FilesTheCorePatientsSummary()
+    {
+        // The form has a UI thread of its own. Mono's WinForms synchronisation context stays tied to
+        // the first UI thread of the process (the tray test's), so this one runs without it and
+        // the form's awaits resume on the thread pool, reaching the form through Invoke.
+        PelsaRo.Utilities.Classes.Result<string> filed = null!;
+        var ui = new Thread(() =>
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+            var form = new FormFileSummary();
+            form.Shown += async (_, _) =>
+            {
+                filed = await form.FormActions();
+                form.BeginInvoke(new Action(form.Close));
+            };
+            System.Windows.Forms.Application.Run(form);
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(60000));
+        Assert.True(filed.Success, filed.ErrorMessage);
+        Assert.StartsWith("average 152/94, latest 149/93, target 135/85", filed.Data);
+    }
+}
+
+[Collection("Desktop")]
+public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<PelsaRoServerStandIn>
+{
+    static Task<PelsaRo.Utilities.Classes.Result<string>> Api(string path, APIType type, object data) => WebAPI.TryAPI(path, type, data, new Progress<int>());
+
+    [Fact]
+    public void SignIn_SavesTokensThatTheNextStartReadsBack()
+    {
+        Assert.Contains(File.ReadAllLines(PelsaRoServerStandIn.OpenedUrls), u => u.Contains("/connect/authorize?") && u.Contains("client_id=desktopClient"));
+        var saved = Settings.Load();
+        Assert.Equal(NotificationIcon.OptBPT, Utilities.Security.Crypto.Decrypt(saved.OptBPT));
+        Assert.Equal(NotificationIcon.OptBPR, Utilities.Security.Crypto.Decrypt(saved.OptBPR));
+        Assert.NotEqual(NotificationIcon.OptBPT, saved.OptBPT);
+        Assert.True(WebAPI.GetOIDCUserInfoAsync().Result.Success);
+    }
+
+    [Fact]
+    public async Task Unauthorised_RefreshesFirst_ThenSignsInWhenTheRefreshFails()
+    {
+        NotificationIcon.OptBPT = "expired";
+        Assert.True((await Api("api/clinician/getdetails", APIType.APIGET, "{}")).Success);
+        Assert.NotEqual("expired", NotificationIcon.OptBPT);
+
+        var opened = PelsaRoServerStandIn.OpenedCount;
+        NotificationIcon.OptBPT = "expired";
+        NotificationIcon.OptBPR = "revoked";
+        Assert.False((await WebAPI.Refresh()).Success);
+        Assert.True((await Api("api/clinician/getdetails", APIType.APIGET, "{}")).Success);
+        Assert.Contains("/connect/authorize", PelsaRoServerStandIn.WaitForOpenedUrl("/connect/authorize", opened));
+    }
+
+    [Fact]
+    public async Task PracticeRefresh_AndSwitchingPracticeChangesTheSelectedPracticeHeader()
+    {
+        var demographics = await WebAPI.SyncClinicianDemographics();
+        Assert.True(demographics.Success);
+        Assert.True(Settings.Current.HasMultiplePractices);
+        Assert.Equal(("prac-1", "Y01234", "Moss"), (Settings.Current.CurrentPractice.Id, Settings.Current.CurrentPractice.OdsCode, Settings.Current.CurrentClinicianSurname));
+        Assert.Equal("Y01234", JObject.Parse((await Api("api/clinician/getdetails", APIType.APIGET, "{}")).Data)["odsCode"]);
+        Assert.Equal(2, (int)JObject.Parse((await Api("api/clinician/notifications/count", APIType.Read, "")).Data)["unreadCount"]!);
+
+        var other = demographics.Data.FindPractice("prac-2")!;
+        Settings.Current.SetCurrentPractice(other.Id, other.Name, other.OdsCode, other.DefaultTargetSystolic, other.DefaultTargetDiastolic, other.TargetBpOverAge, other.OverAgeTargetSystolic, other.OverAgeTargetDiastolic);
+        await Settings.Current.GetCurrentPracticeOdsCodeEncAsync();
+        Assert.Equal("B86001", JObject.Parse((await Api("api/clinician/getdetails", APIType.APIGET, "{}")).Data)["odsCode"]);
+        Assert.Equal(12, Settings.Current.ODSCodeEnc.Length);
+        Assert.Equal(140, Settings.Current.GetPracticeTargetBP().Systolic);
+
+        await WebAPI.SyncClinicianDemographics();
+        Assert.Equal("prac-2", Settings.Current.CurrentPractice.Id);
+        Settings.Current.SetCurrentPractice("prac-1", "Riverside Medical Practice", "Y01234", 135, 85, 80, 145, 85);
+    }
+
+    [Fact]
+    public async Task Preferences_SavedOnTheServer_ComeBackOnTheNextSync()
+    {
+        var saved = await WebAPI.UpdateClinicianPreferences(MedicationImportMode.NewPrescription, true, false, true, 130, 80);
+        Assert.True(saved.Success);
+        Settings.Current.OpenPelsaRoInViewer = false;
+        Settings.Current.DefaultPatientTargetBP = null;
+
+        Assert.True((await WebAPI.SyncClinicianPreferences()).Success);
+        Assert.True(Settings.Current.OpenPelsaRoInViewer);
+        Assert.True(Settings.Current.UsePersonalTargetBPOverride);
+        Assert.Equal((130, 80), (Settings.Current.DefaultPatientTargetBP.Systolic, Settings.Current.DefaultPatientTargetBP.Diastolic));
+
+        await WebAPI.UpdateClinicianPreferences(MedicationImportMode.NewPrescription, false, false, false, null, null);
+        Assert.False(Settings.Current.OpenPelsaRoInViewer);
+    }
+
+    [Fact]
+    public void Launch_AndCurrentPatientLaunch_HandTheCallbackUrlToTheBrowser()
+    {
+        var opened = PelsaRoServerStandIn.OpenedCount;
+        FloatActions.LaunchBrowser(null, false, null, true);
+        var url = PelsaRoServerStandIn.WaitForOpenedUrl("callbackApp", opened);
+        Assert.StartsWith(TestEnvironment.ServerApi + "callbackApp?a1=", url);
+        Assert.Contains("a2=" + NotificationIcon.OptBPT, url);
+        Assert.Contains("practiceId=prac-1", url);
+
+        opened = PelsaRoServerStandIn.OpenedCount;
+        FloatActions.LaunchCurrentPatientBrowser();
+        Assert.Contains("a4=patient%2Fp-500%2Fblood-pressure", PelsaRoServerStandIn.WaitForOpenedUrl("callbackApp", opened));
+    }
+
+    [Fact]
+    public async Task FilingQueue_LoadsMapsAndRecordsFilingAttempts()
+    {
+        var page = await WebAPI.CallGetAPI("api/clinician/patient/BPAverageLists?Target=Above&includeUnapprovedPartialAverages=true&pageNumber=1&pageSize=50&practiceId=prac-1");
+        var rows = JObject.Parse(page.Data)["Results"]!.Children<JObject>().Select(p => ClinicalFilingCandidateViewModel.FromCorePatient(p, ClinicalFilingViewMode.AboveTarget)).ToList();
+        Assert.Equal(["Ann Lee", "Sam Sample"], rows.Select(r => r.PatientName));
+        Assert.Equal("148/92", rows[0].AverageBp);
+
+        var data = await CoreClinicalData.FetchAsync(rows[0].PatientId);
+        rows[0].ApplyClinicalData(data.Data);
+        Assert.StartsWith("Titrating Amlodipine 5mg (Min 5mg : Max 10mg)", rows[0].ToClinicalData().CurrentTitratingMedication);
+
+        var started = await ClinicalFilingAttemptClient.SendAsync(new { patientId = rows[0].PatientId, status = "started" });
+        Assert.True(started.Success);
+        var attemptId = (string)started.Data["attemptId"]!;
+        var pending = JObject.Parse((await WebAPI.CallGetAPI("api/clinician/patient/BPAverageLists?Target=Above&pageNumber=1&pageSize=50")).Data)["Results"]![0]!;
+        Assert.Equal(attemptId, (string)pending["pendingClinicalFilingAttemptId"]!);
+        Assert.True((await ClinicalFilingAttemptClient.SendAsync(new { attemptId, patientId = rows[0].PatientId, status = "filed" })).Success);
+        Assert.False((await ClinicalFilingAttemptClient.SendAsync(new { patientId = "nobody", status = "started" })).Success);
+    }
+
+    [Fact]
+    public async Task NewPatient_IsFoundBySearch_AndAddRxDraftIsStored()
+    {
+        var created = await Api("api/clinician/patient/create", APIType.POST, new PelsaRo.Utilities.Classes.PelsaRoNewPt
+        {
+            firstName = "Nia", lastName = "Hart", nhsNumber = "9999999999", clinicalSystemId = "CS-9", practiceId = "prac-1", platform = "Desktop", targetSystolic = 135, targetDiastolic = 85
+        });
+        var id = (string)JObject.Parse(created.Data)["id"]!;
+        var found = await NotificationIcon.GetPelsaRoCorePtID("9999999999", "Hart");
+        Assert.Equal(id, found.Data);
+        Assert.Equal("A patient with this NHS number is already registered.", (string)JObject.Parse((await Api("api/clinician/patient/create", APIType.POST, new { nhsNumber = "9999999999" })).Data)["error"]!);
+
+        var drafts = await Api("api/clinician/patient/medication/import-drafts", APIType.POST, new { patientId = id, source = "Desktop Clinical System", medications = Array.Empty<object>() });
+        Assert.StartsWith("d-", (string)JObject.Parse(drafts.Data).SelectToken("data.importDraftId")!);
+        Assert.True((await WebAPI.RefreshMedicationCatalogCache(new Progress<int>())).Success);
+        Assert.True(MedicationCatalogCache.IsCatalogCurrent("{\"version\":\"2024.05\"}"));
+    }
+
+    [Fact]
+    public async Task SupportLogUpload_AndCallHome()
+    {
+        var logs = Path.Combine(TestEnvironment.AppData, "PelsaRo", "Logs");
+        Directory.CreateDirectory(logs);
+        File.WriteAllText(Path.Combine(logs, $"PelsaRoLogFile_{Environment.MachineName}.txt"), "log line");
+        var uploaded = await CallHomeNotifier.UploadSupportLogsAsync();
+        Assert.True(uploaded.Success, uploaded.ErrorMessage);
+        Assert.Contains("PelsaRoLogFile_", uploaded.Data);
+
+        var info = MachineInfoCollector.Collect();
+        Assert.True(Guid.TryParse(info.MachineGuid, out _));
+        await CallHomeNotifier.NotifyCallHomeAsync();
+    }
+
+    [Fact]
+    public void BrowserExtensionHandOff_OpensPelsaRoAtThePatient()
+    {
+        var opened = PelsaRoServerStandIn.OpenedCount;
+        NativeMessagingService.OpenPatient = FloatActions.LaunchBrowser;
+        NativeMessagingService.Start();
+        try
+        {
+            var url = Encoding.UTF8.GetBytes("{\"url\": \"https://ext.example/open?patientId=p-100&route=medication\"}");
+            using var listener = TestEnvironment.StartProgram(TestEnvironment.ProgramPath("011_Utilities", "PelsaRo-Listener"));
+            listener.StandardInput.BaseStream.Write(BitConverter.GetBytes(url.Length), 0, 4);
+            listener.StandardInput.BaseStream.Write(url, 0, url.Length);
+            listener.StandardInput.Close();
+            Assert.Contains("a4=patient%2Fp-100%2Fmedication", PelsaRoServerStandIn.WaitForOpenedUrl("callbackApp", opened));
+        }
+        finally
+        {
+            NativeMessagingService.Stop();
+        }
+    }
+}
