@@ -208,6 +208,31 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
     }
 
     [Fact]
+    public async Task UpdateChecks_FindTheNewerAppAndDownloadTheCheckedUpdater()
+    {
+        using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\PelsaRo"))
+            key!.SetValue("UpdateDetailsUrl", TestEnvironment.ServerApi + "dl/update.json");
+        Assert.True(await Update.IsUpdateAvailableAsync());
+
+        var config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PelsaRo", "Config", "machine-config.json");
+        var saved = File.Exists(config) ? File.ReadAllText(config) : null;
+        var download = Path.Combine(Path.GetTempPath(), "PelsaRo-Updater-2.0.0.zip");
+        File.Delete(download);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(config)!);
+            File.WriteAllText(config, "{ \"UpdaterUpdateDetailsUrl\": \"" + TestEnvironment.ServerApi + "dl/update-updater.json\", \"UpdaterBaseDownloadUrl\": \"" + TestEnvironment.ServerApi + "dl/\" }");
+            await Update.CheckAndInstallUpdaterUpdateAsync();
+            Assert.StartsWith("placeholder updater package", File.ReadAllText(download));
+            Assert.Equal("1.0.0.0", PelsaRo.Utilities.MachineLocalConfigStore.GetOrCreate().UpdaterVersion);
+        }
+        finally
+        {
+            if (saved != null) File.WriteAllText(config, saved); else File.Delete(config);
+        }
+    }
+
+    [Fact]
     public void BrowserExtensionHandOff_OpensPelsaRoAtThePatient()
     {
         var opened = PelsaRoServerStandIn.OpenedCount;

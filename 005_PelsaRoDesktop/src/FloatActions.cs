@@ -148,7 +148,8 @@ namespace PelsaRo.Desktop
                     var clinHost = Settings.Current.Server.Host;
                     var ptHost = clinHost.Replace("clin", "pt");
                     var URL = $"{Settings.Current.Server.Protocol}://{ptHost}/ps/{odsCodeEnc}";
-                    System.Windows.Clipboard.SetText(URL);
+                    // The WinForms clipboard, which Mono has too (WPF it has not).
+                    System.Windows.Forms.Clipboard.SetText(URL);
                     Splash.CloseForm();
                     UiHelpers.ShowForegroundMessage(URL + "\n\n (copied to clipboard)", "Optimise BP Self Sign-up URL", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
