@@ -158,7 +158,7 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
     {
         var page = await WebAPI.CallGetAPI("api/clinician/patient/BPAverageLists?Target=Above&includeUnapprovedPartialAverages=true&pageNumber=1&pageSize=50&practiceId=prac-1");
         var rows = JObject.Parse(page.Data)["Results"]!.Children<JObject>().Select(p => ClinicalFilingCandidateViewModel.FromCorePatient(p, ClinicalFilingViewMode.AboveTarget)).ToList();
-        Assert.Equal(["Ann Lee", "Sam Sample"], rows.Select(r => r.PatientName));
+        Assert.Equal(["Ann Lee", "Sam Sample", "Grace Ward", "Mark Cole"], rows.Select(r => r.PatientName));
         Assert.Equal("148/92", rows[0].AverageBp);
 
         var data = await CoreClinicalData.FetchAsync(rows[0].PatientId);

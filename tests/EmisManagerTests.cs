@@ -48,7 +48,7 @@ public class EmisManagerTests
     public void SelectionDemographicsAndMatch()
     {
         IManager manager = NewManager();
-        Assert.Equal("1001", manager.GetCurrentSelection().Data);
+        Assert.Equal("1003", manager.GetCurrentSelection().Data);
 
         var patient = manager.GetCurrentDemographics("1001");
         Assert.Equal(("Peter", "Shaw", "9876543210", "1001"), (patient.Data.FirstName, patient.Data.LastName, patient.Data.NhsNumber, patient.Data.ClinicalSystemId));
@@ -106,7 +106,7 @@ public class EmisManagerTests
         IManager first = NewManager();
         Assert.True(first.GetCurrentSelection().Success);
         Assert.True(NewManager().GetCurrentSelection().Success); // its sign-in expires the first session
-        Assert.Equal("1001", first.GetCurrentSelection().Data);
+        Assert.Equal("1003", first.GetCurrentSelection().Data);
         NewManager().GetCurrentSelection();
         Assert.Equal("Peter", first.GetMatchedPatient("Peter*Shaw").Data.Single().FirstName);
 

@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
+// The stand-ins and the desktop keep process-wide state and fixed ports, so the test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PelsaRo.Tests;
 
 /// <summary>

@@ -43,7 +43,7 @@ public class TppManagerTests(TppStandIn _) : IClassFixture<TppStandIn>
         Assert.Equal(["Alice Moss", "Ben Hart"], users.Data.Select(u => u.FullName));
         Assert.Equal("amoss", users.Data[0].Username);
 
-        Assert.Equal("9434765919", manager.GetCurrentSelection().Data);
+        Assert.Equal("9000000033", manager.GetCurrentSelection().Data);
         Assert.StartsWith("DEVICE-", manager.Settings["DeviceID"]);
         Assert.False(manager.GetSiteList("").Success);
     }

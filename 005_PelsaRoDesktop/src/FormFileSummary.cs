@@ -73,7 +73,15 @@ namespace PelsaRo.Desktop
             SetProgress(70);
 
             AddMessage("Filing the summary into the clinical record...");
-            var filed = await Task.Run(() => NotificationIcon.Manager.UpdateClinicalSystemFileSummary(patient.NHSNumber, patient.ClinSysID, summary.Data));
+            Result<string> filed;
+            try
+            {
+                filed = await Task.Run(() => NotificationIcon.Manager.UpdateClinicalSystemFileSummary(patient.NHSNumber, patient.ClinSysID, summary.Data));
+            }
+            catch (Exception ex)
+            {
+                return Fail(Code.FileSummaryReturnNominal, "Filing failed: " + ex.Message);
+            }
             if (filed?.Success != true)
             {
                 return Fail(Code.FileSummaryReturnNominal, "Filing failed: " + (filed?.ErrorMessage ?? "Unknown error"));
