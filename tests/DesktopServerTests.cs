@@ -240,11 +240,7 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         NativeMessagingService.Start();
         try
         {
-            var url = Encoding.UTF8.GetBytes("{\"url\": \"https://ext.example/open?patientId=p-100&route=medication\"}");
-            using var listener = TestEnvironment.StartProgram(TestEnvironment.ProgramPath("011_Utilities", "PelsaRo-Listener"));
-            listener.StandardInput.BaseStream.Write(BitConverter.GetBytes(url.Length), 0, 4);
-            listener.StandardInput.BaseStream.Write(url, 0, url.Length);
-            listener.StandardInput.Close();
+            using var listener = TestEnvironment.StartListener(TestEnvironment.Framed("{\"url\": \"https://ext.example/open?patientId=p-100&route=medication\"}"));
             Assert.Contains("a4=patient%2Fp-100%2Fmedication", PelsaRoServerStandIn.WaitForOpenedUrl("callbackApp", opened));
         }
         finally

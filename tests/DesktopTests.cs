@@ -168,11 +168,7 @@ public class DesktopTrayTests
         NativeMessagingService.Start();
         try
         {
-            var url = Encoding.UTF8.GetBytes("{\"url\": \"https://clin.example.org/patient/3f2a/medication/new\"}");
-            using var listener = TestEnvironment.StartProgram(TestEnvironment.ProgramPath("011_Utilities", "PelsaRo-Listener"));
-            listener.StandardInput.BaseStream.Write(BitConverter.GetBytes(url.Length), 0, 4);
-            listener.StandardInput.BaseStream.Write(url, 0, url.Length);
-            listener.StandardInput.Close();
+            using var listener = TestEnvironment.StartListener(TestEnvironment.Framed("{\"url\": \"https://clin.example.org/patient/3f2a/medication/new\"}"));
             Assert.True(received.Task.Wait(30000));
             Assert.Equal(("3f2a", "medication/new"), received.Task.Result);
         }

@@ -17,17 +17,11 @@ public class ProgramTests
         Assert.Equal(1, probe.ExitCode);
     }
 
-    static byte[] Framed(string json)
-    {
-        var body = Encoding.UTF8.GetBytes(json);
-        return BitConverter.GetBytes(body.Length).Concat(body).ToArray();
-    }
+    static byte[] Framed(string json) => TestEnvironment.Framed(json);
 
     static string RunListener(byte[] input)
     {
-        using var listener = TestEnvironment.StartProgram(TestEnvironment.ProgramPath("011_Utilities", "PelsaRo-Listener"));
-        listener.StandardInput.BaseStream.Write(input, 0, input.Length);
-        listener.StandardInput.Close();
+        using var listener = TestEnvironment.StartListener(input);
         Assert.True(listener.WaitForExit(30000));
         Assert.Equal(0, listener.ExitCode);
         var log = Directory.GetFiles(Path.Combine(TestEnvironment.AppData, "PelsaRo", "Logs"), "PelsaRo-Listener-LogFile_*");

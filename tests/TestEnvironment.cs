@@ -49,6 +49,21 @@ internal static class TestEnvironment
         return Path.Combine(Root, part, "bin", configuration, framework, name + ".exe");
     }
 
+    /// <summary>Starts the browser-extension listener with one length-prefixed message on its stdin.</summary>
+    public static Process StartListener(byte[] message)
+    {
+        var listener = StartProgram(ProgramPath("011_Utilities", "PelsaRo-Listener"));
+        listener.StandardInput.BaseStream.Write(message, 0, message.Length);
+        listener.StandardInput.Close();
+        return listener;
+    }
+
+    public static byte[] Framed(string json)
+    {
+        var body = System.Text.Encoding.UTF8.GetBytes(json);
+        return BitConverter.GetBytes(body.Length).Concat(body).ToArray();
+    }
+
     public static Process StartProgram(string exe, string monoOptions = "")
     {
         var info = new ProcessStartInfo("mono", monoOptions + " \"" + exe + "\"")
