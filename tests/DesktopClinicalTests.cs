@@ -113,6 +113,75 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         Assert.StartsWith("Failed to get NHS Number\r\rCliniko patient selection requires the browser extension", FileSummary().ErrorMessage);
     }
 
+    /// <summary>Waits for the modal box with this title and closes it, as the user does.</summary>
+    static void Answer(string title)
+    {
+        for (int i = 0; i < 400; i++)
+        {
+            var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+            if (box != null)
+            {
+                box.BeginInvoke(new Action(box.Close));
+                return;
+            }
+            Thread.Sleep(50);
+        }
+        throw new TimeoutException("No box titled " + title + " among " + string.Join("|", System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Select(f => f.GetType().Name + ":" + f.Text + ":" + f.Visible)));
+    }
+
+    /// <summary>
+    /// The floating bar's Register button with the clinical system's current patient; then, as the
+    /// user does, the patient's email is typed in, Submit pressed and the box with this title
+    /// answered. Returns the form's messages.
+    /// </summary>
+    static List<string> RegisterNewPatient(string email, string title)
+    {
+        FormNewPt form = null!;
+        T Field<T>(string name) => (T)typeof(FormNewPt).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form)!;
+        List<string> Messages() => Field<System.Windows.Forms.ListView>("listViewDetails").Items.Cast<System.Windows.Forms.ListViewItem>().Select(m => m.Text).ToList();
+        var ui = new Thread(() =>
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+            FloatActions.NewPtAction();
+            form = System.Windows.Forms.Application.OpenForms.OfType<FormNewPt>().Single();
+            Field<System.Windows.Forms.TextBox>("inputEmail").Text = email;
+            Field<System.Windows.Forms.Button>("buttonSubmit").PerformClick();
+            // The form's awaits resume on the thread pool and reach it through Invoke, pumped here.
+            while (!form.IsDisposed) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+        }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        for (int i = 0; i < 200 && form == null; i++) Thread.Sleep(50);
+        Answer(title);
+        for (int i = 0; i < 100 && title != "Error" && !Messages().Last().EndsWith("Clinical System."); i++) Thread.Sleep(50);
+        var messages = Messages();
+        form.BeginInvoke(new Action(form.Close));
+        Assert.True(ui.Join(10000));
+        return messages;
+    }
+
+    [Fact]
+    public void RegisterNewPatient_CreatesTheClinicalSystemsPatientAndFilesTheCode()
+    {
+        Choose(SystemType.Emis);
+        // The user has Peter Shaw's record open in EMIS.
+        var emisStore = (System.Xml.Linq.XElement)typeof(EM_PACC.PatientAccessEMISWebV4_3).GetProperty("Store", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
+        emisStore.SetAttributeValue("SelectedPatient", "1001");
+        try
+        {
+            int Monitoring() => System.Text.RegularExpressions.Regex.Matches(NotificationIcon.Manager.GetResearchRecord("1001").Data, "Telehealth hypertension monitoring").Count;
+            int before = Monitoring();
+            var messages = RegisterNewPatient("peter.shaw@example.org", "Optimise BP");
+            Assert.Equal("Successfully filed Code to Clinical System.", messages.Last());
+            Assert.Equal(before + 1, Monitoring());
+        }
+        finally { emisStore.SetAttributeValue("SelectedPatient", "1003"); }
+
+        // TPP's current patient is already registered: the server's error is shown and nothing is filed.
+        Choose(SystemType.TPP);
+        Assert.DoesNotContain("Successfully filed Code to Clinical System.", RegisterNewPatient("mark.cole@example.org", "Error"));
+    }
+
     [Fact]
     public void ResearchRecords_AreReadAndAnalysed_ForEmisAndTpp()
     {
