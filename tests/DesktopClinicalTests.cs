@@ -40,7 +40,13 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         NotificationIcon.SetManager();
     }
 
-    static PelsaRo.Utilities.Classes.Result<string> FileSummary()
+    /// <summary>
+    /// File record summary: FormFileSummary's actions on a UI thread of its own. Mono's WinForms
+    /// synchronisation context stays tied to the first UI thread of the process (the tray test's),
+    /// so this one runs without it and the form's awaits resume on the thread pool, reaching the
+    /// form through Invoke.
+    /// </summary>
+    internal static PelsaRo.Utilities.Classes.Result<string> FileSummary()
     {
         PelsaRo.Utilities.Classes.Result<string> filed = null!;
         var ui = new Thread(() =>

@@ -45,24 +45,7 @@ public class DesktopFileSummaryTests(PelsaRoServerStandIn server) : IClassFixtur
     [Fact]
     public void FileRecordSummary_FilesTheCorePatientsSummary()
     {
-        // The form has a UI thread of its own. Mono's WinForms synchronisation context stays tied to
-        // the first UI thread of the process (the tray test's), so this one runs without it and
-        // the form's awaits resume on the thread pool, reaching the form through Invoke.
-        PelsaRo.Utilities.Classes.Result<string> filed = null!;
-        var ui = new Thread(() =>
-        {
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
-            var form = new FormFileSummary();
-            form.Shown += async (_, _) =>
-            {
-                filed = await form.FormActions();
-                form.BeginInvoke(new Action(form.Close));
-            };
-            System.Windows.Forms.Application.Run(form);
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        Assert.True(ui.Join(60000));
+        var filed = DesktopClinicalTests.FileSummary();
         Assert.True(filed.Success, filed.ErrorMessage);
         Assert.StartsWith("average 152/94, latest 149/93, target 135/85", filed.Data);
     }
