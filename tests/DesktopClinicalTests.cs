@@ -120,14 +120,17 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
     }
 
     /// <summary>Waits for the modal box with this title and closes it, as the user does.</summary>
-    static void Answer(string title)
+    static void Answer(string title) => Answer(title, box => box.Close());
+
+    /// <summary>Waits for the window with this title and answers it on its own thread.</summary>
+    internal static void Answer(string title, Action<System.Windows.Forms.Form> answer)
     {
         for (int i = 0; i < 400; i++)
         {
             var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
             if (box != null)
             {
-                box.BeginInvoke(new Action(box.Close));
+                box.BeginInvoke(new Action(() => answer(box)));
                 return;
             }
             Thread.Sleep(50);
@@ -202,5 +205,55 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
 
         Choose(SystemType.Cliniko);
         Assert.Equal("Research Analysis is not available for this clinical system.", NotificationIcon.Manager.GetResearchRecord("3301").ErrorMessage);
+    }
+
+    /// <summary>
+    /// Settings → Research Analysis with EMIS: the batch is run from the form's Start button, and
+    /// each CSV export is saved through the Save As dialog, as the user does.
+    /// </summary>
+    [Fact]
+    public void ResearchAnalysis_RunsTheBatchAndExportsBothCsvFiles()
+    {
+        Choose(SystemType.Emis);
+        System.Windows.Forms.Form form = null!;
+        T Field<T>(string name) => (T)form.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form)!;
+        string Status() => Field<System.Windows.Forms.Label>("_status").Text;
+        var ui = new Thread(() =>
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+            ResearchAnalysisForm.Open();
+            form = System.Windows.Forms.Application.OpenForms.OfType<ResearchAnalysisForm>().Single();
+            // Peter Shaw, and a number whose check digit is wrong.
+            Field<System.Windows.Forms.TextBox>("_numbers").Text = "987 654 3210\r\n1234567890";
+            Field<System.Windows.Forms.Button>("_start").PerformClick();
+            while (!form.IsDisposed) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+        }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        void WaitFor(string status) { for (int i = 0; i < 600 && (form == null || !Status().StartsWith(status)); i++) Thread.Sleep(50); }
+        WaitFor("Completed");
+        Assert.StartsWith("Completed: 2 patients;", Status());
+
+        string[] Export(string button, string fileName, string status)
+        {
+            var file = Path.Combine(TestEnvironment.AppData, fileName);
+            form.BeginInvoke(new Action(Field<System.Windows.Forms.Button>(button).PerformClick));
+            Answer("Save As", dialog =>
+            {
+                dialog.Controls.OfType<System.Windows.Forms.ComboBox>().Single(c => c.Text == fileName).Text = file;
+                dialog.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Save").PerformClick();
+            });
+            WaitFor(status);
+            return File.ReadAllLines(file);
+        }
+        var summary = Export("_exportSummary", "ResearchSummary.csv", "Patient summary CSV exported");
+        // Register new patient may have filed a monitoring entry into this record first.
+        Assert.Matches("^\"9876543210\",\"Analysed\",\"[12]\"", summary[1]);
+        Assert.StartsWith("\"1234567890\",\"Failed\",\"\"", summary[2]);
+        var events = Export("_exportEvents", "ResearchIncludedEvents.csv", "Included events CSV exported");
+        Assert.All(events.Skip(1), e => Assert.StartsWith("\"9876543210\",", e));
+        Assert.Contains(events, e => e.Contains(",\"Blood pressure\","));
+        form.BeginInvoke(new Action(form.Close));
+        Assert.True(ui.Join(10000));
     }
 }

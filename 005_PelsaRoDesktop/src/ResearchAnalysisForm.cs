@@ -83,7 +83,10 @@ internal sealed class ResearchAnalysisForm : Form
     private void AddGrid(TabControl tabs, string title, object data)
     {
         var page = new TabPage(title);
-        var grid = new DataGridView { Dock = DockStyle.Fill, DataSource = data, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, DefaultCellStyle = new DataGridViewCellStyle { NullValue = "Unknown" } };
+        var grid = new DataGridView { Dock = DockStyle.Fill, DataSource = data, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false };
+        // Set on the grid's own default style, which keeps its font and colours; Mono paints no
+        // cell from a replacement style without a font.
+        grid.DefaultCellStyle.NullValue = "Unknown";
         grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) InspectRow(grid.Rows[e.RowIndex].DataBoundItem); };
         var actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 36 };
         // The button starts disabled until data binding selects a row.
