@@ -138,6 +138,31 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         throw new TimeoutException("No box titled " + title + " among " + string.Join("|", System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Select(f => f.GetType().Name + ":" + f.Text + ":" + f.Visible)));
     }
 
+    internal static T Field<T>(System.Windows.Forms.Form form, string name) =>
+        (T)form.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form)!;
+
+    /// <summary>
+    /// Runs open on a UI thread of its own, then act on the window it opened, and pumps that
+    /// thread's messages until the window is gone. The window's awaits resume on the thread pool
+    /// and reach it through Invoke, which this pump serves.
+    /// </summary>
+    internal static (T Window, Thread Ui) OpenWindow<T>(Action open, Action<T> act) where T : System.Windows.Forms.Form
+    {
+        T window = null!;
+        var ui = new Thread(() =>
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+            open();
+            window = System.Windows.Forms.Application.OpenForms.OfType<T>().Single();
+            act(window);
+            while (!window.IsDisposed) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+        }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        for (int i = 0; i < 200 && window == null; i++) Thread.Sleep(50);
+        return (window, ui);
+    }
+
     /// <summary>
     /// The floating bar's Register button with the clinical system's current patient; then, as the
     /// user does, the patient's email is typed in, Submit pressed and the box with this title
@@ -145,22 +170,12 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
     /// </summary>
     static List<string> RegisterNewPatient(string email, string title)
     {
-        FormNewPt form = null!;
-        T Field<T>(string name) => (T)typeof(FormNewPt).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form)!;
-        List<string> Messages() => Field<System.Windows.Forms.ListView>("listViewDetails").Items.Cast<System.Windows.Forms.ListViewItem>().Select(m => m.Text).ToList();
-        var ui = new Thread(() =>
+        var (form, ui) = OpenWindow<FormNewPt>(FloatActions.NewPtAction, form =>
         {
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
-            FloatActions.NewPtAction();
-            form = System.Windows.Forms.Application.OpenForms.OfType<FormNewPt>().Single();
-            Field<System.Windows.Forms.TextBox>("inputEmail").Text = email;
-            Field<System.Windows.Forms.Button>("buttonSubmit").PerformClick();
-            // The form's awaits resume on the thread pool and reach it through Invoke, pumped here.
-            while (!form.IsDisposed) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
-        }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        for (int i = 0; i < 200 && form == null; i++) Thread.Sleep(50);
+            Field<System.Windows.Forms.TextBox>(form, "inputEmail").Text = email;
+            Field<System.Windows.Forms.Button>(form, "buttonSubmit").PerformClick();
+        });
+        List<string> Messages() => Field<System.Windows.Forms.ListView>(form, "listViewDetails").Items.Cast<System.Windows.Forms.ListViewItem>().Select(m => m.Text).ToList();
         Answer(title);
         for (int i = 0; i < 100 && title != "Error" && !Messages().Last().EndsWith("Clinical System."); i++) Thread.Sleep(50);
         var messages = Messages();
@@ -215,29 +230,21 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
     public void ResearchAnalysis_RunsTheBatchAndExportsBothCsvFiles()
     {
         Choose(SystemType.Emis);
-        System.Windows.Forms.Form form = null!;
-        T Field<T>(string name) => (T)form.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form)!;
-        string Status() => Field<System.Windows.Forms.Label>("_status").Text;
-        var ui = new Thread(() =>
+        var (form, ui) = OpenWindow<ResearchAnalysisForm>(ResearchAnalysisForm.Open, form =>
         {
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
-            ResearchAnalysisForm.Open();
-            form = System.Windows.Forms.Application.OpenForms.OfType<ResearchAnalysisForm>().Single();
             // Peter Shaw, and a number whose check digit is wrong.
-            Field<System.Windows.Forms.TextBox>("_numbers").Text = "987 654 3210\r\n1234567890";
-            Field<System.Windows.Forms.Button>("_start").PerformClick();
-            while (!form.IsDisposed) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
-        }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        void WaitFor(string status) { for (int i = 0; i < 600 && (form == null || !Status().StartsWith(status)); i++) Thread.Sleep(50); }
+            Field<System.Windows.Forms.TextBox>(form, "_numbers").Text = "987 654 3210\r\n1234567890";
+            Field<System.Windows.Forms.Button>(form, "_start").PerformClick();
+        });
+        string Status() => Field<System.Windows.Forms.Label>(form, "_status").Text;
+        void WaitFor(string status) { for (int i = 0; i < 600 && !Status().StartsWith(status); i++) Thread.Sleep(50); }
         WaitFor("Completed");
         Assert.StartsWith("Completed: 2 patients;", Status());
 
         string[] Export(string button, string fileName, string status)
         {
             var file = Path.Combine(TestEnvironment.AppData, fileName);
-            form.BeginInvoke(new Action(Field<System.Windows.Forms.Button>(button).PerformClick));
+            form.BeginInvoke(new Action(Field<System.Windows.Forms.Button>(form, button).PerformClick));
             Answer("Save As", dialog =>
             {
                 dialog.Controls.OfType<System.Windows.Forms.ComboBox>().Single(c => c.Text == fileName).Text = file;
@@ -255,5 +262,40 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         Assert.Contains(events, e => e.Contains(",\"Blood pressure\","));
         form.BeginInvoke(new Action(form.Close));
         Assert.True(ui.Join(10000));
+    }
+
+    /// <summary>
+    /// EMIS Settings: Refresh asks for a test patient's EMIS number, lists the practice's
+    /// clinicians and sites from EMIS and keeps them in ActiveUsers.json and Sites.json; the
+    /// clinician and site chosen are what Save writes and the restart's manager uses.
+    /// </summary>
+    [Fact]
+    public void EmisSettingsRefresh_ListsCliniciansAndSites_AndSaveKeepsTheChoice()
+    {
+        Choose(SystemType.Emis);
+        var (form, ui) = OpenWindow<SettingsUI>(() => new SettingsUI().Show(), form => Field<System.Windows.Forms.Button>(form, "buttonRefresh").PerformClick());
+        Answer("Site Details", prompt =>
+        {
+            prompt.Controls.OfType<System.Windows.Forms.TextBox>().Single().Text = "1003";
+            prompt.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Text == "OK").PerformClick();
+        });
+        var clinicians = Field<System.Windows.Forms.ComboBox>(form, "comboBoxGPList");
+        var sites = Field<System.Windows.Forms.ComboBox>(form, "comboBoxSiteList");
+        for (int i = 0; i < 200 && sites.Items.Count == 0; i++) Thread.Sleep(50);
+        Assert.Contains("nursepike", File.ReadAllText(Path.Combine(TestEnvironment.AppData, "PelsaRo", "ActiveUsers.json")));
+        Assert.Contains("Valley Branch", File.ReadAllText(Path.Combine(TestEnvironment.AppData, "PelsaRo", "Sites.json")));
+
+        form.Invoke(new Action(() =>
+        {
+            clinicians.SelectedValue = "nursepike";
+            sites.SelectedValue = "22";
+            // Save's own step before it restarts the app (the restart would end this test run).
+            typeof(SettingsUI).GetMethod("Save_Action", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(form, null);
+            form.Dispose();
+        }));
+        Assert.True(ui.Join(10000));
+        NotificationIcon.SetManager();
+        var saved = NotificationIcon.Manager.Settings;
+        Assert.Equal(("nursepike", "502", "22", "Valley Branch"), (saved["tbUsername"], saved["PersonRefID"], saved["LocationRefID"], saved["LocationName"]));
     }
 }
