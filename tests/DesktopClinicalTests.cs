@@ -298,4 +298,28 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         var saved = NotificationIcon.Manager.Settings;
         Assert.Equal(("nursepike", "502", "22", "Valley Branch"), (saved["tbUsername"], saved["PersonRefID"], saved["LocationRefID"], saved["LocationName"]));
     }
+
+    /// <summary>EMIS chosen on a machine without EMIS: the tray starts with the Test manager, says so and opens Settings.</summary>
+    [Fact]
+    public void EmisNotInstalled_TheTrayFallsBackToTheTestManager_SaysSoAndOpensSettings()
+    {
+        var store = Path.Combine(Path.GetDirectoryName(typeof(EM_PACC.PatientAccessEMISWebV4_3).Assembly.Location)!, "emis-store.xml");
+        File.Move(store, store + ".absent");
+        try
+        {
+            Settings.Current.SystemType = SystemType.Emis;
+            var opening = Task.Run(() => OpenWindow<SettingsUI>(() => new NotificationIcon(), _ => { }));
+            Answer("Error");
+            var (settings, ui) = opening.Result;
+            Assert.IsType<PelsaRo.Test.Manager>(NotificationIcon.Manager);
+            Assert.True(NotificationIcon.EmisUnavailableOnThisMachine);
+            settings.Invoke(new Action(() => { NotificationIcon.TrayIcon.Visible = false; settings.Dispose(); }));
+            Assert.True(ui.Join(10000));
+        }
+        finally
+        {
+            File.Move(store + ".absent", store);
+            NativeMessagingService.Stop();
+        }
+    }
 }

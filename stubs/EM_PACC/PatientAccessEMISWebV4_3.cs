@@ -34,8 +34,15 @@ namespace EM_PACC
         // The host keeps one signed-in session; signing in again expires the one before.
         static string liveSession;
 
-        static XElement Store => store ??= XElement.Load(Path.Combine(
-            Path.GetDirectoryName(new Uri(typeof(PatientAccessEMISWebV4_3).Assembly.CodeBase).LocalPath), "emis-store.xml"));
+        static string StorePath => Path.Combine(Path.GetDirectoryName(new Uri(typeof(PatientAccessEMISWebV4_3).Assembly.CodeBase).LocalPath), "emis-store.xml");
+        static XElement Store => store ??= XElement.Load(StorePath);
+
+        // EMIS Web counts as installed on this machine while its store is there; without it the
+        // class can't be created, as an unregistered COM class can't.
+        public PatientAccessEMISWebV4_3()
+        {
+            if (!File.Exists(StorePath)) throw new COMException("Class not registered", unchecked((int)0x80040154));
+        }
 
         public void InitializeWithID(int systemType, string webServerAddress, string uci, string volGroup, string cdb, string supplierId,
             out object cdbOut, out object productName, out object version, out object loginId, out object errorText, out object outcome, out object sessionId)
