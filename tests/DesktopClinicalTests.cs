@@ -122,14 +122,17 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
     /// <summary>Waits for the modal box with this title and closes it, as the user does.</summary>
     static void Answer(string title) => Answer(title, box => box.Close());
 
-    /// <summary>Waits for the window with this title and answers it on its own thread.</summary>
+    static readonly HashSet<System.Windows.Forms.Form> Answered = [];
+
+    /// <summary>Waits for a window with this title, not answered before, and answers it on its own thread.</summary>
     internal static void Answer(string title, Action<System.Windows.Forms.Form> answer)
     {
         for (int i = 0; i < 400; i++)
         {
-            var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+            var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible && !Answered.Contains(f));
             if (box != null)
             {
+                Answered.Add(box);
                 box.BeginInvoke(new Action(() => answer(box)));
                 return;
             }
@@ -177,7 +180,9 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         });
         List<string> Messages() => Field<System.Windows.Forms.ListView>(form, "listViewDetails").Items.Cast<System.Windows.Forms.ListViewItem>().Select(m => m.Text).ToList();
         Answer(title);
-        for (int i = 0; i < 100 && title != "Error" && !Messages().Last().EndsWith("Clinical System."); i++) Thread.Sleep(50);
+        // Closed only once Submit has finished: filed after success, or buttons back after the error.
+        bool Finished() => title == "Error" ? Field<System.Windows.Forms.Button>(form, "buttonSubmit").Enabled : Messages().Last().EndsWith("Clinical System.");
+        for (int i = 0; i < 100 && !Finished(); i++) Thread.Sleep(50);
         var messages = Messages();
         form.BeginInvoke(new Action(form.Close));
         Assert.True(ui.Join(10000));
@@ -320,6 +325,33 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         {
             File.Move(store + ".absent", store);
             NativeMessagingService.Stop();
+        }
+    }
+
+    /// <summary>The floating bar's Register and File buttons with a browser-only system: a box points to the extension, no form opens.</summary>
+    [Fact]
+    public void BrowserOnlySystems_FloatingBarButtonsPointToTheBrowserExtension()
+    {
+        foreach (var system in new[] { SystemType.ViewerApp, SystemType.ExternalBrowser })
+        {
+            Choose(system);
+            var ui = new Thread(() =>
+            {
+                System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+                FloatActions.NewPtAction();
+                FloatActions.FileRecordAction_Wpf();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            var messages = new List<string>();
+            void Read(System.Windows.Forms.Form box) { messages.Add((string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(box)!); box.Controls.OfType<System.Windows.Forms.Button>().Single().PerformClick(); }
+            Answer("Optimise BP", Read);
+            Answer("Optimise BP", Read);
+            Assert.True(ui.Join(10000));
+            Assert.All(messages, m => Assert.StartsWith("This button is not used for this Clinical System. Please use the Browser Extension.", m));
+            Assert.Equal(2, messages.Count);
+            Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<FormNewPt>());
+            Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<FormFileSummary>());
         }
     }
 }
