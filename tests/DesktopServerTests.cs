@@ -104,6 +104,27 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         Settings.Current.SetCurrentPractice("prac-1", "Riverside Medical Practice", "Y01234", 135, 85, 80, 145, 85);
     }
 
+    /// <summary>Settings' Logout button signs out (tokens cleared, the web app's logout opened); pressed again, it signs in.</summary>
+    [Fact]
+    public void SettingsLogoutButton_SignsOut_ThenSignsInAgain()
+    {
+        var opened = PelsaRoServerStandIn.OpenedCount;
+        var (form, ui) = DesktopClinicalTests.OpenWindow<SettingsUI>(() => new SettingsUI().Show(), _ => { });
+        var button = DesktopClinicalTests.Field<System.Windows.Forms.Button>(form, "ButtonLogout");
+        void Press(string then) { form.BeginInvoke(new Action(button.PerformClick)); for (int i = 0; i < 200 && !(button.Text == then && button.Enabled); i++) Thread.Sleep(50); }
+
+        Press("Login");
+        Assert.Equal("Login", button.Text);
+        Assert.StartsWith(TestEnvironment.ServerApi + "logoutapp", PelsaRoServerStandIn.WaitForOpenedUrl("logoutapp", opened));
+        Assert.Equal(("", ""), (NotificationIcon.OptBPT, Settings.Load().OptBPT));
+
+        Press("Logout");
+        Assert.Equal("Logout", button.Text);
+        Assert.Equal(NotificationIcon.OptBPT, Utilities.Security.Crypto.Decrypt(Settings.Load().OptBPT));
+        form.BeginInvoke(new Action(form.Dispose));
+        Assert.True(ui.Join(10000));
+    }
+
     [Fact]
     public async Task Preferences_SavedOnTheServer_ComeBackOnTheNextSync()
     {
