@@ -125,6 +125,43 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         Assert.True(ui.Join(10000));
     }
 
+    /// <summary>The tray's menu, opened once signed in: Switch Practice lists both practices and a click selects one.</summary>
+    [Fact]
+    public void SwitchPractice_FromTheTrayMenu_SelectsThatPractice()
+    {
+        NativeMessagingService.OpenPatient = (_, _) => { };
+        var practices = new List<string>();
+        var label = "";
+        var ui = new Thread(() =>
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+            new NotificationIcon();
+            var menu = NotificationIcon.TrayIcon.ContextMenuStrip;
+            typeof(System.Windows.Forms.ToolStripDropDown).GetMethod("OnOpening", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(menu, [new System.ComponentModel.CancelEventArgs()]);
+            var items = ((System.Windows.Forms.ToolStripMenuItem)menu.Items.Cast<System.Windows.Forms.ToolStripItem>().Single(i => i.Text == "Switch Practice")).DropDownItems.Cast<System.Windows.Forms.ToolStripItem>().ToList();
+            practices.AddRange(items.Select(p => p.Text));
+            items.Last().PerformClick();
+            for (int i = 0; i < 200 && menu.Items[1].Text != "Hillside Surgery"; i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+            label = menu.Items[1].Text;
+            NotificationIcon.TrayIcon.Visible = false;
+        }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        try
+        {
+            Assert.True(ui.Join(30000));
+            Assert.Equal(["Riverside Medical Practice (Y01234)", "Hillside Surgery (B86001)"], practices);
+            Assert.Equal("Hillside Surgery", label);
+            Assert.Equal("prac-2", Settings.Load().CurrentPractice.Id);
+            Assert.Equal("B86001", JObject.Parse(Api("api/clinician/getdetails", APIType.APIGET, "{}").Result.Data)["odsCode"]);
+        }
+        finally
+        {
+            NativeMessagingService.Stop();
+            Settings.Current.SetCurrentPractice("prac-1", "Riverside Medical Practice", "Y01234", 135, 85, 80, 145, 85);
+        }
+    }
+
     [Fact]
     public async Task Preferences_SavedOnTheServer_ComeBackOnTheNextSync()
     {
