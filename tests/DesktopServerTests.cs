@@ -162,6 +162,23 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         }
     }
 
+    /// <summary>The floating bar's sign-up button: the practice's encrypted code makes the patients' sign-up URL, copied and shown.</summary>
+    [Fact]
+    public void SelfSignUpUrl_IsMadeFromTheEncryptedPracticeCode_CopiedAndShown()
+    {
+        Settings.Current.ODSCodeEnc = "";
+        var shown = "";
+        var copying = Task.Run(FloatActions.GetPracShortURL_Wpf);
+        DesktopClinicalTests.Answer("Optimise BP Self Sign-up URL", box =>
+        {
+            shown = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(box)!;
+            box.Close();
+        });
+        Assert.True(copying.Wait(10000));
+        Assert.Equal(12, Settings.Current.ODSCodeEnc.Length);
+        Assert.Equal("http://127.0.0.1/ps/" + Settings.Current.ODSCodeEnc + "\n\n (copied to clipboard)", shown);
+    }
+
     [Fact]
     public async Task Preferences_SavedOnTheServer_ComeBackOnTheNextSync()
     {
