@@ -171,7 +171,7 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
     /// user does, the patient's email is typed in, Submit pressed and the box with this title
     /// answered. Returns the form's messages.
     /// </summary>
-    static List<string> RegisterNewPatient(string email, string title)
+    static List<string> RegisterNewPatient(string email, string title, bool addRx = false)
     {
         var (form, ui) = OpenWindow<FormNewPt>(FloatActions.NewPtAction, form =>
         {
@@ -184,7 +184,18 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         bool Finished() => title == "Error" ? Field<System.Windows.Forms.Button>(form, "buttonSubmit").Enabled : Messages().Last().EndsWith("Clinical System.");
         for (int i = 0; i < 100 && !Finished(); i++) Thread.Sleep(50);
         var messages = Messages();
-        form.BeginInvoke(new Action(form.Close));
+        if (addRx)
+        {
+            // Add Rx closes the form itself once PelsaRo is opened at the new patient's medication.
+            // The message list is made tall enough not to scroll: under Mono, a list scrolled after
+            // other UI threads of the process have run can wait in X11 for good.
+            form.BeginInvoke(new Action(() =>
+            {
+                Field<System.Windows.Forms.ListView>(form, "listViewDetails").Height = 2000;
+                Field<System.Windows.Forms.Button>(form, "AddRx").PerformClick();
+            }));
+        }
+        else form.BeginInvoke(new Action(form.Close));
         Assert.True(ui.Join(10000));
         return messages;
     }
@@ -200,9 +211,12 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         {
             int Monitoring() => System.Text.RegularExpressions.Regex.Matches(NotificationIcon.Manager.GetResearchRecord("1001").Data, "Telehealth hypertension monitoring").Count;
             int before = Monitoring();
-            var messages = RegisterNewPatient("peter.shaw@example.org", "Optimise BP");
+            var opened = PelsaRoServerStandIn.OpenedCount;
+            var messages = RegisterNewPatient("peter.shaw@example.org", "Optimise BP", addRx: true);
             Assert.Equal("Successfully filed Code to Clinical System.", messages.Last());
             Assert.Equal(before + 1, Monitoring());
+            // Add Rx: EMIS's medication went into an import draft, and PelsaRo opens at it.
+            Assert.Matches("a4=patient%2Fp-[0-9a-f]+%2Fmedication%2Fnew-medication%3FimportDraftId%3Dd-", PelsaRoServerStandIn.WaitForOpenedUrl("callbackApp", opened));
         }
         finally { emisStore.SetAttributeValue("SelectedPatient", "1003"); }
 
