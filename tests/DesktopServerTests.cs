@@ -154,11 +154,22 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
             Assert.Equal("Hillside Surgery", label);
             Assert.Equal("prac-2", Settings.Load().CurrentPractice.Id);
             Assert.Equal("B86001", JObject.Parse(Api("api/clinician/getdetails", APIType.APIGET, "{}").Result.Data)["odsCode"]);
+
+            // Back to the first practice from Settings' practice list; the site ID follows it.
+            var (form, settingsUi) = DesktopClinicalTests.OpenWindow<SettingsUI>(() => new SettingsUI().Show(), _ => { });
+            form.BeginInvoke(new Action(() => DesktopClinicalTests.Field<System.Windows.Forms.ComboBox>(form, "ComboCurrentPractice").SelectedIndex = 0));
+            for (int i = 0; i < 200 && (Settings.Current.CurrentPractice.Id != "prac-1" || Settings.Current.ODSCodeEnc == ""); i++) Thread.Sleep(50);
+            Assert.Equal(("prac-1", "Y01234"), (Settings.Load().CurrentPractice.Id, Settings.Load().User.Username));
+            Assert.Equal("Y01234", JObject.Parse(Api("api/clinician/getdetails", APIType.APIGET, "{}").Result.Data)["odsCode"]);
+            form.BeginInvoke(new Action(form.Dispose));
+            Assert.True(settingsUi.Join(10000));
         }
         finally
         {
             NativeMessagingService.Stop();
             Settings.Current.SetCurrentPractice("prac-1", "Riverside Medical Practice", "Y01234", 135, 85, 80, 145, 85);
+            Settings.Current.User.Username = "TEST-SITE";
+            Settings.Current.Save(false);
         }
     }
 

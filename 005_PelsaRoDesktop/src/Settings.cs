@@ -157,6 +157,13 @@ namespace PelsaRo.Desktop
                 ODSCodeEnc = string.Empty;
             }
 
+            // The site ID follows the selected practice (SettingsUI's practice list copies it to
+            // the username).
+            if (!string.IsNullOrWhiteSpace(odsCode))
+            {
+                SiteID = odsCode;
+            }
+
             CurrentPractice = new TPracticeSelection
             {
                 Id = id ?? string.Empty,
