@@ -358,7 +358,7 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             var messages = new List<string>();
-            void Read(System.Windows.Forms.Form box) { messages.Add((string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(box)!); box.Controls.OfType<System.Windows.Forms.Button>().Single().PerformClick(); }
+            void Read(System.Windows.Forms.Form box) { messages.Add(Field<string>(box, "msgbox_text")); box.Controls.OfType<System.Windows.Forms.Button>().Single().PerformClick(); }
             Answer("Optimise BP", Read);
             Answer("Optimise BP", Read);
             Assert.True(ui.Join(10000));

@@ -182,7 +182,7 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         var copying = Task.Run(FloatActions.GetPracShortURL_Wpf);
         DesktopClinicalTests.Answer("Optimise BP Self Sign-up URL", box =>
         {
-            shown = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(box)!;
+            shown = DesktopClinicalTests.Field<string>(box, "msgbox_text");
             box.Close();
         });
         Assert.True(copying.Wait(10000));
