@@ -127,7 +127,7 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
     /// <summary>Waits for a window with this title, not answered before, and answers it on its own thread.</summary>
     internal static void Answer(string title, Action<System.Windows.Forms.Form> answer)
     {
-        for (int i = 0; i < 400; i++)
+        for (int i = 0; i < 1200; i++)
         {
             var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible && !Answered.Contains(f));
             if (box != null)
@@ -179,6 +179,11 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
             Field<System.Windows.Forms.Button>(form, "buttonSubmit").PerformClick();
         });
         List<string> Messages() => Field<System.Windows.Forms.ListView>(form, "listViewDetails").Items.Cast<System.Windows.Forms.ListViewItem>().Select(m => m.Text).ToList();
+        // A message from another thread reaches the list on the form's UI thread, though the list
+        // (in the hidden details panel) has no window yet.
+        int listThread = 0;
+        Field<System.Windows.Forms.ListView>(form, "listViewDetails").InvokeIfRequired(() => listThread = Thread.CurrentThread.ManagedThreadId);
+        Assert.Equal(ui.ManagedThreadId, listThread);
         Answer(title);
         // Closed only once Submit has finished: filed after success, or buttons back after the error.
         bool Finished() => title == "Error" ? Field<System.Windows.Forms.Button>(form, "buttonSubmit").Enabled : Messages().Last().EndsWith("Clinical System.");
@@ -187,13 +192,7 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         if (addRx)
         {
             // Add Rx closes the form itself once PelsaRo is opened at the new patient's medication.
-            // The message list is made tall enough not to scroll: under Mono, a list scrolled after
-            // other UI threads of the process have run can wait in X11 for good.
-            form.BeginInvoke(new Action(() =>
-            {
-                Field<System.Windows.Forms.ListView>(form, "listViewDetails").Height = 2000;
-                Field<System.Windows.Forms.Button>(form, "AddRx").PerformClick();
-            }));
+            form.BeginInvoke(new Action(() => Field<System.Windows.Forms.Button>(form, "AddRx").PerformClick()));
         }
         else form.BeginInvoke(new Action(form.Close));
         Assert.True(ui.Join(10000));

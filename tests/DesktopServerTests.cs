@@ -291,8 +291,11 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         {
             Directory.CreateDirectory(Path.GetDirectoryName(config)!);
             File.WriteAllText(config, "{ \"UpdaterUpdateDetailsUrl\": \"" + TestEnvironment.ServerApi + "dl/update-updater.json\", \"UpdaterBaseDownloadUrl\": \"" + TestEnvironment.ServerApi + "dl/\" }");
+            var opened = PelsaRoServerStandIn.OpenedCount;
             await Update.CheckAndInstallUpdaterUpdateAsync();
             Assert.StartsWith("placeholder updater package", File.ReadAllText(download));
+            // The checked package is handed to the shell, here the opener stand-in.
+            Assert.Equal(download, PelsaRoServerStandIn.WaitForOpenedUrl("PelsaRo-Updater-2.0.0", opened));
             Assert.Equal("1.0.0.0", PelsaRo.Utilities.MachineLocalConfigStore.GetOrCreate().UpdaterVersion);
         }
         finally

@@ -1475,7 +1475,9 @@ namespace PelsaRo.Desktop
             // FormNewPt
             // 
             AutoScaleDimensions = new SizeF(8F, 20F);
-            AutoScaleMode = AutoScaleMode.Font;
+            // Mono draws no text in a control scaled below its text's height and padding, so it keeps the
+            // designed size there.
+            AutoScaleMode = OperatingSystem.IsWindows() ? AutoScaleMode.Font : AutoScaleMode.None;
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
             BackColor = Color.White;

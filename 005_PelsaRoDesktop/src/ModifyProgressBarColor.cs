@@ -19,9 +19,9 @@ namespace PelsaRo.Desktop
             {
                 SendMessage(progressBar.Handle, PBM_SETSTATE, (IntPtr)state, IntPtr.Zero);
             }
-            catch (DllNotFoundException)
+            catch (TypeLoadException) // DllNotFoundException or EntryPointNotFoundException
             {
-                // Without user32 (Mono off Windows) the bar keeps its colour.
+                // Without user32 or its entry point (Mono off Windows) the bar keeps its colour.
             }
         }
     }

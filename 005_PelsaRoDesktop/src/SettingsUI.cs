@@ -2697,7 +2697,9 @@ public class SettingsUI : Form
         // SettingsUI
         // 
         AutoScaleDimensions = new SizeF(8F, 20F);
-        AutoScaleMode = AutoScaleMode.Font;
+        // Mono draws no text in a control scaled below its text's height and padding, so it keeps the
+        // designed size there.
+        AutoScaleMode = OperatingSystem.IsWindows() ? AutoScaleMode.Font : AutoScaleMode.None;
         AutoSize = true;
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
         ClientSize = new Size(401, 656);

@@ -26,9 +26,9 @@ namespace PelsaRo.Desktop
                         {
                             SendMessage(textBox.Handle, EM_SETCUEBANNER, IntPtr.Zero, value);
                         }
-                        catch (DllNotFoundException)
+                        catch (TypeLoadException) // DllNotFoundException or EntryPointNotFoundException
                         {
-                            // Without user32 (Mono off Windows) the box shows no cue text.
+                            // Without user32 or its entry point (Mono off Windows) the box shows no cue text.
                         }
                     }
 

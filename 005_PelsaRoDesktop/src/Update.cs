@@ -284,11 +284,7 @@ class Update
 					}
 
 					// Opened by file association; this method does not wait for it to finish.
-					System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-					{
-						FileName = tempFilePath,
-						UseShellExecute = true
-					});
+					SystemBrowser.OpenBrowser(tempFilePath);
 
 					WriteUpdaterLog(LogLevel.Information, $"Updater package {targetUpdaterVersion} downloaded and launched from {tempFilePath}.");
 				}
