@@ -773,8 +773,10 @@ namespace PelsaRo.Desktop
             UpdateRxFilterVisual();
             UpdateClinicalFilingFilterVisual();
 
-            HighlightPaletteChoice(RxFilterOptionsPanel, _rxVisualFilter.ToString());
-            HighlightPaletteChoice(ClinicalFilingFilterOptionsPanel, _clinicalFilingVisualFilter.ToString());
+            // "No filter" has several names (All, None, Off) and ToString may give any of them; its
+            // palette button is tagged All.
+            HighlightPaletteChoice(RxFilterOptionsPanel, _rxVisualFilter == RxVisualFilter.All ? "All" : _rxVisualFilter.ToString());
+            HighlightPaletteChoice(ClinicalFilingFilterOptionsPanel, _clinicalFilingVisualFilter == ClinicalFilingVisualFilter.All ? "All" : _clinicalFilingVisualFilter.ToString());
         }
     }
 }

@@ -50,12 +50,25 @@ namespace PelsaRo.Desktop
             DataContext = this;
             ComponentDispatcher.ThreadPreprocessMessage += ComponentDispatcher_ThreadPreprocessMessage;
             Closed += (_, _) => ComponentDispatcher.ThreadPreprocessMessage -= ComponentDispatcher_ThreadPreprocessMessage;
+            SourceInitialized += (_, _) => HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(WindowMessageHook);
             Loaded += async (_, _) =>
             {
                 PopulatePracticeSelector();
                 UpdateModeToggles();
                 await RefreshCandidatesAsync(refreshPracticeData: true);
             };
+        }
+
+        /// <summary>
+        /// WM_GETDLGCODE: a dialog-style message loop (the tray's WinForms loop) asks which keys
+        /// the window wants; it keeps the list-navigation keys for the grid.
+        /// </summary>
+        private static IntPtr WindowMessageHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            const int WmGetDlgCode = 0x0087, DlgcWantAllKeys = 0x0004;
+            if (msg != WmGetDlgCode || !IsNavigationDialogCodeRequest(lParam)) return IntPtr.Zero;
+            handled = true;
+            return (IntPtr)DlgcWantAllKeys;
         }
 
         public ObservableCollection<ClinicalFilingCandidateViewModel> Candidates { get; } = [];
@@ -345,7 +358,9 @@ namespace PelsaRo.Desktop
 
         private async void CandidatesGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (CandidatesGrid.SelectedItem is ClinicalFilingCandidateViewModel candidate && !ReferenceEquals(candidate, SelectedCandidate))
+            // Every selection asks for the preview, also one made in code (SelectVisibleCandidate)
+            // that set SelectedCandidate first; the preview loads once per candidate.
+            if (CandidatesGrid.SelectedItem is ClinicalFilingCandidateViewModel candidate)
             {
                 SelectedCandidate = candidate;
                 await LoadCandidateDetailsForPreviewAsync(candidate);
@@ -357,6 +372,26 @@ namespace PelsaRo.Desktop
             if (!_isBusy && IsBpFilingMode && SelectedCandidate is { Status: ClinicalFilingStatus.Success } candidate)
             {
                 await RefileCandidateAsync(candidate);
+            }
+        }
+
+        /// <summary>The partial-average badge opens PelsaRo at the patient's Blood Pressure.</summary>
+        private void AverageBadge_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is FrameworkElement { DataContext: ClinicalFilingCandidateViewModel { HasAverageBadge: true } candidate })
+            {
+                e.Handled = true;
+                FloatActions.LaunchBrowser(candidate.PatientId, "blood-pressure");
+            }
+        }
+
+        /// <summary>The Rx badge opens PelsaRo at the patient's medication, as Add Rx does.</summary>
+        private void RxBadge_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is FrameworkElement { DataContext: ClinicalFilingCandidateViewModel { HasRxBadge: true } candidate })
+            {
+                e.Handled = true;
+                FloatActions.LaunchBrowser(candidate.PatientId, "medication/new-medication");
             }
         }
 

@@ -76,14 +76,23 @@ internal static class RestrictedWebViewLauncher
         }
         catch (Exception ex)
         {
-            Log.Write(LogLevel.Error, $"WebView launch failure for {RedactUrl(allowedUrl)}: {ex}");
-
-            UiHelpers.ShowForegroundMessage(
-                "Unable to open Optimise BP in the embedded viewer. Please ensure the Microsoft Edge WebView2 Runtime is installed.",
-                "Optimise BP",
-                MessageBoxButtons.OK,
-                MessageBoxIcon.Error);
+            ReportLaunchFailure(allowedUrl, ex);
         }
+    }
+
+    /// <summary>
+    /// A failed launch, here or in the viewer's own WebView2 initialisation, is logged and the
+    /// user told.
+    /// </summary>
+    internal static void ReportLaunchFailure(Uri allowedUrl, Exception ex)
+    {
+        Log.Write(LogLevel.Error, $"WebView launch failure for {RedactUrl(allowedUrl)}: {ex}");
+
+        UiHelpers.ShowForegroundMessage(
+            "Unable to open Optimise BP in the embedded viewer. Please ensure the Microsoft Edge WebView2 Runtime is installed.",
+            "Optimise BP",
+            MessageBoxButtons.OK,
+            MessageBoxIcon.Error);
     }
 
     /// <summary>

@@ -28,8 +28,15 @@ namespace PelsaRo.Desktop
                     RestrictedWebViewLauncher.WriteDebug("WebView navigation blocked: " + RestrictedWebViewLauncher.RedactUrl(e.Uri));
                 }
             };
-            webView.CoreWebView2InitializationCompleted += (_, _) =>
+            webView.CoreWebView2InitializationCompleted += (_, e) =>
             {
+                // Without the WebView2 runtime there is no CoreWebView2: the launcher's message.
+                if (!e.IsSuccess)
+                {
+                    RestrictedWebViewLauncher.ReportLaunchFailure(webView.Source, e.InitializationException);
+                    return;
+                }
+
                 // A page that asks for a new window is kept in this one, under the same rule.
                 webView.CoreWebView2.NewWindowRequested += (_, e) =>
                 {
