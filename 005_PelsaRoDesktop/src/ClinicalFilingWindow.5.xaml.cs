@@ -375,23 +375,16 @@ namespace PelsaRo.Desktop
             }
         }
 
-        /// <summary>The partial-average badge opens PelsaRo at the patient's Blood Pressure.</summary>
-        private void AverageBadge_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        /// <summary>
+        /// The BP and Rx badges open PelsaRo at the patient's page that their Tag names
+        /// (Blood Pressure, or the medication route of Add Rx), as their hover texts say.
+        /// </summary>
+        private void PatientPageBadge_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            if (sender is FrameworkElement { DataContext: ClinicalFilingCandidateViewModel { HasAverageBadge: true } candidate })
+            if (sender is FrameworkElement { Tag: string route, DataContext: ClinicalFilingCandidateViewModel candidate })
             {
                 e.Handled = true;
-                FloatActions.LaunchBrowser(candidate.PatientId, "blood-pressure");
-            }
-        }
-
-        /// <summary>The Rx badge opens PelsaRo at the patient's medication, as Add Rx does.</summary>
-        private void RxBadge_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
-        {
-            if (sender is FrameworkElement { DataContext: ClinicalFilingCandidateViewModel { HasRxBadge: true } candidate })
-            {
-                e.Handled = true;
-                FloatActions.LaunchBrowser(candidate.PatientId, "medication/new-medication");
+                FloatActions.LaunchBrowser(candidate.PatientId, route);
             }
         }
 

@@ -28,12 +28,12 @@ namespace PelsaRo.Desktop
                     RestrictedWebViewLauncher.WriteDebug("WebView navigation blocked: " + RestrictedWebViewLauncher.RedactUrl(e.Uri));
                 }
             };
-            webView.CoreWebView2InitializationCompleted += (_, e) =>
+            webView.CoreWebView2InitializationCompleted += (_, initialisation) =>
             {
                 // Without the WebView2 runtime there is no CoreWebView2: the launcher's message.
-                if (!e.IsSuccess)
+                if (!initialisation.IsSuccess)
                 {
-                    RestrictedWebViewLauncher.ReportLaunchFailure(webView.Source, e.InitializationException);
+                    RestrictedWebViewLauncher.ReportLaunchFailure(webView.Source, initialisation.InitializationException);
                     return;
                 }
 

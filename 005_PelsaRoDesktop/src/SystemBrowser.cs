@@ -82,7 +82,8 @@ public sealed class SystemBrowser : IBrowser
 		}
 		catch (System.ComponentModel.Win32Exception) when (!OperatingSystem.IsWindows())
 		{
-			// Mono can't hand a URL to the shell; xdg-open gives it to the desktop's browser.
+			// Mono can't hand a URL (or a file, such as the updater package) to the shell; xdg-open
+			// gives it to the desktop's opener.
 			Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
 		}
 	}
