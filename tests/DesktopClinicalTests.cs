@@ -124,12 +124,21 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
 
     static readonly HashSet<System.Windows.Forms.Form> Answered = [];
 
+    /// <summary>
+    /// The open forms, read under the lock with which Mono adds and removes them: the splash's own
+    /// UI thread opens and closes its form meanwhile, and a read that met that change would throw.
+    /// </summary>
+    internal static List<System.Windows.Forms.Form> OpenForms()
+    {
+        lock (System.Windows.Forms.Application.OpenForms) return System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList();
+    }
+
     /// <summary>Waits for a window with this title, not answered before, and answers it on its own thread.</summary>
     internal static void Answer(string title, Action<System.Windows.Forms.Form> answer)
     {
         for (int i = 0; i < 1200; i++)
         {
-            var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == title && f.Visible && !Answered.Contains(f));
+            var box = OpenForms().FirstOrDefault(f => f.Text == title && f.Visible && !Answered.Contains(f));
             if (box != null)
             {
                 Answered.Add(box);
@@ -138,7 +147,7 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
             }
             Thread.Sleep(50);
         }
-        throw new TimeoutException("No box titled " + title + " among " + string.Join("|", System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Select(f => f.GetType().Name + ":" + f.Text + ":" + f.Visible)));
+        throw new TimeoutException("No box titled " + title + " among " + string.Join("|", OpenForms().Select(f => f.GetType().Name + ":" + f.Text + ":" + f.Visible)));
     }
 
     internal static T Field<T>(System.Windows.Forms.Form form, string name) =>
@@ -156,7 +165,7 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
         {
             System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             open();
-            window = System.Windows.Forms.Application.OpenForms.OfType<T>().Single();
+            window = OpenForms().OfType<T>().Single();
             act(window);
             while (!window.IsDisposed) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
         }) { IsBackground = true };
@@ -363,8 +372,8 @@ public class DesktopClinicalTests(ClinicalStandIns standIns) : IClassFixture<Cli
             Assert.True(ui.Join(10000));
             Assert.All(messages, m => Assert.StartsWith("This button is not used for this Clinical System. Please use the Browser Extension.", m));
             Assert.Equal(2, messages.Count);
-            Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<FormNewPt>());
-            Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<FormFileSummary>());
+            Assert.Empty(OpenForms().OfType<FormNewPt>());
+            Assert.Empty(OpenForms().OfType<FormFileSummary>());
         }
     }
 }
