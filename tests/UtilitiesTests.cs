@@ -36,6 +36,17 @@ public class UtilitiesTests
     }
 
     [Fact]
+    public void Person_DateOfBirthThatIsNoRealDate_FailsRequired()
+    {
+        var person = new Person { Surname = "Grey", Forename = "Ann", DOBD = "31", DOBM = "4", DOBY = "1990" };
+        var errors = new List<System.ComponentModel.DataAnnotations.ValidationResult>();
+        Assert.False(System.ComponentModel.DataAnnotations.Validator.TryValidateObject(person, new(person), errors, true));
+        Assert.Equal("Please provide your Date of Birth.", Assert.Single(errors).ErrorMessage);
+        person.DOBD = "30";
+        Assert.Equal(new DateTime(1990, 4, 30), person.DOB);
+    }
+
+    [Fact]
     public void Helper_MatchesNamesIgnoringMiddleNamesAccentsAndCase()
     {
         Assert.True(Helper.NamesMatchIgnoringMiddle("Mary Jane", "O'Neil", "mary", " o'neil."));
@@ -75,6 +86,7 @@ public class MedicationCatalogTests
         Assert.Equal("micrograms", twice.Unit);
         Assert.Equal(1, twice.Frequency);
         Assert.Equal(1, twice.TimeOfDay);
+        Assert.Equal(2.5m, MedicationCatalogCache.CreateImportDraft("Lercanidipine", "2,5 micrograms daily").Dose);
     }
 
     [Fact]
@@ -93,5 +105,9 @@ public class MedicationCatalogTests
 
         Assert.Equal("2024-04-03", MedicationCatalogCache.NormalizeSourceDate("03/04/2024"));
         Assert.Null(MedicationCatalogCache.NormalizeSourceDate("someday"));
+
+        // With both formulations listed, an "MR" source takes the M/R entry over the plain name.
+        Assert.True(MedicationCatalogCache.LoadCatalogJson(Catalog.Replace("]}}", ",{\"id\":\"m5\",\"name\":\"Felodipine\"}]}}"), persist: false).Success);
+        Assert.Equal("m2", MedicationCatalogCache.Match("Felodipine MR 10mg").Medication.Id);
     }
 }

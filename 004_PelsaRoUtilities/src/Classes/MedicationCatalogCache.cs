@@ -317,14 +317,16 @@ namespace PelsaRo.Utilities.Classes
         /// <summary>
         /// Score order: full name 0.95, or 0.97 for M/R. First word only: 0.93 when both are M/R,
         /// 0.88 for plain, 0.82 for an M/R entry against a plain source, and 0.70 for a plain entry
-        /// against an M/R source.
+        /// against an M/R source, even where its full name matches.
         /// </summary>
         private static decimal ScoreMedication(MedicationCatalogMedication medication, string normalizedSource)
         {
             var normalizedName = NormalizeMedicationText(medication.Name);
             // Matching works on whole tokens. "Felodipine M/R" normalises to "felodipine m r", so
-            // it needs those exact tokens in sequence.
-            if (ContainsNormalizedTerm(normalizedSource, normalizedName))
+            // it needs those exact tokens in sequence. A plain name inside an M/R source falls to
+            // the first-word rules below, so it can't beat the M/R entry.
+            if (ContainsNormalizedTerm(normalizedSource, normalizedName)
+                && (medication.IsModifiedRelease || !SourceLooksModifiedRelease(normalizedSource)))
             {
                 return medication.IsModifiedRelease ? 0.97m : 0.95m;
             }
@@ -365,16 +367,16 @@ namespace PelsaRo.Utilities.Classes
                 return false;
             }
 
-            // Takes only the first amount and unit found. A comma decimal such as "2,5mg" captures
-            // "5mg". The alternation order lets "mg" win over "g".
-            var match = Regex.Match(sourceText, @"(?<amount>\d+(?:\.\d+)?)\s*(?<unit>micrograms?|mcg|mg|g|ml)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            // Takes only the first amount and unit found. A comma decimal such as "2,5mg" reads as
+            // 2.5. The alternation order lets "mg" win over "g".
+            var match = Regex.Match(sourceText, @"(?<amount>\d+(?:[.,]\d+)?)\s*(?<unit>micrograms?|mcg|mg|g|ml)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             if (!match.Success)
             {
                 return false;
             }
 
             decimal parsedDose;
-            if (!decimal.TryParse(match.Groups["amount"].Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out parsedDose))
+            if (!decimal.TryParse(match.Groups["amount"].Value.Replace(',', '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out parsedDose))
             {
                 return false;
             }

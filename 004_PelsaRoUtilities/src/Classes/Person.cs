@@ -41,10 +41,9 @@ namespace PelsaRo.Utilities.Classes
                 if (string.IsNullOrEmpty(DOBY) || string.IsNullOrEmpty(DOBM) || string.IsNullOrEmpty(DOBD))
                     return null;
                 DateTime d;
-                // The result uses the current culture. When parsing fails the value is
-                // DateTime.MinValue, not null, so Required still passes.
-                DateTime.TryParse(DOBY + "/" + DOBM + "/" + DOBD, out d);
-                return d;
+                // The result uses the current culture. When the parts form no real date the
+                // value is null, so Required fails.
+                return DateTime.TryParse(DOBY + "/" + DOBM + "/" + DOBD, out d) ? d : null;
             }
             set
             {

@@ -114,8 +114,8 @@ namespace PelsaRo.Utilities.Security
 			//Don't get all identifiers, as very time consuming
 			string cpuInfo = String.Empty;
 			// Queries WMI and uses only the first processor's ID. A null ID throws.
-			System.Management.ManagementClass mc = new System.Management.ManagementClass("win32_processor");
-			System.Management.ManagementObjectCollection moc = mc.GetInstances();
+			using System.Management.ManagementClass mc = new System.Management.ManagementClass("win32_processor");
+			using System.Management.ManagementObjectCollection moc = mc.GetInstances();
 
 			foreach(System.Management.ManagementObject mo in moc)
 			{
