@@ -205,6 +205,20 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
 
         await WebAPI.UpdateClinicianPreferences(MedicationImportMode.NewPrescription, false, false, false, null, null);
         Assert.False(Settings.Current.OpenPelsaRoInViewer);
+
+        // A personal target typed in Settings and not yet uploaded outlives the window's re-activation.
+        var (form, ui) = DesktopClinicalTests.OpenWindow<SettingsUI>(() => new SettingsUI().Show(), _ => { });
+        for (int i = 0; i < 200 && !DesktopClinicalTests.Field<bool>(form, "_syncedPreferencesLoaded"); i++) Thread.Sleep(50);
+        var typed = (string)form.Invoke(new Func<string>(() =>
+        {
+            DesktopClinicalTests.Field<System.Windows.Forms.RadioButton>(form, "_radioUsePersonalTarget").Checked = true;
+            DesktopClinicalTests.Field<System.Windows.Forms.TextBox>(form, "textTargetSystolic").Text = "150";
+            form.RefreshSessionState();
+            return DesktopClinicalTests.Field<System.Windows.Forms.TextBox>(form, "textTargetSystolic").Text;
+        }));
+        form.BeginInvoke(new Action(form.Dispose));
+        Assert.True(ui.Join(10000));
+        Assert.Equal("150", typed);
     }
 
     [Fact]
@@ -220,6 +234,8 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         opened = PelsaRoServerStandIn.OpenedCount;
         FloatActions.LaunchCurrentPatientBrowser();
         Assert.Contains("a4=patient%2Fp-500%2Fblood-pressure", PelsaRoServerStandIn.WaitForOpenedUrl("callbackApp", opened));
+        // The viewer takes https only, so this relative URL against the http server is blocked and logged.
+        RestrictedWebViewLauncher.Open("patient/p-500/blood-pressure?a1=x");
     }
 
     [Fact]
@@ -239,6 +255,7 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         var attemptId = (string)started.Data["attemptId"]!;
         var pending = JObject.Parse((await WebAPI.CallGetAPI("api/clinician/patient/BPAverageLists?Target=Above&pageNumber=1&pageSize=50")).Data)["Results"]![0]!;
         Assert.Equal(attemptId, (string)pending["pendingClinicalFilingAttemptId"]!);
+        Assert.False(ClinicalFilingCandidateViewModel.FromCorePatient((JObject)pending, ClinicalFilingViewMode.AwaitingMatch).IsSelected);
         Assert.True((await ClinicalFilingAttemptClient.SendAsync(new { attemptId, patientId = rows[0].PatientId, status = "filed" })).Success);
         Assert.False((await ClinicalFilingAttemptClient.SendAsync(new { patientId = "nobody", status = "started" })).Success);
     }
@@ -282,6 +299,11 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\PelsaRo"))
             key!.SetValue("UpdateDetailsUrl", TestEnvironment.ServerApi + "dl/update.json");
         Assert.True(await Update.IsUpdateAvailableAsync());
+        // An installed version that is no plain dotted number is an error: no update, nothing thrown.
+        using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\PelsaRo"))
+            key!.SetValue("Version", "4.1 beta");
+        try { Assert.False(await Update.IsUpdateAvailableAsync()); }
+        finally { using var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\PelsaRo"); key!.DeleteValue("Version"); }
 
         var config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PelsaRo", "Config", "machine-config.json");
         var saved = File.Exists(config) ? File.ReadAllText(config) : null;

@@ -14,6 +14,36 @@ public class DesktopState { }
 [Collection("Desktop")]
 public class DesktopSettingsTests
 {
+    sealed class LogLines : List<string>, Microsoft.Extensions.Logging.ILogger
+    {
+        public IDisposable BeginScope<T>(T state) => null!;
+        public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel level) => true;
+        public void Log<T>(Microsoft.Extensions.Logging.LogLevel level, Microsoft.Extensions.Logging.EventId id, T state, Exception? e, Func<T, Exception?, string> format) => Add(format(state, e));
+    }
+
+    [Fact]
+    public void Audit_EachRecordCarriesWhatItsChainedHashIsMadeOf()
+    {
+        var lines = new LogLines();
+        var logger = AuditDesktop.Logger;
+        AuditDesktop.Logger = lines;
+        try
+        {
+            var audit = new AuditDesktop();
+            audit.Add(Audit.Code.API_Success, "first");
+            audit.Add(Audit.Code.API_Success, "second");
+            var records = lines.Where(l => l.StartsWith("{AuditID:")).ToList();
+            var record = System.Text.RegularExpressions.Regex.Match(records.Last(), @"^(\{.*,PHash:(.*)),Time:(.*),Hash:(.*)\}$");
+            Assert.True(record.Success, records.Last());
+            Assert.Equal(record.Groups[4].Value, audit.CalculateHash(DateTime.Parse(record.Groups[3].Value), record.Groups[2].Value, record.Groups[1].Value + "}"));
+            Assert.EndsWith(",Hash:" + record.Groups[2].Value + "}", records[0]);
+        }
+        finally
+        {
+            AuditDesktop.Logger = logger;
+        }
+    }
+
     [Fact]
     public void Settings_SaveAndLoad_KeepEachSystemsClinicalKeys()
     {
@@ -181,6 +211,16 @@ public class DesktopTrayTests
         Assert.Equal(("77", "blood-pressure"), (id, route));
         Assert.False(NativeMessagingService.TryGetPatient("https://clin.example.org/patients", out _, out _));
         Assert.False(NativeMessagingService.TryGetPatient("not a url", out _, out _));
+    }
+
+    [Fact]
+    public void Splash_ClosedRightAfterItIsAskedFor_Closes()
+    {
+        var splashThread = typeof(Splash).GetField("splashThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        Splash.ShowSplashScreen();
+        Splash.CloseForm();
+        for (int i = 0; i < 200 && splashThread.GetValue(null) != null; i++) Thread.Sleep(50);
+        Assert.Null(splashThread.GetValue(null));
     }
 
     [Fact]

@@ -70,11 +70,12 @@ namespace PelsaRo.Desktop
                 var logToHash = "{AuditID:" + AuditID + ",AuditCode:" + codeval + ",Data:" + data + ",PHash:" + PHash + "}";
 
                 if (Settings.Current.ClinDebug) Logger.Log(LogLevel.Information, "Pre-Hash");
-                var hash = CalculateHash(DateTime.Now, logToHash, PHash);
+                var timeStamp = DateTime.Now;
+                var hash = CalculateHash(timeStamp, PHash, logToHash);
                 if (Settings.Current.ClinDebug) Logger.Log(LogLevel.Information, "Post-Hash");
                 // The record is built before PHash and AuditID advance, so it carries the values
-                // it was hashed with.
-                var totalLog = "{AuditID:" + AuditID + ",AuditCode:" + codeval + ",Data:" + data + ",PHash:" + PHash + ",Hash:" + hash + "}";
+                // it was hashed with, the time among them.
+                var totalLog = "{AuditID:" + AuditID + ",AuditCode:" + codeval + ",Data:" + data + ",PHash:" + PHash + ",Time:" + timeStamp + ",Hash:" + hash + "}";
                 Logger.Log(LogLevel.Information, totalLog);
                 // Order matters: the chain head moves to this hash first, then the id advances and
                 // Settings is saved.

@@ -306,6 +306,7 @@ public sealed class ClinicalFilingCandidateViewModel : INotifyPropertyChanged
             OnPropertyChanged();
             OnPropertyChanged(nameof(ActionStatusToolTip));
             OnPropertyChanged(nameof(SearchText));
+            OnPropertyChanged(nameof(SummaryText));
         }
     }
 
@@ -480,8 +481,9 @@ public sealed class ClinicalFilingCandidateViewModel : INotifyPropertyChanged
         var isActivelyManaged = patient.Value<bool?>("isActivelyManaged")
             ?? patient.Value<bool?>("IsActivelyManaged") ?? activeTreatment;
 
-        // Initialiser order matters. Status is assigned before IsSelected, so the IsSelected
-        // setter clamps against the initial filing status and a Warning row starts unselected.
+        // Initialiser order matters. Status and the pending attempt id are assigned before
+        // IsSelected, so the IsSelected setter clamps against them and a Warning row or one with a
+        // pending attempt starts unselected.
         var candidate = new ClinicalFilingCandidateViewModel
         {
             PatientId = Value(patient, "id", "patientId"),
@@ -489,6 +491,7 @@ public sealed class ClinicalFilingCandidateViewModel : INotifyPropertyChanged
             Status = needsClinicalFilingKnown
                 ? filingRequirement.InitialStatus
                 : ClinicalFilingStatus.Pending,
+            PendingClinicalFilingAttemptId = Value(patient, "pendingClinicalFilingAttemptId"),
             FirstName = firstName,
             LastName = lastName,
             DateOfBirth = dob,
@@ -555,7 +558,6 @@ public sealed class ClinicalFilingCandidateViewModel : INotifyPropertyChanged
             ClinicalFilingPayloadHash = filingRequirement.PayloadHash,
             ClinicalFilingSourceSummary = filingRequirement.SourceSummary,
             CoreClinicalFilingPreview = filingRequirement.Preview,
-            PendingClinicalFilingAttemptId = Value(patient, "pendingClinicalFilingAttemptId"),
             PendingClinicalFilingAttemptStatus = Value(patient, "pendingClinicalFilingAttemptStatus"),
             PendingClinicalFilingPreview = Value(patient, "pendingClinicalFilingPreview"),
             PendingClinicalFilingStartedAtUtc = NullableDateTimeOffsetValue(
@@ -854,8 +856,8 @@ public sealed class ClinicalFilingCandidateViewModel : INotifyPropertyChanged
             AvDBP = IsCurrentAverageUnavailable
                 ? "0"
                 : hasUsableAverage ? _detailedClinicalData!.AvDBP : AvDBP,
-            TargetSBP = _detailedClinicalData?.TargetSBP ?? TargetSBP,
-            TargetDBP = _detailedClinicalData?.TargetDBP ?? TargetDBP,
+            TargetSBP = string.IsNullOrWhiteSpace(_detailedClinicalData?.TargetSBP) ? TargetSBP : _detailedClinicalData!.TargetSBP,
+            TargetDBP = string.IsNullOrWhiteSpace(_detailedClinicalData?.TargetDBP) ? TargetDBP : _detailedClinicalData!.TargetDBP,
             TimeTaken = timeTaken,
             CurrentTitratingMedication = hasCoreFilingPreview
                 ? string.Empty

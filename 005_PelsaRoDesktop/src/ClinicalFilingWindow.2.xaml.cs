@@ -49,6 +49,7 @@ namespace PelsaRo.Desktop
             var filedAndUpdated = new List<ClinicalFilingCandidateViewModel>();
             int filedToOpenRecord = 0, unresolved = 0, failed = 0, skipped = 0;
             int processed = 0;
+            string stopReason = null;
 
             try
             {
@@ -140,7 +141,7 @@ namespace PelsaRo.Desktop
                         // every remaining patient too, so the batch stops after this one.
                         if (IsSystemLevelFailure(error))
                         {
-                            StatusText.Text = "Stopped because a system-level filing error occurred: " + error;
+                            StatusText.Text = stopReason = "Stopped because a system-level filing error occurred: " + error;
                             stopForSystemLevelFailure = true;
                         }
                     }
@@ -164,10 +165,10 @@ namespace PelsaRo.Desktop
                 SetBusy(false);
                 UpdateSummary();
                 // remaining is selected.Count - processed. For example, with 10 selected, a cancel
-                // seen after the 4th patient gives "stopped before 6 remaining". If the loop stops
-                // for a system-level failure, the remaining count is not shown because cancelled
-                // is false.
-                StatusText.Text = BuildFilingResultMessage(filedAndUpdated.Count, filedToOpenRecord, unresolved, failed, skipped, cancelled, selected.Count - processed);
+                // seen after the 4th patient gives "stopped before 6 remaining". A stop for a
+                // system-level failure keeps its reason in front and counts as stopped too.
+                StatusText.Text = (stopReason == null ? string.Empty : stopReason + " ")
+                    + BuildFilingResultMessage(filedAndUpdated.Count, filedToOpenRecord, unresolved, failed, skipped, cancelled || stopReason != null, selected.Count - processed);
             }
         }
 
@@ -198,6 +199,7 @@ namespace PelsaRo.Desktop
 
             int matched = 0, failed = 0, skipped = 0;
             int processed = 0;
+            string stopReason = null;
             try
             {
                 for (int index = 0; index < selected.Count; index++)
@@ -230,7 +232,7 @@ namespace PelsaRo.Desktop
                             failed++;
                             if (IsSystemLevelFailure(saveResult.ErrorMessage ?? string.Empty))
                             {
-                                StatusText.Text = "Stopped because a system-level matching error occurred: " + saveResult.ErrorMessage;
+                                StatusText.Text = stopReason = "Stopped because a system-level matching error occurred: " + saveResult.ErrorMessage;
                                 stopForSystemLevelFailure = true;
                             }
                         }
@@ -253,7 +255,7 @@ namespace PelsaRo.Desktop
                         // contain one of the system-level words.
                         if (!string.IsNullOrWhiteSpace(matchResult.ErrorMessage) && IsSystemLevelFailure(matchResult.ErrorMessage))
                         {
-                            StatusText.Text = "Stopped because a system-level matching error occurred: " + matchResult.ErrorMessage;
+                            StatusText.Text = stopReason = "Stopped because a system-level matching error occurred: " + matchResult.ErrorMessage;
                             stopForSystemLevelFailure = true;
                         }
                     }
@@ -271,7 +273,8 @@ namespace PelsaRo.Desktop
                 bool cancelled = _cancelRequested;
                 SetBusy(false);
                 UpdateSummary();
-                StatusText.Text = BuildMatchingResultMessage(matched, failed, skipped, cancelled, selected.Count - processed);
+                StatusText.Text = (stopReason == null ? string.Empty : stopReason + " ")
+                    + BuildMatchingResultMessage(matched, failed, skipped, cancelled || stopReason != null, selected.Count - processed);
             }
         }
 

@@ -30,14 +30,14 @@ namespace PelsaRo.Desktop
         }
 
         /// <summary>
-        /// Visual filters apply only in AboveTarget mode; every other mode shows all rows. In
-        /// AboveTarget, a row must pass both the filing-status filter and the Rx colour filter.
+        /// The filing-status filter applies only in AboveTarget mode; the Rx colour filter applies
+        /// in every mode. In AboveTarget, a row must pass both.
         /// </summary>
         private bool MatchesActiveFilters(ClinicalFilingCandidateViewModel candidate)
         {
             if (_currentMode != ClinicalFilingViewMode.AboveTarget)
             {
-                return true;
+                return _rxVisualFilter == RxVisualFilter.Off || GetDisplayedRxFilter(candidate) == _rxVisualFilter;
             }
 
             var clinicalMatches = _clinicalFilingVisualFilter switch

@@ -624,6 +624,7 @@ namespace PelsaRo.Desktop
             int failed = 0;
             int skipped = 0;
             int processed = 0;
+            string stopReason = null;
             try
             {
                 foreach (var candidate in selected)
@@ -709,7 +710,7 @@ namespace PelsaRo.Desktop
                                     // keep their status.
                                     if (IsSystemLevelFailure(candidate.ResultMessage))
                                     {
-                                        StatusText.Text = "Stopped because a system-level filing error occurred: " + candidate.ResultMessage;
+                                        StatusText.Text = stopReason = "Stopped because a system-level filing error occurred: " + candidate.ResultMessage;
                                         break;
                                     }
                                 }
@@ -731,11 +732,12 @@ namespace PelsaRo.Desktop
             }
             finally
             {
-                // Cancellation is read before SetBusy, so the summary still reports it.
+                // Cancellation is read before SetBusy, so the summary still reports it. A stop for a
+                // system-level failure keeps its reason in front of the tally.
                 var cancelled = _cancelRequested;
                 SetBusy(false, null, false);
                 UpdateSummary();
-                StatusText.Text = $"Lifestyle filing: {filed} filed, {failed} failed, {skipped} skipped{(cancelled ? "; cancelled" : string.Empty)}.";
+                StatusText.Text = (stopReason == null ? string.Empty : stopReason + " ") + $"Lifestyle filing: {filed} filed, {failed} failed, {skipped} skipped{(cancelled ? "; cancelled" : string.Empty)}.";
             }
 
             // The list is reloaded only when something was filed. The summary is restored with a

@@ -129,7 +129,9 @@ namespace PelsaRo.Desktop
             {
                 if (cpuInfo == "")
                 {
-                    cpuInfo = (managObj.Properties["processorID"].Value.ToString());
+                    // A processor that reports no ID gives an empty one, which Encrypt and Decrypt
+                    // turn into "Error".
+                    cpuInfo = (managObj.Properties["processorID"].Value?.ToString() ?? "");
                     break;
                 }
             }

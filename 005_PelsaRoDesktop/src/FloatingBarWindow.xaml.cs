@@ -42,6 +42,9 @@ namespace PelsaRo.Desktop
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern uint GetDoubleClickTime();
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public FloatingBarWindow()
         {
             InitializeComponent();
@@ -122,9 +125,16 @@ namespace PelsaRo.Desktop
         private static Imaging.BitmapSource Img(MImg bmp)
         {
             IntPtr hBitmap = bmp.GetHbitmap();
-            Imaging.BitmapSource src = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                hBitmap, IntPtr.Zero, Int32Rect.Empty, Imaging.BitmapSizeOptions.FromEmptyOptions());
-            return src;
+            try
+            {
+                Imaging.BitmapSource src = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+                    hBitmap, IntPtr.Zero, Int32Rect.Empty, Imaging.BitmapSizeOptions.FromEmptyOptions());
+                return src;
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
         }
 
         // ---- Drag & Collapse/Expand ----
@@ -278,6 +288,7 @@ namespace PelsaRo.Desktop
 
         private void ApplyOrientation(bool vertical, bool updateSettings)
         {
+            bool wasCollapsed = _isCollapsed;
             SetCollapsed(true, true);
             _isVertical = vertical;
 
@@ -294,7 +305,7 @@ namespace PelsaRo.Desktop
                 button.Margin = spacing;
 
             if (_initialised)
-                SetCollapsed(_isCollapsed, animate: false);
+                SetCollapsed(wasCollapsed, animate: false);
 
             if (updateSettings && _initialised)
                 SaveSettings(includePosition: false);
@@ -390,8 +401,14 @@ namespace PelsaRo.Desktop
         private void CopySignupUrl_Click(object sender, RoutedEventArgs e)
             => FloatActions.GetPracShortURL_Wpf();
 
+        /// <summary>
+        /// Set once the window closes; the host then builds a new one.
+        /// </summary>
+        internal bool IsClosed { get; private set; }
+
         private void FloatingBarWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
+            IsClosed = true;
             Settings.Current.PracticeContextChanged -= Settings_PracticeContextChanged;
             _notificationRefreshTimer.Stop();
             SaveSettings(includePosition: true);

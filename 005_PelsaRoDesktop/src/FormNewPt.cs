@@ -169,7 +169,7 @@ namespace PelsaRo.Desktop
                     var caption = "An Error Occured";
                     UiHelpers.ShowForegroundWarning(this, txt, caption, topMost: false, setTag: true);
 
-                    Utilities.Log.Write(LogLevel.Warning, "Failed to get Demographics. " + result.ErrorMessage);
+                    Utilities.Log.Write(LogLevel.Warning, "Failed to get Demographics. " + result?.ErrorMessage);
                     this.Hide();
                 }
             }
@@ -698,7 +698,7 @@ namespace PelsaRo.Desktop
                             {
                                 AddMessage("Failed to connect to the Clinical Server");
                                 UiHelpers.ShowForegroundMessage(this, "Failed to connect to the Clinical Server.\r\rPlease try again. \r\rIf this problem persists please check our FAQs or raise a support ticket at helpdesk.example or support@helpdesk.example", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                                Utilities.Log.Write(LogLevel.Warning, "Failed to connect to the Clinical Server. " + FilePelsaRoUserCode.ErrorMessage);
+                                Utilities.Log.Write(LogLevel.Warning, "Failed to connect to the Clinical Server. " + FilePelsaRoUserCode?.ErrorMessage);
                             }
                         }
 

@@ -412,7 +412,13 @@ namespace PelsaRo.Desktop
 
         private void RebuildPracticeMenu()
         {
-            // Old items are cleared first so repeated openings do not add duplicates.
+            // Old items, with the fonts made for them, are released first so repeated openings
+            // neither add duplicates nor leak.
+            foreach (var oldItem in MenuSwitchPractice.DropDownItems.Cast<ToolStripItem>().ToList())
+            {
+                oldItem.Font.Dispose();
+                oldItem.Dispose();
+            }
             MenuSwitchPractice.DropDownItems.Clear();
 
             var practices = GetAvailablePractices();
@@ -835,7 +841,7 @@ namespace PelsaRo.Desktop
                     result = await WebAPI.TryAPI(
                         "api/clinician/patient/searchpatient",
                         Utilities.APIType.GET,
-                        "?surname=" + PtLastName,
+                        "?surname=" + Uri.EscapeDataString(PtLastName ?? string.Empty),
                         progress);
                 }
 

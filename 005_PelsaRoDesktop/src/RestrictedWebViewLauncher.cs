@@ -106,10 +106,10 @@ internal static class RestrictedWebViewLauncher
         if (url == null) return string.Empty;
         if (!Uri.TryCreate(url.ToString(), UriKind.RelativeOrAbsolute, out var uri)) return url.ToString();
         // Query values are replaced by a marker, and GetLeftPart drops any fragment, so logs keep
-        // only scheme, host and path.
+        // only scheme, host and path. A relative URL, which GetLeftPart refuses, keeps its path.
         return uri.IsAbsoluteUri
             ? uri.GetLeftPart(UriPartial.Path) + (string.IsNullOrEmpty(uri.Query) ? string.Empty : "?[redacted]")
-            : uri.GetLeftPart(UriPartial.Path);
+            : uri.OriginalString.Split('?', '#')[0];
     }
 
     internal static void WriteDebug(string message)

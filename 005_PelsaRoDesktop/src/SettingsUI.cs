@@ -606,7 +606,11 @@ public class SettingsUI : Form
         UpdateClinicianDetailsDisplay();
         PopulateAvailablePractices();
         UpdateCurrentPracticeDisplay();
-        RefreshTargetBPDisplay();
+        // A target typed but not yet uploaded, or whose upload failed, is kept on screen.
+        if (!_accountPreferenceSavePending && !_accountPreferenceSaveInProgress && !_accountPreferenceSaveFailed)
+        {
+            RefreshTargetBPDisplay();
+        }
     }
 
     /// <summary>

@@ -17,6 +17,7 @@ namespace PelsaRo.Desktop
 
         private static Splash? splashForm;
         private static Thread? splashThread;
+        private static bool closeRequested;
         private PictureBox pictureBox1;
         private PictureBox pictureBox2;
         protected override CreateParams CreateParams
@@ -40,6 +41,7 @@ namespace PelsaRo.Desktop
             {
                 if (splashForm is not null && !splashForm.IsDisposed)
                     return;
+                closeRequested = false;
 
                 // The splash gets its own STA thread and message loop so it keeps painting while
                 // start-up blocks the main thread; as a background thread it never keeps the
@@ -65,6 +67,16 @@ namespace PelsaRo.Desktop
                         }
                     };
 
+                    // A close asked for while the splash was still starting runs once it shows.
+                    form.Shown += (_, __) =>
+                    {
+                        lock (SplashLock)
+                        {
+                            if (closeRequested)
+                                form.Close();
+                        }
+                    };
+
                     lock (SplashLock)
                     {
                         splashForm = form;
@@ -86,6 +98,8 @@ namespace PelsaRo.Desktop
             lock (SplashLock)
             {
                 formToClose = splashForm;
+                // A splash not yet stored or without a handle closes when it is shown.
+                closeRequested = splashThread is not null && (formToClose is null || !formToClose.IsHandleCreated);
             }
 
             if (formToClose is null)
@@ -105,8 +119,7 @@ namespace PelsaRo.Desktop
                 return;
             }
 
-            // BeginInvoke needs a window handle; without one nothing is queued and the call
-            // returns.
+            // BeginInvoke needs a window handle; without one the close waits for the Shown event.
             if (!formToClose.IsHandleCreated)
                 return;
 

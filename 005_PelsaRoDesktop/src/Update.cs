@@ -115,7 +115,7 @@ class Update
 				}
 			}
 		}
-		catch (HttpRequestException ex)
+		catch (Exception ex)
 		{
 			Log.Write(LogLevel.Error, "Error fetching data: " + ex.Message);
 		}

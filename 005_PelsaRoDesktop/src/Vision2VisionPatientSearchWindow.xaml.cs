@@ -159,7 +159,13 @@ public partial class ClinicalFilingWindow : Window, INotifyPropertyChanged
             if (activelyManagedUntilToken != null)
             {
                 activelyManagedUntil = null;
-                if (activelyManagedUntilToken.Type != JTokenType.Null
+                // JObject.Parse has already read an ISO date into a date token; its text would
+                // follow the current culture, so that date is taken as it is.
+                if (activelyManagedUntilToken.Type == JTokenType.Date)
+                {
+                    activelyManagedUntil = activelyManagedUntilToken.Value<DateTime>();
+                }
+                else if (activelyManagedUntilToken.Type != JTokenType.Null
                     && DateTime.TryParse(activelyManagedUntilToken.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime parsedUntil))
                 {
                     activelyManagedUntil = parsedUntil;

@@ -147,6 +147,10 @@ namespace PelsaRo.Desktop
                     Log.Write(LogLevel.Error, "Authentication Failure on Notification Count Update.");
                     return new Utilities.Classes.Result<string> { Success = false, Data = null, ErrorMessage = "Not authenticated", ResultCode = Code.Unauthorized };
                 }
+                if (InLoginSync.Value)
+                {
+                    return new Utilities.Classes.Result<string> { Success = false, Data = null, ErrorMessage = "Not authenticated", ResultCode = Code.Unauthorized, StatusCode = Result.StatusCode };
+                }
 
                 //LOGIN TO GET NEW ACCESS TOKEN
                 progress.Report(50);
@@ -806,6 +810,8 @@ namespace PelsaRo.Desktop
                 NotificationIcon.SetClinicianDemographics(null);
                 ClinicianDemographicsStore.Delete();
 
+                // Flows only into the calls below; it is gone again once Login returns.
+                InLoginSync.Value = true;
                 var clinicianDemographicResult = await SyncClinicianDemographics();
                 if (!clinicianDemographicResult.Success)
                 {
@@ -941,7 +947,7 @@ namespace PelsaRo.Desktop
         /// <summary>
         /// Pulls server preferences into local settings and, while the server has none saved,
         /// pushes up the legacy local values. This goes through TryAPI, so a 401 or 403 here can
-        /// lead to an interactive login.
+        /// lead to an interactive login, except when Login's own sync calls it.
         /// </summary>
         public static async Task<Utilities.Classes.Result<ClinicianPreferences>> SyncClinicianPreferences()
         {
@@ -1254,6 +1260,10 @@ namespace PelsaRo.Desktop
         /// itself while holding it.
         /// </summary>
         private static readonly SemaphoreSlim ClinicianDemographicSyncLock = new SemaphoreSlim(1, 1);
+        /// <summary>
+        /// Set for the calls made by Login's own syncs, so their 401 or 403 cannot start another login.
+        /// </summary>
+        private static readonly AsyncLocal<bool> InLoginSync = new AsyncLocal<bool>();
 
         // SyncClinicianDemographics ensures the local clinician demographic cache
         // is refreshed after login so NotificationIcon and other desktop components

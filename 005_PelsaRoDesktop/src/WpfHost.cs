@@ -113,9 +113,9 @@ namespace PelsaRo.Desktop
         private static FloatingBarWindow GetOrCreateWindow()
         {
             EnsureStarted();
-            // A window that was never shown also has IsLoaded false, so the instance made in
-            // EnsureStarted is replaced on first use. A closed window is replaced too.
-            if (_floatingBar == null || !_floatingBar.IsLoaded)
+            // Only a closed window is replaced, so the instance made in EnsureStarted keeps what
+            // was set on it before it was first shown.
+            if (_floatingBar == null || _floatingBar.IsClosed)
             {
                 _floatingBar = new FloatingBarWindow();
             }

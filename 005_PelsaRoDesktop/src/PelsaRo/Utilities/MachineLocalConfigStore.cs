@@ -30,11 +30,12 @@ namespace PelsaRo.Utilities
 
         public static MachineLocalConfig GetOrCreate()
         {
+            MachineLocalConfig? current = null;
             try
             {
                 Directory.CreateDirectory(BasePath);
 
-                var current = TryRead();
+                current = TryRead();
                 var appVersion = NotificationIcon.GetAppVersion();
                 var updaterVersion = NotificationIcon.GetSiblingAppVersion("PelsaRo-Updater.exe");
 
@@ -100,9 +101,10 @@ namespace PelsaRo.Utilities
             {
                 Log.Write(LogLevel.Error, $"Failed to access machine config. {ex.Message}");
 
-                // This config is never saved, so each failing call returns a different
+                // A config that was read keeps its MachineGuid when only the write-back failed.
+                // Otherwise the fallback is never saved, so each such call returns a different
                 // MachineGuid.
-                return new MachineLocalConfig
+                return current ?? new MachineLocalConfig
                 {
                     MachineGuid = Guid.NewGuid().ToString("D"),
                     AppVersion = NotificationIcon.GetAppVersion(),

@@ -39,7 +39,7 @@ namespace PelsaRo.Utilities
             {
                 // Any exception in any field's lookup discards the whole snapshot and returns the
                 // defaults from the catch.
-                var windowsIdentity = WindowsIdentity.GetCurrent();
+                using var windowsIdentity = WindowsIdentity.GetCurrent();
                 var machineConfig = MachineLocalConfigStore.GetOrCreate();
 
                 return new StartupMachineInfo
