@@ -86,7 +86,7 @@ namespace PelsaRo.Desktop
         }
         public string CalculateHash(System.DateTime TimeStamp, string PreviousHash, string Data)
         {
-            var sha256 = System.Security.Cryptography.SHA256.Create();
+            using var sha256 = System.Security.Cryptography.SHA256.Create();
 
             var inputEncoder = System.Text.Encoding.ASCII;
             // The timestamp is formatted with the current culture, and ASCII encoding turns any

@@ -123,8 +123,8 @@ namespace PelsaRo.Desktop
         public static string cpuID()
         {
             string cpuInfo = String.Empty;
-            ManagementClass managClass = new ManagementClass("win32_processor");
-            ManagementObjectCollection managCollec = managClass.GetInstances();
+            using ManagementClass managClass = new ManagementClass("win32_processor");
+            using ManagementObjectCollection managCollec = managClass.GetInstances();
             foreach (ManagementObject managObj in managCollec)
             {
                 if (cpuInfo == "")

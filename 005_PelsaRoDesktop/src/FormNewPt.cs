@@ -557,10 +557,10 @@ namespace PelsaRo.Desktop
             NotificationIcon.Notify("Processing New Patient request...");
 
             // Both buttons stay disabled while the request is awaited, so Submit cannot be pressed
-            // twice.
+            // twice, and the form can't be closed under it.
             buttonSubmit.Enabled = false;
             buttonCancel.Enabled = false;
-            prevent_close = false;
+            prevent_close = true;
 
             var newPatient = new Utilities.Classes.PelsaRoNewPt();
 
@@ -608,6 +608,7 @@ namespace PelsaRo.Desktop
                     // Answering No returns before validation, re-enabling both buttons.
                     buttonSubmit.Enabled = true;
                     buttonCancel.Enabled = true;
+                    prevent_close = false;
                     return;
                 }
             }

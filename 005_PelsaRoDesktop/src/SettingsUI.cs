@@ -1799,6 +1799,8 @@ public class SettingsUI : Form
             UiHelpers.ShowForegroundWarning(this, message, title);
             buttonRefresh.Enabled = true;
         }
+        // Also after lookups that succeed with empty lists, so the lists can be asked for again.
+        buttonRefresh.Enabled = true;
         Splash.CloseForm();
     }
 

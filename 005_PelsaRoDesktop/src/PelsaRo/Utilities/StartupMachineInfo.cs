@@ -142,8 +142,10 @@ namespace PelsaRo.Utilities
                 // Returns the first non-empty, non-placeholder value across all instances, or an
                 // empty string if none is found or the query fails.
                 using var searcher = new System.Management.ManagementObjectSearcher("SELECT " + propertyName + " FROM " + className);
-                foreach (var obj in searcher.Get())
+                using var instances = searcher.Get();
+                foreach (var obj in instances)
                 {
+                    using var instance = obj;
                     string? val = obj[propertyName]?.ToString()?.Trim();
                     if (!string.IsNullOrEmpty(val) && !IsGenericValue(val))
                         return val;
