@@ -14,13 +14,6 @@ public class DesktopState { }
 [Collection("Desktop")]
 public class DesktopSettingsTests
 {
-    sealed class LogLines : List<string>, Microsoft.Extensions.Logging.ILogger
-    {
-        public IDisposable BeginScope<T>(T state) => null!;
-        public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel level) => true;
-        public void Log<T>(Microsoft.Extensions.Logging.LogLevel level, Microsoft.Extensions.Logging.EventId id, T state, Exception? e, Func<T, Exception?, string> format) => Add(format(state, e));
-    }
-
     [Fact]
     public void Audit_EachRecordCarriesWhatItsChainedHashIsMadeOf()
     {

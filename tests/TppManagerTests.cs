@@ -37,7 +37,7 @@ public class TppManagerTests(TppStandIn _) : IClassFixture<TppStandIn>
         Assert.True(site.Success);
         Assert.Equal("Riverside Medical Practice", site.Data.Name);
         Assert.Equal("Y01234", site.Data.ODS);
-        Assert.Equal("WS1 2AB", site.Data.Address.Postcode);
+        Assert.Equal(("Millbridge", "Westshire", "WS1 2AB"), (site.Data.Address.Town, site.Data.Address.County, site.Data.Address.Postcode));
 
         var users = manager.GetUsers("");
         Assert.Equal(["Alice Moss", "Ben Hart"], users.Data.Select(u => u.FullName));
@@ -148,5 +148,31 @@ public class TppNothingListeningTests
         var filed = manager.UpdateClinicalSystemFileSummary("9434765919", "9434765919", TppManagerTests.Summary());
         Assert.False(filed.Success);
         Assert.Equal(Manager.UnknownFilingOutcomeMarker, filed.Data);
+    }
+
+    [Fact]
+    public void UnreadableReply_FailsTheSearch_AndLogsNoPatientText()
+    {
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 40700);
+        port.Start();
+        var replies = Task.Run(() =>
+        {
+            try { while (true) using (var client = port.AcceptTcpClient()) client.GetStream().Write(System.Text.Encoding.ASCII.GetBytes("Ann Lee <Resp\n"), 0, 14); }
+            catch (System.Net.Sockets.SocketException) { }
+        });
+        var lines = new LogLines();
+        Log.Logger = lines;
+        try
+        {
+            var search = TppManagerTests.NewManager().GetMatchedPatient("Ann*Lee");
+            Assert.False(search.Success);
+            Assert.Equal("The TPP reply could not be read.", search.ErrorMessage);
+            lock (lines) Assert.DoesNotContain(lines, l => l.Contains("Ann"));
+        }
+        finally
+        {
+            Log.Logger = null;
+            port.Stop();
+        }
     }
 }

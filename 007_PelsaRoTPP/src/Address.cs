@@ -20,7 +20,7 @@ namespace PelsaRo.TPP
         {
             // A missing part joins as empty text. Only Road "High St" gives " High St".
             this.NumberAndStreet = address?.Element("HouseNumber")?.Value + " " + address?.Element("Road")?.Value;
-            this.Town = address?.Element("County")?.Value;
+            this.Town = address?.Element("Town")?.Value;
             this.County = address?.Element("County")?.Value;
             this.Postcode = address?.Element("Postcode")?.Value;
         }

@@ -56,7 +56,7 @@ namespace PelsaRo.TPP
             if (this.IsSuccess(searchResult).Success == false)
             {
                 Audit.Add(AuditConstCodes.ClinReqHandlerPtSearchError, "Failure:Search(" + SearchData[0] + " " + SearchData[1] + ")");
-                Log.Write(LogLevel.Information, AuditConstCodes.ClinReqHandlerPtSearchError + "Failure:Search(" + SearchData[0] + " " + SearchData[1] + ")");
+                Log.Write(LogLevel.Information, AuditConstCodes.ClinReqHandlerPtSearchError + "Failure:Search(" + Crypto.EncryptGlobal(SearchData[0] + " " + SearchData[1]) + ")");
                 Log.Write(LogLevel.Information, "Error = " + JsonConvert.SerializeObject(IsSuccess(searchResult).ErrorMessage));
                 return new Result<List<Pt>>
                 {
@@ -72,7 +72,7 @@ namespace PelsaRo.TPP
                 if (searchResult.Element("Response").Elements("Result").Count() == 0)
                 {
                     Audit.Add(AuditConstCodes.ClinReqHandlerPtSearchClientFailure, "Failure:Search(" + SearchData[0] + " " + SearchData[1]);
-                    Log.Write(LogLevel.Information, AuditConstCodes.ClinReqHandlerPtSearchError + "Failure:Search(" + SearchData[0] + " " + SearchData[1] + ")");
+                    Log.Write(LogLevel.Information, AuditConstCodes.ClinReqHandlerPtSearchError + "Failure:Search(" + Crypto.EncryptGlobal(SearchData[0] + " " + SearchData[1]) + ")");
                     Log.Write(LogLevel.Information, "Error = " + JsonConvert.SerializeObject(IsSuccess(searchResult).ErrorMessage));
                     return new Result<List<Pt>>
                     {
@@ -652,10 +652,9 @@ namespace PelsaRo.TPP
                                     string thisValue = el3?.Element("Value")?.Value;
                                     if (!string.IsNullOrEmpty(thisValue))
                                     {
-                                        // Every ".0" in the value is removed, not only a trailing
-                                        // one. For example, "120.0" becomes "120", but "10.05"
-                                        // becomes "105".
-                                        thisValue = thisValue.Replace(".0", "");
+                                        // Only a trailing zero fraction is removed. For example,
+                                        // "120.0" becomes "120", and "10.05" stays "10.05".
+                                        thisValue = System.Text.RegularExpressions.Regex.Replace(thisValue, @"\.0+$", "");
                                     }
 
                                     string thisUnits = el3?.Element("Units")?.Value;

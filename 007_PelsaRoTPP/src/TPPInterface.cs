@@ -275,7 +275,8 @@ namespace PelsaRo.TPP
             // Files the fixed CTV3 code Xac8u with the fixed text "Telehealth hypertension
             // monitoring". The default targets of 0 are passed through unchanged.
             XElement clientRequest = XMLFactory.UpdateRecordNewPt(NHS, "CTV3", "Xac8u", "Telehealth hypertension monitoring", targetSystolic, targetDiastolic, leaveRecordOpen);
-            string XMLResponse = CallTPP(clientRequest);
+            // A write, so it is sent once only, as CreateFileSummary is.
+            string XMLResponse = CallTPP(clientRequest, 5000, false);
             XElement? Response = XElement.Parse(XMLResponse);
 
             if (XMLFactory.ClinDebug)
@@ -379,13 +380,13 @@ namespace PelsaRo.TPP
         {
             // A retry resends the whole request. A write such as a filed summary could be applied
             // twice if the first attempt reached the record system but its reply was lost, so
-            // CreateFileSummary passes retryOnError false.
+            // CreateFileSummary and CreateNewPt pass retryOnError false.
             int attempts = retryOnError ? 2 : 1;
             string response = "";
 
             // Without retry this loop runs once; with retry it runs at most twice. After the last
-            // failure, the last response is returned, which may be an error document or text that
-            // is not XML at all.
+            // failure, the last response is returned as an error document; text that is not XML
+            // at all becomes one, so callers can always parse it.
             while (attempts-- > 0)
             {
                 response = CallTPPInterface(clientRequest, timeoutMilliseconds);
@@ -396,6 +397,15 @@ namespace PelsaRo.TPP
                 }
 
                 LogTPPError(clientRequest, response);
+            }
+
+            try
+            {
+                XElement.Parse(response);
+            }
+            catch (Exception)
+            {
+                return BuildErrorResponse("The TPP reply could not be read.");
             }
 
             return response;
@@ -531,9 +541,9 @@ namespace PelsaRo.TPP
             }
             catch (Exception)
             {
-                // When the reply is not XML, the raw text is logged in plain form as the message,
-                // ahead of the encrypted copy.
-                return response;
+                // When the reply is not XML, only its encrypted copy is logged, since it may carry
+                // patient data.
+                return "Reply is not XML";
             }
         }
 
@@ -580,7 +590,15 @@ namespace PelsaRo.TPP
             IPEndPoint remoteEP = new IPEndPoint(ipAddress, port);
             Socket s = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
-            s.Connect(remoteEP);
+            try
+            {
+                s.Connect(remoteEP);
+            }
+            catch
+            {
+                s.Dispose();
+                throw;
+            }
 
             if (s.Connected)
             {
