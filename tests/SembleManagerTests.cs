@@ -28,9 +28,17 @@ public class SembleManagerTests(SembleStandIn _) : IClassFixture<SembleStandIn>
     public void PatientMatchAndDemographics()
     {
         IManager manager = NewManager();
-        var matched = manager.GetMatchedPatient("Owen*Reid");
+        var console = new StringWriter();
+        var stdout = Console.Out;
+        Console.SetOut(console);
+        Result<List<Pt>> matched;
+        try { matched = manager.GetMatchedPatient("Owen*Reid"); }
+        finally { Console.SetOut(stdout); }
         Assert.True(matched.Success);
+        // The response, which holds the patient's details, reaches the console only encrypted.
+        Assert.DoesNotContain("Reid", console.ToString());
         Assert.Equal((Owen, "Owen", "Reid"), (matched.Data.Single().ClinicalSystemId, matched.Data.Single().FirstName, matched.Data.Single().LastName));
+        Assert.Equal([Owen, Lucy], manager.GetMatchedPatient("*").Data.Select(p => p.ClinicalSystemId));
 
         var patient = manager.GetCurrentDemographics(Lucy);
         Assert.True(patient.Success);
@@ -72,8 +80,9 @@ public class SembleManagerTests(SembleStandIn _) : IClassFixture<SembleStandIn>
         Assert.False(patient.Success);
         Assert.False(wrongToken.UpdateClinicalSystemNewPt(Owen, Owen).Success);
         Assert.False(wrongToken.GetPelsaRoClinData(Owen).Success);
-        // A failed search still answers Success with an empty patient, as the manager does.
-        Assert.Null(wrongToken.GetMatchedPatient("Owen*Reid").Data.Single().FirstName);
+        var search = wrongToken.GetMatchedPatient("Owen*Reid");
+        Assert.False(search.Success);
+        Assert.Contains("Invalid token", search.ErrorMessage);
 
         Assert.False(NewManager().GetCurrentDemographics("nobody").Success);
     }

@@ -81,11 +81,16 @@ namespace PelsaRo.Semble
                 return new Result<List<Pt>> { Success = false, Data = null, ResultCode = Audit.Code.GetSembleMATCHError, ErrorMessage = ex.Message };
             }
 
-            List<Pt> returnpts = new List<Pt>();
-            // Only one PtUser is built, whatever the API returns. If several patients match, each
-            // one overwrites the fields, so the list holds only the last match. It is still added
-            // when the search failed, in which case it holds only the defaults.
-            returnpts.Add(new Classes.PtUser(postResponse.Data));
+            // A failed search answers as one, with the interface's error text.
+            if (!postResponse.Success)
+            {
+                (this as IManager).Audit.Add(Audit.Code.GetSembleMATCHError, $"Failure:Search({s[0]} {s[1]})");
+                return new Result<List<Pt>> { Success = false, Data = null, ResultCode = Audit.Code.GetSembleMATCHError, ErrorMessage = postResponse.ErrorMessage ?? postResponse.Data };
+            }
+
+            // One PtUser for each patient the API returns.
+            List<Pt> returnpts = JObject.Parse(postResponse.Data).SelectToken("data.patients.data")?.Children<JObject>()
+                .Select(patient => (Pt)new Classes.PtUser(patient)).ToList() ?? new List<Pt>();
 
 
             (this as IManager).Audit.Add(Audit.Code.SearchSemblePatientApiSuccess, $"Success:Search({s[0]} {s[1]})");
@@ -124,13 +129,15 @@ namespace PelsaRo.Semble
         /// </summary>
         public Result<string> UpdateClinicalSystemFileSummary(string NHS, string PID, PelsaRoClinData PelsaRoClinData, int CallType = 0)
         {
+            // On failure the interface keeps its error text in Data, so each failure below reads
+            // ErrorMessage or else Data.
             var PelsaRoPublish = semble.CreateFileSummary(PID, PelsaRoClinData);
             Result<string> postResponse = PelsaRoPublish.GetAwaiter().GetResult();
 
             if (!postResponse.Success)
             {
-                (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummaryError, "Failure:semble.Interop.PatientAPI.UpdateRecordFileSummary - " + postResponse.ErrorMessage);
-                return new Result<string> { Success = false, ErrorMessage = postResponse.ErrorMessage, ResultCode = Audit.Code.UpdateRecordFileSummaryError, Data = null };
+                (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummaryError, "Failure:semble.Interop.PatientAPI.UpdateRecordFileSummary - " + (postResponse.ErrorMessage ?? postResponse.Data));
+                return new Result<string> { Success = false, ErrorMessage = postResponse.ErrorMessage ?? postResponse.Data, ResultCode = Audit.Code.UpdateRecordFileSummaryError, Data = null };
             }
 
             (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummarySuccess, "Success:semble.Interop.PatientAPI.UpdateRecordFileSummary");
@@ -153,8 +160,8 @@ namespace PelsaRo.Semble
 
             if (!postResponse.Success)
             {
-                (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummaryError, "Failure:semble.Interop.PatientAPI.UpdateRecordFileSummary - " + postResponse.ErrorMessage);
-                return new Result<string> { Success = false, ErrorMessage = postResponse.ErrorMessage, ResultCode = Audit.Code.UpdateRecordFileSummaryError, Data = null };
+                (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummaryError, "Failure:semble.Interop.PatientAPI.UpdateRecordFileSummary - " + (postResponse.ErrorMessage ?? postResponse.Data));
+                return new Result<string> { Success = false, ErrorMessage = postResponse.ErrorMessage ?? postResponse.Data, ResultCode = Audit.Code.UpdateRecordFileSummaryError, Data = null };
             }
             (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummarySuccess, "Success:semble.Interop.PatientAPI.UpdateRecordFileSummary");
 
@@ -168,8 +175,8 @@ namespace PelsaRo.Semble
 
             if (!postResponse.Success)
             {
-                (this as IManager).Audit.Add(Audit.Code.GetSembleDemographicsError, "Failure:semble.Interop.PatientAPI.GetDemographicsError - " + postResponse.ErrorMessage);
-                return new Result<Pt> { Success = false, ErrorMessage = postResponse.ErrorMessage, ResultCode = Audit.Code.GetSembleDemographicsError };
+                (this as IManager).Audit.Add(Audit.Code.GetSembleDemographicsError, "Failure:semble.Interop.PatientAPI.GetDemographicsError - " + (postResponse.ErrorMessage ?? postResponse.Data));
+                return new Result<Pt> { Success = false, ErrorMessage = postResponse.ErrorMessage ?? postResponse.Data, ResultCode = Audit.Code.GetSembleDemographicsError };
             }
 
             Classes.PtUser dem = new Classes.PtUser(postResponse.Data);
@@ -207,7 +214,7 @@ namespace PelsaRo.Semble
                         return new Result<string>
                         {
                             Success = false,
-                            ErrorMessage = getPtRecord.ErrorMessage
+                            ErrorMessage = getPtRecord.ErrorMessage ?? getPtRecord.Data
                         };
                     }
                     JObject o1 = JObject.Parse(getPtRecord.Data);
@@ -304,10 +311,10 @@ namespace PelsaRo.Semble
 
 
 
-            // ClinDebug is only ever switched on here, never switched off.
-            if (manager.Settings.ContainsKey("ClinDebug") && PelsaRo.Utilities.IsBool.TryParseBool(manager.Settings["ClinDebug"]))
+            // ClinDebug follows the setting whenever it is present, so it can be switched off again.
+            if (manager.Settings.ContainsKey("ClinDebug"))
             {
-                XMLFactory.ClinDebug = true;
+                XMLFactory.ClinDebug = PelsaRo.Utilities.IsBool.TryParseBool(manager.Settings["ClinDebug"]);
             }
             GetSettingsDONE = new() { Success = true, ResultCode = Audit.Code.GetSembleSettings };
             return GetSettingsDONE;
@@ -639,14 +646,15 @@ namespace PelsaRo.Semble
             try
             {
                 JObject jsonObject = JObject.Parse(text);
-                // This writes the whole response, which includes patient data, to the console.
-                Console.WriteLine("Outer JSON: " + jsonObject.ToString());
+                // The whole response includes patient data, so it is written to the console
+                // encrypted, as the logs are.
+                Console.WriteLine("Outer JSON: " + Crypto.EncryptGlobal(jsonObject.ToString()));
 
                 JToken errors = jsonObject.SelectToken("errors");
                 JToken data = jsonObject.SelectToken("data");
 
-                Console.WriteLine($"Errors: {errors}");
-                Console.WriteLine($"Data: {data}");
+                Console.WriteLine($"Errors: {Crypto.EncryptGlobal(errors?.ToString() ?? string.Empty)}");
+                Console.WriteLine($"Data: {Crypto.EncryptGlobal(data?.ToString() ?? string.Empty)}");
 
                 if (errors != null && errors.Type == JTokenType.Array && errors.HasValues)
                 {

@@ -53,6 +53,14 @@ namespace PelsaRo.Semble.Classes
             }
         }
 
+        /// <summary>
+        /// One patient of a search's data.patients.data.
+        /// </summary>
+        public PtUser(JObject patient)
+        {
+            ParseAndPopulatePatientData(patient);
+        }
+
         private void ParseAndPopulatePatientData(JObject patient)
         {
             PatientId = patient["id"]?.ToString() ?? string.Empty;
