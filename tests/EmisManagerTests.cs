@@ -78,6 +78,7 @@ public class EmisManagerTests
     public void NewPatientThenFileSummary_IsReadBackAsPreviousData()
     {
         IManager manager = NewManager();
+        manager.Settings["LocationName"] = "Hillside & Vale <Main>";
         Assert.Equal("Not an PelsaRo User.", manager.GetPelsaRoClinData("1002").ErrorMessage);
 
         Assert.True(manager.UpdateClinicalSystemNewPt("9000000017", "1002", 135, 85).Success);

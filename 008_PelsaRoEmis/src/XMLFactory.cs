@@ -49,10 +49,9 @@ namespace PelsaRo.Emis
         /// </summary>
         private static Uri url = new Uri("http://localhost:8093");
         /// <summary>
-        /// Captured once when the class is first used, so a process running past midnight keeps
-        /// filing the earlier date.
+        /// Read at each use, so a process running past midnight files the new date.
         /// </summary>
-        private static DateTime dateTime = DateTime.Today;
+        private static DateTime dateTime => DateTime.Today;
         /// <summary>
         /// Ends with a separator even where the host gives the base directory without one (a
         /// program hosted in another AppDomain), so the template paths below stay inside it.
@@ -237,14 +236,15 @@ namespace PelsaRo.Emis
             xml = xml.Replace("<!--EmisTestHarness:UserGUID-->", PersonRefID);
             xml = xml.Replace("<!--EmisTestHarness:LocationRefID-->", LocationRefID);
             xml = xml.Replace("<!--EmisTestHarness:LocationGUID-->", LocationGUID);
-            xml = xml.Replace("<!--EmisTestHarness:LocationName-->", LocationName);
-            xml = xml.Replace("<!--EmisTestHarness:LocationTypeDescription-->", LocationTypeDescription);
+            // Names are free text, escaped like the BP values below.
+            xml = xml.Replace("<!--EmisTestHarness:LocationName-->", XmlText(LocationName));
+            xml = xml.Replace("<!--EmisTestHarness:LocationTypeDescription-->", XmlText(LocationTypeDescription));
             xml = xml.Replace("<!--EmisTestHarness:LocationTypeRefID-->", LocationTypeRefID);
             xml = xml.Replace("<!--EmisTestHarness:LocationTypeGUID-->", LocationTypeGUID);
             xml = xml.Replace("<!--EmisTestHarness:CDB-->", CDB);
             // Dates use day/month/year, for example 5 March 2024 becomes "05/03/2024".
-            xml = xml.Replace("<!--EmisTestHarness:Date-->", dateTime.ToString("dd/MM/yyyy"));
-            xml = xml.Replace("<!--EmisTestHarness:DateBP-->", PelsaRoClinData.TimeTaken.ToString("dd/MM/yyyy"));
+            xml = xml.Replace("<!--EmisTestHarness:Date-->", dateTime.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture));
+            xml = xml.Replace("<!--EmisTestHarness:DateBP-->", PelsaRoClinData.TimeTaken.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture));
             // Free-text BP values are escaped because they can hold characters such as "<" or "&"
             // that would break Parse.
             xml = xml.Replace("<!--PelsaRo:BPSummary-->", XmlText(PelsaRoClinData.BPFullText));
