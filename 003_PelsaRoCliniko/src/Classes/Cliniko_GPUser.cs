@@ -25,8 +25,9 @@ namespace PelsaRo.Cliniko.Classes
             FullName = displayName;
             Username = id;
             Gender = string.Empty;
-            // Role falls back from designation, to label, to "Practitioner".
-            Role = practitioner?["designation"]?.ToString() ?? practitioner?["label"]?.ToString() ?? "Practitioner";
+            // Role falls back from designation, to label, to "Practitioner"; a JSON null counts as
+            // absent.
+            Role = (string?)practitioner?["designation"] ?? (string?)practitioner?["label"] ?? "Practitioner";
             NationalID = id;
             PersonRefID = id;
             PersonGUID = id;

@@ -23,7 +23,7 @@ namespace PelsaRo.Cliniko.Classes
             // A non-blank preferred first name is used in place of the legal first name.
             FirstName = GetFirstValue(patient, "preferred_first_name", "first_name");
             LastName = patient["last_name"]?.ToString() ?? string.Empty;
-            Sex = patient["sex"]?.ToString() ?? patient["gender"]?.ToString() ?? string.Empty;
+            Sex = GetFirstValue(patient, "sex", "gender");
 
             // An unparsable or missing date of birth leaves DateOfBirth unset rather than failing.
             if (DateTime.TryParse(patient["date_of_birth"]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var dob))
