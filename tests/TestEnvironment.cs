@@ -78,7 +78,6 @@ internal static class TestEnvironment
     }
 }
 
-/// <summary>A stand-in from stubs/ (a net10.0 program) running for the life of a test class.</summary>
 /// <summary>A logger that keeps each message, for tests that read what was logged.</summary>
 internal sealed class LogLines : List<string>, Microsoft.Extensions.Logging.ILogger
 {
@@ -87,6 +86,7 @@ internal sealed class LogLines : List<string>, Microsoft.Extensions.Logging.ILog
     public void Log<T>(Microsoft.Extensions.Logging.LogLevel level, Microsoft.Extensions.Logging.EventId id, T state, Exception? e, Func<T, Exception?, string> format) { lock (this) Add(format(state, e)); }
 }
 
+/// <summary>A stand-in from stubs/ (a net10.0 program) running for the life of a test class.</summary>
 public sealed class StandIn : IDisposable
 {
     readonly Process process;

@@ -129,13 +129,13 @@ namespace PelsaRo.Semble
         /// </summary>
         public Result<string> UpdateClinicalSystemFileSummary(string NHS, string PID, PelsaRoClinData PelsaRoClinData, int CallType = 0)
         {
-            // On failure the interface keeps its error text in Data, so each failure below reads
-            // ErrorMessage or else Data.
             var PelsaRoPublish = semble.CreateFileSummary(PID, PelsaRoClinData);
             Result<string> postResponse = PelsaRoPublish.GetAwaiter().GetResult();
 
             if (!postResponse.Success)
             {
+                // The interface keeps its error text in Data, so that is read when ErrorMessage is
+                // empty, here and in the methods below.
                 (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummaryError, "Failure:semble.Interop.PatientAPI.UpdateRecordFileSummary - " + (postResponse.ErrorMessage ?? postResponse.Data));
                 return new Result<string> { Success = false, ErrorMessage = postResponse.ErrorMessage ?? postResponse.Data, ResultCode = Audit.Code.UpdateRecordFileSummaryError, Data = null };
             }

@@ -146,7 +146,7 @@ namespace PelsaRo.Utilities
                 foreach (var obj in instances)
                 {
                     using var instance = obj;
-                    string? val = obj[propertyName]?.ToString()?.Trim();
+                    string? val = instance[propertyName]?.ToString()?.Trim();
                     if (!string.IsNullOrEmpty(val) && !IsGenericValue(val))
                         return val;
                 }
