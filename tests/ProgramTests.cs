@@ -10,7 +10,7 @@ public class ProgramTests
     [Fact]
     public void Probe_PrintsExactly35TrueAndExitsWith1()
     {
-        using var probe = TestEnvironment.StartProgram(TestEnvironment.ProgramPath("002_checkDotNET35", "checkDotNET35", "net35"), "--runtime=v4.0.30319");
+        using var probe = TestEnvironment.StartProgram(TestEnvironment.ProgramPath("checkDotNET35", "checkDotNET35", "net35"), "--runtime=v4.0.30319");
         var output = probe.StandardOutput.ReadToEnd();
         probe.WaitForExit();
         Assert.Equal("35,true", output);
