@@ -174,7 +174,7 @@ namespace PelsaRo.Cliniko
 
                 // The PATIENT_MATCH_1_FOUND code is used for any count above zero, not only for
                 // exactly one match.
-                Audit?.Add(Audit.Code.PATIENT_MATCH_1_FOUND, $"Success:{"Cliniko.SearchPatients"}({firstName} {lastName})");
+                Audit?.Add(Audit.Code.PATIENT_MATCH_1_FOUND, $"Success:Cliniko.SearchPatients({firstName} {lastName})");
                 return new Result<List<Pt>> { Success = true, Data = result, ResultCode = Audit.Code.PATIENT_MATCH_1_FOUND };
             }
             catch (Exception e)
