@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using PelsaRo.Interface;
+using PelsaRo.Test.Classes;
 using PelsaRo.Utilities;
 using PelsaRo.Utilities.Classes;
 
@@ -18,14 +19,13 @@ namespace PelsaRo.Test
         {
 
         }
-        public PelsaRo.Utilities.Classes.Result<Appointment> CheckIn(Person person, int from = -1, int to = 90)
+        public Result<Appointment> CheckIn(Person person, int from = -1, int to = 90)
         {
-            Result<Appointment> result = new Result<Appointment>
+            return new Result<Appointment>
             {
                 Success = false,
                 ErrorMessage = "Not Implemented",
             };
-            return result;
         }
 
         public Result<Appointment> CallIn(string appointmentID)
@@ -47,12 +47,11 @@ namespace PelsaRo.Test
         }
         public Result<List<Pt>> GetMatchedPatient(string MatchTerm)
         {
-            var result = new Result<List<Pt>>
+            return new Result<List<Pt>>
             {
                 Success = false,
                 ErrorMessage = "Not implemented.",
             };
-            return result;
         }
 
         public Result<List<Appointment>> BookedAppointments(List<AppointmentStatus> status)
@@ -64,8 +63,8 @@ namespace PelsaRo.Test
         }
         public Result<ISite> GetSiteDetails()
         {
-            Result<PelsaRo.Interface.ISite> TestSite = new Result<PelsaRo.Interface.ISite>();
-            TestSite.Data = new PelsaRo.Test.Classes.Site();
+            Result<ISite> TestSite = new Result<ISite>();
+            TestSite.Data = new Site();
             // Success is false even though Data holds a populated sample site, so a caller that
             // checks Success first will ignore the site.
             TestSite.Success = false;
@@ -88,17 +87,16 @@ namespace PelsaRo.Test
             // meet both blank cases.
             List<GP> Gps = new List<GP>()
             {
-                new Test.Classes.Test_GPUser("Dr", "Alex Sample", "asample0201", "", "GP Senior Partner", "1000001", "1", "{50F97DC9-FB04-4866-9D10-260DB6EC192A}"),
-                new Test.Classes.Test_GPUser("Dr", "J Doe", "", "", "GP Senior Partner", "1000002", "2", "{50F97DC9-FB04-4866-9D10-260DB6EC1922}"),
-                new Test.Classes.Test_GPUser("Dr", "Jane Example", "drjane0101", "F", "GP Sole Practitioner", "1000003", "3", "{50F97DC9-FB04-4866-9D10-260DB6EC1923}"),
-                new Test.Classes.Test_GPUser("Dr", "John Specimen", "drjohns0101", "", "GP Partner", "", "4", "{50F97DC9-FB04-4866-9D10-260DB6EC1924}")
+                new Test_GPUser("Dr", "Alex Sample", "asample0201", "", "GP Senior Partner", "1000001", "1", "{50F97DC9-FB04-4866-9D10-260DB6EC192A}"),
+                new Test_GPUser("Dr", "J Doe", "", "", "GP Senior Partner", "1000002", "2", "{50F97DC9-FB04-4866-9D10-260DB6EC1922}"),
+                new Test_GPUser("Dr", "Jane Example", "drjane0101", "F", "GP Sole Practitioner", "1000003", "3", "{50F97DC9-FB04-4866-9D10-260DB6EC1923}"),
+                new Test_GPUser("Dr", "John Specimen", "drjohns0101", "", "GP Partner", "", "4", "{50F97DC9-FB04-4866-9D10-260DB6EC1924}")
             };
-            var TestGPs = new Result<List<GP>>
+            return new Result<List<GP>>
             {
                 Data = Gps,
                 Success = true,
             };
-            return TestGPs;
         }
 
         public Result<List<string>> GetSlotTypes()
@@ -108,12 +106,11 @@ namespace PelsaRo.Test
               "Slot",
               "Telephone Appointment Slot",
               "Video Consultation Slot"};
-            var TestSlots = new Result<List<string>>
+            return new Result<List<string>>
             {
                 Data = SlotTypes,
                 Success = true,
             };
-            return TestSlots;
         }
 
         public Result<List<string>> GetClinicTypes()
@@ -125,12 +122,11 @@ namespace PelsaRo.Test
                 "Nurse Clinic",
                 "Session",
                 "Smear Clinic" };
-            var TestClinics = new Result<List<string>>
+            return new Result<List<string>>
             {
                 Data = ClinicTypes,
                 Success = true,
             };
-            return TestClinics;
         }
 
         public Result<string> GetCurrentSelection(string PID_BrowserExt = null)
@@ -138,12 +134,11 @@ namespace PelsaRo.Test
             // The returned selection is "12346789", which matches PtUser's ClinicalSystemId and
             // not its NhsNumber, so tests that look up the selection and then ask for demographics
             // get the same sample patient.
-            var CurrNHS = new Result<string>
+            return new Result<string>
             {
                 Success = true,
                 Data = "12346789"
             };
-            return CurrNHS;
         }
         public Result<string> UpdateClinicalSystemNewPt(string NHS, string PID,
                                                         int targetSystolic = 0, int targetDiastolic = 0,
@@ -151,53 +146,48 @@ namespace PelsaRo.Test
         {
             // The update is not stored anywhere; the call only returns the success audit code so
             // that the caller's audit path can run.
-            Result<string> result = new Result<string>
+            return new Result<string>
             {
                 Success = true,
                 Data = null,
-                ResultCode = PelsaRo.Utilities.Audit.Code.PatientUpdateSuccess
+                ResultCode = Audit.Code.PatientUpdateSuccess
             };
-            return result;
         }
         public Result<string> UpdateClinicalSystemFileSummary(string NHS, string PID, PelsaRoClinData PelsaRoClinData,
                                                               [Optional] int CallType)
         {
-            Result<string> result = new Result<string>
+            return new Result<string>
             {
                 Success = true,
                 Data = null,
-                ResultCode = PelsaRo.Utilities.Audit.Code.PatientUpdateSuccess
+                ResultCode = Audit.Code.PatientUpdateSuccess
             };
-            return result;
         }
         public Result<string> GetCurrentReminders(string NHS)
         {
-            var result = new Result<string>
+            return new Result<string>
             {
                 Success = false,
                 Data = null
             };
-            return result;
         }
 
         public Result<Pt> GetCurrentDemographics(string PID)
         {
-            var result = new Result<Pt>
+            return new Result<Pt>
             {
                 Success = true,
-                Data = new Test.Classes.PtUser()
+                Data = new PtUser()
             };
-            return result;
         }
 
         public Result<Pt> GetCurrentDemographicsEmail(string PID)
         {
-            var result = new Result<Pt>
+            return new Result<Pt>
             {
                 Success = true,
-                Data = new Test.Classes.PtUser()
+                Data = new PtUser()
             };
-            return result;
 
         }
 
@@ -205,25 +195,23 @@ namespace PelsaRo.Test
         {
             // This reports the audit code for "no previous data", so callers always take the
             // first-visit path.
-            var result = new Result<string>
+            return new Result<string>
             {
                 Success = false,
                 ErrorMessage = "No previous PelsaRo Data stored.",
-                ResultCode = PelsaRo.Utilities.Audit.Code.NoPreviousPelsaRoData
+                ResultCode = Audit.Code.NoPreviousPelsaRoData
             };
-            return result;
         }
 
         public Result<string> GetResearchRecord(string patientId) => ManagerDefaults.GetResearchRecord(patientId);
 
         public Result<string> GetRxClinData(string PID)
         {
-            var result = new Result<string>
+            return new Result<string>
             {
                 Success = false,
                 ErrorMessage = "Not implemented."
             };
-            return result;
         }
 
         /// <summary>
@@ -232,12 +220,11 @@ namespace PelsaRo.Test
         /// </summary>
         public Result<Boolean> ClinicalLive()
         {
-            var result = new Result<Boolean>
+            return new Result<Boolean>
             {
                 Success = true,
                 Data = true,
             };
-            return result;
         }
         /// <summary>
         /// Does nothing; the static Appointments list is never filled, so there is nothing to

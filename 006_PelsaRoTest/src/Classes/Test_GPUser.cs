@@ -3,7 +3,7 @@ using PelsaRo.Utilities.Classes;
 namespace PelsaRo.Test.Classes
 {
     /// <summary>
-    /// Maps positional arguments onto GP properties; PtID and PtGUID fill PersonRefID and
+    /// Maps positional arguments onto GP properties; the last two fill PersonRefID and
     /// PersonGUID.
     /// </summary>
     public class Test_GPUser : GP
@@ -14,7 +14,7 @@ namespace PelsaRo.Test.Classes
         /// </summary>
         public Test_GPUser(string Title, string FullName,
                       string Username, string Gender, string Role, 
-                      string NationalID, string PtID, string PtGUID)
+                      string NationalID, string PersonRefID, string PersonGUID)
         {
             this.Title = Title;
             this.FullName = FullName;
@@ -22,8 +22,8 @@ namespace PelsaRo.Test.Classes
             this.Gender = Gender;
             this.Role = Role;
             this.NationalID = NationalID;
-            this.PersonRefID = PtID;
-            this.PersonGUID = PtGUID;
+            this.PersonRefID = PersonRefID;
+            this.PersonGUID = PersonGUID;
         }
     } 
 }
