@@ -1,10 +1,11 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 
 internal static class MachineLocalConfigStore
 {
     private static readonly string BasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PelsaRo", "Config");
-    private static readonly string ConfigPath = Path.Combine(BasePath, "machine-config.json");
+    private static readonly string ConfigPath = Path.Combine(BasePath, ConfigFileName);
     private const string ConfigFileName = "machine-config.json";
     private const string DefaultAppUpdateDetailsUrl = "https://www.pelsaro.com/dl/update-app.json";
     private const string DefaultUpdaterUpdateDetailsUrl = "https://www.pelsaro.com/dl/update-updater.json";
@@ -127,7 +128,7 @@ internal static class MachineLocalConfigStore
         // Parse errors propagate from here: GetOrCreate lets them through, while
         // GetConfiguredMaxLoggingLevel swallows them. A file holding the literal null deserializes
         // to null and is treated like a missing file.
-        return System.Text.Json.JsonSerializer.Deserialize<MachineLocalConfig>(json);
+        return JsonSerializer.Deserialize<MachineLocalConfig>(json);
     }
 
     private static void Save(MachineLocalConfig config)
@@ -144,7 +145,7 @@ internal static class MachineLocalConfigStore
         root["ServerApiUrl"] = config.ServerApiUrl;
         root["MaxLoggingLevel"] = config.MaxLoggingLevel;
 
-        var json = System.Text.Json.JsonSerializer.Serialize(root, new System.Text.Json.JsonSerializerOptions
+        var json = JsonSerializer.Serialize(root, new JsonSerializerOptions
         {
             WriteIndented = true
         });
@@ -170,7 +171,7 @@ internal static class MachineLocalConfigStore
             // save then rewrites the file with just the known keys.
             return JsonNode.Parse(json) as JsonObject ?? [];
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             return [];
         }
