@@ -42,7 +42,7 @@ internal static class TestEnvironment
         return Path.Combine(Root, "stubs", ".cert", "standin.pfx");
     }
 
-    /// <summary>The built program of a part, e.g. ("011_Utilities", "PelsaRo-Listener", "net48").</summary>
+    /// <summary>The built program of a part, e.g. ("PelsaRo-Listener", "PelsaRo-Listener", "net48").</summary>
     public static string ProgramPath(string part, string name, string framework = "net48")
     {
         var configuration = new DirectoryInfo(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location)!).Parent!.Name;
@@ -52,7 +52,7 @@ internal static class TestEnvironment
     /// <summary>Starts the browser-extension listener with one length-prefixed message on its stdin.</summary>
     public static Process StartListener(byte[] message)
     {
-        var listener = StartProgram(ProgramPath("011_Utilities", "PelsaRo-Listener"));
+        var listener = StartProgram(ProgramPath("PelsaRo-Listener", "PelsaRo-Listener"));
         listener.StandardInput.BaseStream.Write(message, 0, message.Length);
         listener.StandardInput.Close();
         return listener;
