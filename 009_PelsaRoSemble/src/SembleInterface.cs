@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PelsaRo.Interface;
+using PelsaRo.Semble.Classes;
 using PelsaRo.Utilities;
 using PelsaRo.Utilities.Classes;
 using PelsaRo.Utilities.Security;
@@ -18,7 +19,7 @@ namespace PelsaRo.Semble
     /// Process-wide holder for connection settings. Every SembleInterface instance writes here, so
     /// the last settings loaded win for all managers.
     /// </summary>
-    public static class XMLFactory
+    public static class ConnectionSettings
     {
         /// <summary>
         /// Sent as the x-token header on every call. It stays empty until GetSettings finds a
@@ -51,7 +52,7 @@ namespace PelsaRo.Semble
 
         public Settings Settings { get; set; }
 
-        public Utilities.Audit Audit { get; set; }
+        public Audit Audit { get; set; }
 
         /// <summary>
         /// Searches for patients matching the given "first*surname" term.
@@ -59,10 +60,10 @@ namespace PelsaRo.Semble
         /// <returns></returns>
         public Result<List<Pt>> GetMatchedPatient(string MatchTerm)
         {
-            // The term must contain "*", as in "Jane*Smith". Without it s[1] throws
+            // The term must contain "*", as in "Jane*Smith". Without it terms[1] throws
             // IndexOutOfRangeException here, outside the try, so that input throws rather than
             // returning a failed Result.
-            string[] s = MatchTerm.Split("*");
+            string[] terms = MatchTerm.Split("*");
 
 
             Result<string> postResponse;
@@ -71,7 +72,7 @@ namespace PelsaRo.Semble
                 // The first and surname are joined with spaces into one free-text search.
                 // Postcode, phone, gender and DOB are passed empty, so the trimmed string is just
                 // "Jane Smith".
-                var search = semble.Search(s[0], s[1], "", "", "", "");
+                var search = semble.Search(terms[0], terms[1], "", "", "", "");
                 // Blocking wait on the async call. Any exception it raises is caught below and
                 // reported as a MATCH error.
                 postResponse = search.GetAwaiter().GetResult();
@@ -84,20 +85,20 @@ namespace PelsaRo.Semble
             // A failed search answers as one, with the interface's error text.
             if (!postResponse.Success)
             {
-                (this as IManager).Audit.Add(Audit.Code.GetSembleMATCHError, $"Failure:Search({s[0]} {s[1]})");
+                Audit.Add(Audit.Code.GetSembleMATCHError, $"Failure:Search({terms[0]} {terms[1]})");
                 return new Result<List<Pt>> { Success = false, Data = null, ResultCode = Audit.Code.GetSembleMATCHError, ErrorMessage = postResponse.ErrorMessage ?? postResponse.Data };
             }
 
             // One PtUser for each patient the API returns.
-            List<Pt> returnpts = JObject.Parse(postResponse.Data).SelectToken("data.patients.data")?.Children<JObject>()
-                .Select(patient => (Pt)new Classes.PtUser(patient)).ToList() ?? new List<Pt>();
+            List<Pt> patients = JObject.Parse(postResponse.Data).SelectToken("data.patients.data")?.Children<JObject>()
+                .Select(patient => (Pt)new PtUser(patient)).ToList() ?? new List<Pt>();
 
 
-            (this as IManager).Audit.Add(Audit.Code.SearchSemblePatientApiSuccess, $"Success:Search({s[0]} {s[1]})");
+            Audit.Add(Audit.Code.SearchSemblePatientApiSuccess, $"Success:Search({terms[0]} {terms[1]})");
             return new Result<List<Pt>>
             {
                 Success = true,
-                Data = returnpts,
+                Data = patients,
                 ResultCode = Audit.Code.NoError,
             };
         }
@@ -129,18 +130,17 @@ namespace PelsaRo.Semble
         /// </summary>
         public Result<string> UpdateClinicalSystemFileSummary(string NHS, string PID, PelsaRoClinData PelsaRoClinData, int CallType = 0)
         {
-            var PelsaRoPublish = semble.CreateFileSummary(PID, PelsaRoClinData);
-            Result<string> postResponse = PelsaRoPublish.GetAwaiter().GetResult();
+            Result<string> postResponse = semble.CreateFileSummary(PID, PelsaRoClinData).GetAwaiter().GetResult();
 
             if (!postResponse.Success)
             {
                 // The interface keeps its error text in Data, so that is read when ErrorMessage is
                 // empty, here and in the methods below.
-                (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummaryError, "Failure:semble.Interop.PatientAPI.UpdateRecordFileSummary - " + (postResponse.ErrorMessage ?? postResponse.Data));
+                Audit.Add(Audit.Code.UpdateRecordFileSummaryError, "Failure:semble.Interop.PatientAPI.UpdateRecordFileSummary - " + (postResponse.ErrorMessage ?? postResponse.Data));
                 return new Result<string> { Success = false, ErrorMessage = postResponse.ErrorMessage ?? postResponse.Data, ResultCode = Audit.Code.UpdateRecordFileSummaryError, Data = null };
             }
 
-            (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummarySuccess, "Success:semble.Interop.PatientAPI.UpdateRecordFileSummary");
+            Audit.Add(Audit.Code.UpdateRecordFileSummarySuccess, "Success:semble.Interop.PatientAPI.UpdateRecordFileSummary");
 
             // ToString() is taken on the Result object itself, not on its Data, so the API
             // response body is not what gets returned here.
@@ -155,33 +155,31 @@ namespace PelsaRo.Semble
         public Result<string> UpdateClinicalSystemNewPt(string NHS, string PID, int targetSystolic = 0, int targetDiastolic = 0, bool leaveRecordOpen = false)
         {
 
-            var PelsaRoPublish = semble.CreateNewPt(PID);
-            Result<string> postResponse = PelsaRoPublish.GetAwaiter().GetResult();
+            Result<string> postResponse = semble.CreateNewPt(PID).GetAwaiter().GetResult();
 
             if (!postResponse.Success)
             {
-                (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummaryError, "Failure:semble.Interop.PatientAPI.UpdateRecordFileSummary - " + (postResponse.ErrorMessage ?? postResponse.Data));
+                Audit.Add(Audit.Code.UpdateRecordFileSummaryError, "Failure:semble.Interop.PatientAPI.UpdateRecordFileSummary - " + (postResponse.ErrorMessage ?? postResponse.Data));
                 return new Result<string> { Success = false, ErrorMessage = postResponse.ErrorMessage ?? postResponse.Data, ResultCode = Audit.Code.UpdateRecordFileSummaryError, Data = null };
             }
-            (this as IManager).Audit.Add(Audit.Code.UpdateRecordFileSummarySuccess, "Success:semble.Interop.PatientAPI.UpdateRecordFileSummary");
+            Audit.Add(Audit.Code.UpdateRecordFileSummarySuccess, "Success:semble.Interop.PatientAPI.UpdateRecordFileSummary");
 
             return new Result<string> { Success = true, Data = postResponse.ToString(), ResultCode = Audit.Code.UpdateRecordFileSummarySuccess };
         }
 
         public Result<Pt> GetCurrentDemographics(string PID)
         {
-            var getPtRecord = semble.GetCurrentDemographics(PID);
-            Result<string> postResponse = getPtRecord.GetAwaiter().GetResult();
+            Result<string> postResponse = semble.GetCurrentDemographics(PID).GetAwaiter().GetResult();
 
             if (!postResponse.Success)
             {
-                (this as IManager).Audit.Add(Audit.Code.GetSembleDemographicsError, "Failure:semble.Interop.PatientAPI.GetDemographicsError - " + (postResponse.ErrorMessage ?? postResponse.Data));
+                Audit.Add(Audit.Code.GetSembleDemographicsError, "Failure:semble.Interop.PatientAPI.GetDemographicsError - " + (postResponse.ErrorMessage ?? postResponse.Data));
                 return new Result<Pt> { Success = false, ErrorMessage = postResponse.ErrorMessage ?? postResponse.Data, ResultCode = Audit.Code.GetSembleDemographicsError };
             }
 
-            Classes.PtUser dem = new Classes.PtUser(postResponse.Data);
+            PtUser dem = new PtUser(postResponse.Data);
 
-            (this as IManager).Audit.Add(Audit.Code.GetSembleDemographicsSuccess, "Success:semble.Interop.PatientAPI.GetDemographicsSuccess");
+            Audit.Add(Audit.Code.GetSembleDemographicsSuccess, "Success:semble.Interop.PatientAPI.GetDemographicsSuccess");
             return new Result<Pt> { Success = true, Data = dem, ResultCode = Audit.Code.GetSembleDemographicsSuccess };
 
 
@@ -201,33 +199,33 @@ namespace PelsaRo.Semble
         {
             try
             {
-                int nPage = 1;
-                bool LoopBool = true;
+                int page = 1;
+                bool hasMore = true;
                 List<JToken> list = [];
                 // Walks the pages until pageInfo.hasMore is false or missing. If a page fails, the
                 // method returns immediately and drops what it has gathered so far.
-                while (LoopBool == true)
+                while (hasMore == true)
                 {
-                    Result<string> getPtRecord = semble.GetPatientRecord(PID, nPage).GetAwaiter().GetResult();
-                    if (getPtRecord.Success == false)
+                    Result<string> recordResult = semble.GetPatientRecord(PID, page).GetAwaiter().GetResult();
+                    if (recordResult.Success == false)
                     {
                         return new Result<string>
                         {
                             Success = false,
-                            ErrorMessage = getPtRecord.ErrorMessage ?? getPtRecord.Data
+                            ErrorMessage = recordResult.ErrorMessage ?? recordResult.Data
                         };
                     }
-                    JObject o1 = JObject.Parse(getPtRecord.Data);
-                    JToken JsonTokens = o1["data"]?["patient"]?["records"]?["data"];
+                    JObject recordPage = JObject.Parse(recordResult.Data);
+                    JToken records = recordPage["data"]?["patient"]?["records"]?["data"];
                     // If hasMore is missing or null, the loop stops rather than running forever.
-                    LoopBool = o1["data"]?["patient"]?["records"]?["pageInfo"]?["hasMore"]?.ToObject<bool>() ?? false;
+                    hasMore = recordPage["data"]?["patient"]?["records"]?["pageInfo"]?["hasMore"]?.ToObject<bool>() ?? false;
 
                     // The filter matches the exact section title written by CreateNewPt and
                     // CreateFileSummary, so records from other sections are skipped.
-                    var tokens = JsonTokens?.Where(r => r["sectionTitle"]?.ToString() == "***PelsaRo***");
+                    var tokens = records?.Where(r => r["sectionTitle"]?.ToString() == "***PelsaRo***");
                     if (tokens != null)
                         list.AddRange(tokens);
-                    nPage++;
+                    page++;
                 }
                 // A missing date sorts as DateTime.MinValue. A present date that will not parse
                 // throws, and the catch below turns that into a failed Result.
@@ -238,9 +236,7 @@ namespace PelsaRo.Semble
                     var term = latestRecord["term"]?.ToString() ?? string.Empty;
                     var date = FormatDate(latestRecord["date"]?.ToString() ?? string.Empty);
 
-                    string PelsaRoData = $"{title}\n{term}\n{date}";
-
-                    return new Result<string> { Success = true, Data = PelsaRoData };
+                    return new Result<string> { Success = true, Data = $"{title}\n{term}\n{date}" };
                 }
                 return new Result<string> { Success = false, ErrorMessage = "No previous PelsaRo Data." };
             }
@@ -283,7 +279,7 @@ namespace PelsaRo.Semble
     public class SembleInterface
     {
         private readonly Manager manager;
-        private Result<bool> GetSettingsDONE = new() { Success = false, ResultCode = Audit.Code.GetSembleSettings };
+        private Result<bool> settingsLoaded = new() { Success = false, ResultCode = Audit.Code.GetSembleSettings };
 
         public Settings? Settings { get; set; }
 
@@ -294,19 +290,19 @@ namespace PelsaRo.Semble
 
 
         /// <summary>
-        /// Copies the host Settings into XMLFactory. An empty or missing value leaves the earlier
+        /// Copies the host Settings into ConnectionSettings. An empty or missing value leaves the earlier
         /// value in place. This runs before every HTTP call.
         /// </summary>
         private Result<bool> GetSettings()
         {
             if (manager.Settings.ContainsKey("APIKey") && !string.IsNullOrEmpty(manager.Settings["APIKey"]))
             {
-                XMLFactory.APIKey = manager.Settings["APIKey"];
+                ConnectionSettings.APIKey = manager.Settings["APIKey"];
             }
 
             if (manager.Settings.ContainsKey("tbWebServerAddress") && !string.IsNullOrEmpty(manager.Settings["tbWebServerAddress"]))
             {
-                XMLFactory.tbWebServerAddress = manager.Settings["tbWebServerAddress"];
+                ConnectionSettings.tbWebServerAddress = manager.Settings["tbWebServerAddress"];
             }
 
 
@@ -314,34 +310,34 @@ namespace PelsaRo.Semble
             // ClinDebug follows the setting whenever it is present, so it can be switched off again.
             if (manager.Settings.ContainsKey("ClinDebug"))
             {
-                XMLFactory.ClinDebug = PelsaRo.Utilities.IsBool.TryParseBool(manager.Settings["ClinDebug"]);
+                ConnectionSettings.ClinDebug = IsBool.TryParseBool(manager.Settings["ClinDebug"]);
             }
-            GetSettingsDONE = new() { Success = true, ResultCode = Audit.Code.GetSembleSettings };
-            return GetSettingsDONE;
+            settingsLoaded = new() { Success = true, ResultCode = Audit.Code.GetSembleSettings };
+            return settingsLoaded;
         }
 
-        public async Task<PelsaRo.Utilities.Classes.Result<string>> Search(string FirstName, string Surname, string Postcode, string Telephone, string Gender, string DateOfBirth)
+        public async Task<Result<string>> Search(string FirstName, string Surname, string Postcode, string Telephone, string Gender, string DateOfBirth)
         {            
             // Empty trailing fields are removed by Trim. Empty fields in the middle would leave
             // double spaces.
-            string s = $"{FirstName} {Surname} {Postcode} {Telephone} {Gender} {DateOfBirth}".Trim();
+            string searchText = $"{FirstName} {Surname} {Postcode} {Telephone} {Gender} {DateOfBirth}".Trim();
             // Only the first 10 matches are requested. Any later matches are not seen.
-            string q = "query findPatients($search: String, $pagination: Pagination) { patients(search: $search, pagination: $pagination) { data { id firstName lastName dob email } } }";
+            string query = "query findPatients($search: String, $pagination: Pagination) { patients(search: $search, pagination: $pagination) { data { id firstName lastName dob email } } }";
 
             var data = new
             {
-                query = q,
+                query,
                 variables = new
                 {
-                    search = s,
+                    search = searchText,
                     pagination = new { pageSize = 10, page = 1 }
                 }
             };            
 
             // This body is serialised as proper JSON, unlike the other methods, which build it by
             // hand and so need EscapeForQuery.
-            string jsonVariables = JsonConvert.SerializeObject(data);
-            Result<string> result = await CallSembleAsyncInterfaceAsync(jsonVariables);
+            string requestBody = JsonConvert.SerializeObject(data);
+            Result<string> result = await CallSembleInterfaceAsync(requestBody);
 
             if (result.Success && !IsJsonError(result.Data))
             {
@@ -370,12 +366,12 @@ namespace PelsaRo.Semble
         /// </summary>
         public async Task<Result<string>> GetCurrentDemographics(string PID)
         {
-            string negotiateQuery = @"
+            string graphQLQuery = @"
 			{
 				""query"": ""query { patient(id: " + EscapeForQuery(PID) + @") { id title status firstName lastName dob gender email } }""
 			}";
 
-            Result<string> apiResult = await CallSembleAsyncInterfaceAsync(negotiateQuery).ConfigureAwait(false);
+            Result<string> apiResult = await CallSembleInterfaceAsync(graphQLQuery).ConfigureAwait(false);
 
             if (apiResult.Success && !IsJsonError(apiResult.Data))
             {
@@ -407,18 +403,18 @@ namespace PelsaRo.Semble
         {
             GetSettings();
 
-            string negotiateQuery = @"
+            string graphQLQuery = @"
 			{
 				""query"": ""query { patient(id: " + EscapeForQuery(PID) + $@") {{ id title status firstName lastName dob gender email records(page: {page}, pageSize:100) {{ data {{ id deleted consultationId sectionTitle recordType doctorName term title date snomed {{ conceptId term }} observation createdAt }} pageInfo {{ page pageSize hasMore }} }} }} }}"" 
 			}}";
 
-            Result<string> apiResult = await CallSembleAsyncInterfaceAsync(negotiateQuery).ConfigureAwait(false);
+            Result<string> apiResult = await CallSembleInterfaceAsync(graphQLQuery).ConfigureAwait(false);
 
             if (apiResult.Success && !IsJsonError(apiResult.Data))
             {
 
 
-                if (XMLFactory.ClinDebug)
+                if (ConnectionSettings.ClinDebug)
                 {
                     // This is logged at Error level so it shows up even with quieter logging. The
                     // payload is passed through Crypto.EncryptGlobal before it is logged.
@@ -451,18 +447,18 @@ namespace PelsaRo.Semble
         {
             GetSettings();
 
-            string negotiateQuery = @"
+            string graphQLQuery = @"
 			{
 				""query"": ""query { patient(id: " + EscapeForQuery(PID) + @") { id title status firstName lastName dob gender email records { data { id deleted consultationId sectionTitle recordType doctorName term title date snomed { conceptId term } observation createdAt }     pageInfo { page pageSize hasMore }} } }""
 			}";
 
-            Result<string> apiResult = await CallSembleAsyncInterfaceAsync(negotiateQuery).ConfigureAwait(false);
+            Result<string> apiResult = await CallSembleInterfaceAsync(graphQLQuery).ConfigureAwait(false);
 
             if (apiResult.Success && !IsJsonError(apiResult.Data))
             {
 
 
-                if (XMLFactory.ClinDebug)
+                if (ConnectionSettings.ClinDebug)
                 {
                     Log.Write(LogLevel.Error, "GetPatientRecord CLIN DEBUG: " + Crypto.EncryptGlobal(apiResult.Data));
                 }
@@ -509,7 +505,7 @@ namespace PelsaRo.Semble
 				""query"": ""mutation {{ createFreeTextRecord(recordData: {{ patientId: {EscapeForQuery(PID)}, sectionTitle: \""{PelsaRoSection}\"", question: \""{PelsaRoAction}\"", answer: \""{PelsaRoResult}\"" }}) {{ data {{ id patientId consultationId sectionTitle question answer createdAt updatedAt }} error }} }}""
 			}}";
 
-            Result<string> apiResult = await CallSembleAsyncInterfaceAsync(PelsaRoMutation).ConfigureAwait(false);
+            Result<string> apiResult = await CallSembleInterfaceAsync(PelsaRoMutation).ConfigureAwait(false);
 
             if (apiResult.Success && !IsJsonError(apiResult.Data))
             {
@@ -536,7 +532,7 @@ namespace PelsaRo.Semble
         /// Files a titration summary. The BP text goes in as the question and the titrating
         /// medication as the answer.
         /// </summary>
-        public async Task<Result<string>> CreateFileSummary(string PID, PelsaRo.Utilities.Classes.PelsaRoClinData PelsaRoClinData, int CallType = 0)
+        public async Task<Result<string>> CreateFileSummary(string PID, PelsaRoClinData PelsaRoClinData, int CallType = 0)
         {
             string PelsaRoSection = "***PelsaRo***";
             string PelsaRoResult = PelsaRoClinData.CurrentTitratingMedication;
@@ -549,7 +545,7 @@ namespace PelsaRo.Semble
 					""query"": ""mutation {{ createFreeTextRecord(recordData: {{ patientId: {EscapeForQuery(PID)}, sectionTitle: \""{PelsaRoSection}\"", question: {EscapeForQuery(PelsaRoAction)}, answer: {EscapeForQuery(PelsaRoResult)} }}) {{ data {{ id patientId consultationId sectionTitle question answer createdAt updatedAt }} error }} }}""
 				}}";
 
-            Result<string> apiResult = await CallSembleAsyncInterfaceAsync(PelsaRoMutation).ConfigureAwait(false);
+            Result<string> apiResult = await CallSembleInterfaceAsync(PelsaRoMutation).ConfigureAwait(false);
 
             if (apiResult.Success && !IsJsonError(apiResult.Data))
             {
@@ -592,19 +588,19 @@ namespace PelsaRo.Semble
         /// response that carries GraphQL errors still counts as success here, so callers also check
         /// IsJsonError.
         /// </summary>
-        private async Task<Result<string>> CallSembleAsyncInterfaceAsync(string graphQLMutation)
+        private async Task<Result<string>> CallSembleInterfaceAsync(string graphQLMutation)
         {
             GetSettings();
 
             string responseContent = "";
             try
             {
-                var baseAddress = "https://" + XMLFactory.tbWebServerAddress;
+                var baseAddress = "https://" + ConnectionSettings.tbWebServerAddress;
 
                 // A new HttpClient is created and disposed on each call.
                 using (var client = new HttpClient())
                 {
-                    client.DefaultRequestHeaders.Add("x-token", XMLFactory.APIKey);
+                    client.DefaultRequestHeaders.Add("x-token", ConnectionSettings.APIKey);
                     client.BaseAddress = new Uri(baseAddress);
 
                     var request = new HttpRequestMessage()

@@ -6,12 +6,11 @@ using PelsaRo.Utilities.Security;
 namespace PelsaRo.Semble.Classes
 {
     /// <summary>
-    /// Maps the GP fields through one-to-one. PtID goes to PersonRefID and PtGUID goes to
-    /// PersonGUID.
+    /// Maps the GP fields through one-to-one.
     /// </summary>
     public class Semble_GPUser : GP
     {
-        public Semble_GPUser(string Title, string FullName, string Username, string Gender, string Role, string NationalID, string PtID, string PtGUID)
+        public Semble_GPUser(string Title, string FullName, string Username, string Gender, string Role, string NationalID, string PersonRefID, string PersonGUID)
 
         {
             this.Title = Title;
@@ -20,8 +19,8 @@ namespace PelsaRo.Semble.Classes
             this.Gender = Gender;
             this.Role = Role;
             this.NationalID = NationalID;
-            this.PersonRefID = PtID;
-            this.PersonGUID = PtGUID;
+            this.PersonRefID = PersonRefID;
+            this.PersonGUID = PersonGUID;
         }
     }
 }
