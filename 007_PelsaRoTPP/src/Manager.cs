@@ -569,7 +569,7 @@ namespace PelsaRo.TPP
         public Result<string> GetPelsaRoClinData(string PID)
         {
             // Events are recognised as stored data by this tag inside their first narrative line.
-            const string tmpHM = "**PelsaRo**";
+            const string PelsaRoTag = "**PelsaRo**";
 
             XElement XMLPatientRecord = tpp.GetPatientRecord(PID, false, 5000, true);
 
@@ -599,7 +599,7 @@ namespace PelsaRo.TPP
                         {
                             // Each matching event overwrites StoredValues, so the last tagged
                             // event in document order is the one returned.
-                            if (thisLine.IndexOf(tmpHM) != -1)
+                            if (thisLine.IndexOf(PelsaRoTag) != -1)
                             {
                                 string tmpVal = string.Empty;
                                 string Titration = string.Empty;
@@ -789,8 +789,7 @@ namespace PelsaRo.TPP
                 try
                 {
                     XElement Response = XMLPatientRecord?.Element("Response");
-                    List<MedicationImportDraft> drugs;
-                    drugs = GetBloodPressureRx(Response);
+                    List<MedicationImportDraft> drugs = GetBloodPressureRx(Response);
 
                     return new Result<string>
                     {
@@ -1067,7 +1066,7 @@ namespace PelsaRo.TPP
 
         private Appointment AppointmentParse(XElement appointment, XElement patient)
         {
-            Appointment AppointmentClass = new()
+            Appointment parsedAppointment = new()
             {
                 ID = appointment?.Element("AppointmentUID")?.Value,
                 Clinician = appointment?.Element("Clinic")?.Element("UserName")?.Value,
@@ -1075,25 +1074,25 @@ namespace PelsaRo.TPP
                 Person = new Person(),
             };
 
-            AppointmentClass.Person.ID = patient?.Element("Identity")?.Element("NHSNumber")?.Value;
-            AppointmentClass.Person.Title = patient?.Element("Demographics")?.Element("Title")?.Value;
-            AppointmentClass.Person.Forename = patient?.Element("Demographics")?.Element("FirstName")?.Value;
-            AppointmentClass.Person.Surname = patient?.Element("Demographics")?.Element("Surname")?.Value;
+            parsedAppointment.Person.ID = patient?.Element("Identity")?.Element("NHSNumber")?.Value;
+            parsedAppointment.Person.Title = patient?.Element("Demographics")?.Element("Title")?.Value;
+            parsedAppointment.Person.Forename = patient?.Element("Demographics")?.Element("FirstName")?.Value;
+            parsedAppointment.Person.Surname = patient?.Element("Demographics")?.Element("Surname")?.Value;
             if (DateTime.TryParse(patient?.Element("Demographics")?.Element("DateOfBirth")?.Value, out DateTime tmpDate))
             {
-                AppointmentClass.Person.DOB = tmpDate;
+                parsedAppointment.Person.DOB = tmpDate;
             }
 
             if (DateTime.TryParse(appointment?.Element("Clinic")?.Element("Slot")?.Element("DateTimeStart")?.Value, out tmpDate))
             {
-                AppointmentClass.Start = tmpDate;
+                parsedAppointment.Start = tmpDate;
             }
 
             // Element("Status") is not null-guarded, so an appointment without a Status element
             // throws here.
-            AppointmentClass.Status = GetApptStatus(appointment?.Element("Status").Value);
+            parsedAppointment.Status = GetApptStatus(appointment?.Element("Status").Value);
 
-            return AppointmentClass;
+            return parsedAppointment;
         }
 
         /// <summary>

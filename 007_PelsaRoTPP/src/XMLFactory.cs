@@ -29,7 +29,7 @@ namespace PelsaRo.TPP
             if (!string.IsNullOrEmpty(Telephone)) { parameters.Add(new XElement("Telephone", Telephone)); }
             if (!string.IsNullOrEmpty(Gender)) { parameters.Add(new XElement("Gender", Gender)); }
             if (!string.IsNullOrEmpty(DateOfBirth)) { parameters.Add(new XElement("DateOfBirth", DateOfBirth)); }
-            TPPXml.Add((object)parameters);
+            TPPXml.Add(parameters);
             return TPPXml;
         }
 
@@ -43,7 +43,7 @@ namespace PelsaRo.TPP
             // so they carry a full time of day rather than a date alone.
             if (from.HasValue) { parameters.Add(new XElement("MinDateTime", from.Value)); }
             if (to.HasValue) { parameters.Add(new XElement("MaxDateTime", to.Value)); }
-            TPPXml.Add((object)parameters);
+            TPPXml.Add(parameters);
             return TPPXml;
         }
         public static XElement GetDiary(DateTime? start, DateTime? end, String? siteName, bool? appointmentsOnly, bool? visitsOnly)
@@ -60,7 +60,7 @@ namespace PelsaRo.TPP
             // carries the meaning; false and null both omit them.
             if (appointmentsOnly == true) { parameters.Add(new XElement("Appointments", "")); }
             if (visitsOnly == true) { parameters.Add(new XElement("Visits", "")); }
-            TPPXml.Add((object)parameters);
+            TPPXml.Add(parameters);
             return TPPXml;
         }
         public static XElement ArriveAppointment(string NHS, string slot)
@@ -96,7 +96,7 @@ namespace PelsaRo.TPP
             TPPXml.Add(new XElement("Function", "GetOrganisationMetaData"));
             TPPXml.Add(new XElement("FunctionVersion", "1.0"));
             var parameters = new XElement("FunctionParameters");
-            TPPXml.Add((object)parameters);
+            TPPXml.Add(parameters);
             return TPPXml;
         }
         /// <summary>
