@@ -1,4 +1,5 @@
 using EM_PACC;
+using Microsoft.Extensions.Logging;
 using PelsaRo.Utilities;
 using static PelsaRo.Utilities.Audit;
 using PelsaRo.Utilities.Classes;
@@ -12,7 +13,7 @@ namespace PelsaRo.Emis
     internal class EMISInterface
     {
         // Instance fields
-        private EM_PACC.IPatientAccessEMISWebV4_3 emis;
+        private IPatientAccessEMISWebV4_3 emis;
         private int SystemType = 2;
         private string UCI = string.Empty;
         private string VolGroup = string.Empty;
@@ -21,7 +22,7 @@ namespace PelsaRo.Emis
         private object Version;
         private object LoginID;
         private object SessionID;
-        private Utilities.Classes.Result<bool> GetSettingsDONE = new Utilities.Classes.Result<bool>() { Success = false, ResultCode = Code.CC_GetSettingsDone_Failed };
+        private Result<bool> settingsLoaded = new Result<bool>() { Success = false, ResultCode = Code.CC_GetSettingsDone_Failed };
 
         private readonly Manager manager;
         public Interface.Settings Settings { get; set; }
@@ -34,11 +35,11 @@ namespace PelsaRo.Emis
             // help diagnose COM registration problems, then the constructor throws.
             if (!TryCreateClient(out var client, out var exception) || client == null)
             {
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Information,
-                    $"EMIS class type: {typeof(EM_PACC.PatientAccessEMISWebV4_3).FullName}, GUID: {typeof(EM_PACC.PatientAccessEMISWebV4_3).GUID}");
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Information,
-                    $"EMIS interface type: {typeof(EM_PACC.IPatientAccessEMISWebV4_3).FullName}, GUID: {typeof(EM_PACC.IPatientAccessEMISWebV4_3).GUID}");
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Information,
+                Log.Write(LogLevel.Information,
+                    $"EMIS class type: {typeof(PatientAccessEMISWebV4_3).FullName}, GUID: {typeof(PatientAccessEMISWebV4_3).GUID}");
+                Log.Write(LogLevel.Information,
+                    $"EMIS interface type: {typeof(IPatientAccessEMISWebV4_3).FullName}, GUID: {typeof(IPatientAccessEMISWebV4_3).GUID}");
+                Log.Write(LogLevel.Information,
                     $"Is64BitProcess={Environment.Is64BitProcess}, Is64BitOperatingSystem={Environment.Is64BitOperatingSystem}");
 
                 // TryCreateClient returns false with a null client only when it sets an exception,
@@ -46,7 +47,7 @@ namespace PelsaRo.Emis
                 var friendly = exception
                     ?? new InvalidOperationException("The EMIS COM component returned no client instance.");
 
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Critical,
+                Log.Write(LogLevel.Critical,
                     "EMIS is not available on this machine. " + friendly);
 
                 throw new InvalidOperationException(
@@ -63,7 +64,7 @@ namespace PelsaRo.Emis
         /// </summary>
         internal static bool IsAvailable(out string errorMessage)
         {
-            EM_PACC.IPatientAccessEMISWebV4_3 client = null;
+            IPatientAccessEMISWebV4_3 client = null;
 
             try
             {
@@ -97,11 +98,11 @@ namespace PelsaRo.Emis
         /// Creates the COM object from its CLSID and never throws: failures come back through the
         /// out exception instead.
         /// </summary>
-        private static bool TryCreateClient(out EM_PACC.IPatientAccessEMISWebV4_3 client, out Exception exception)
+        private static bool TryCreateClient(out IPatientAccessEMISWebV4_3 client, out Exception exception)
         {
             try
             {
-                client = (EM_PACC.PatientAccessEMISWebV4_3)Activator.CreateInstance(ClientType());
+                client = (PatientAccessEMISWebV4_3)Activator.CreateInstance(ClientType());
 
                 exception = null;
                 return true;
@@ -126,17 +127,17 @@ namespace PelsaRo.Emis
             }
             catch (PlatformNotSupportedException)
             {
-                return typeof(EM_PACC.PatientAccessEMISWebV4_3);
+                return typeof(PatientAccessEMISWebV4_3);
             }
         }
 
-        private Utilities.Classes.Result<bool> GetSettings()
+        private Result<bool> GetSettings()
         {
             string Result = string.Empty;
-            // A successful sign-in is cached in GetSettingsDONE and returned as is on later calls.
+            // A successful sign-in is cached in settingsLoaded and returned as is on later calls.
             // A failure is stored too but does not short-circuit, so the next call tries
             // InitializeWithID again.
-            if (!this.GetSettingsDONE.Success)
+            if (!this.settingsLoaded.Success)
             {
                 // Only tbUsername is checked for presence. Every other key is read by indexer, so
                 // a missing key such as SupplierID or tbThumbprint throws here instead of
@@ -157,8 +158,8 @@ namespace PelsaRo.Emis
                     XMLFactory.auditIdentity = manager.Settings["auditIdentity"];
                     XMLFactory.tbWebServerAddress = manager.Settings["tbWebServerAddress"];
                     XMLFactory.CDB = manager.Settings["CDB"];
-                    XMLFactory.PersonGUID = manager.Settings["PersonRefID"];
-                    XMLFactory.PersonRefID = manager.Settings["PersonGUID"];
+                    XMLFactory.PersonRefID = manager.Settings["PersonRefID"];
+                    XMLFactory.PersonGUID = manager.Settings["PersonGUID"];
                     XMLFactory.LocationRefID = manager.Settings["LocationRefID"];
                     XMLFactory.LocationGUID = manager.Settings["LocationGUID"];
                     XMLFactory.LocationName = manager.Settings["LocationName"];
@@ -167,8 +168,6 @@ namespace PelsaRo.Emis
                     XMLFactory.LocationTypeGUID = manager.Settings["LocationTypeGUID"];
                     XMLFactory.tbThumbprint = manager.Settings["tbThumbprint"];
 
-                    string username = XMLFactory.tbUsername;
-                    string salt = XMLFactory.validationSalt;
                     string supplierID = XMLFactory.SupplierID;
                     string webServerAddress = XMLFactory.tbWebServerAddress;
                     string cdb = XMLFactory.CDB;
@@ -179,7 +178,7 @@ namespace PelsaRo.Emis
                     // The out parameters CDB, ProductNm, Version, LoginID and SessionID are
                     // instance fields. SessionID is cast to string and passed to every later EMIS
                     // call, so it is only usable after an outcome of 4 here.
-                    emis.InitializeWithID(SystemType, webServerAddress, UCI, VolGroup, (string)cdb, (string)supplierID, out CDB, out ProductNm, out Version, out LoginID, out displayText, out outcome, out SessionID);
+                    emis.InitializeWithID(SystemType, webServerAddress, UCI, VolGroup, cdb, supplierID, out CDB, out ProductNm, out Version, out LoginID, out displayText, out outcome, out SessionID);
 
                     string outcomeStr = ComValue(outcome);
                     if (!string.IsNullOrEmpty(outcomeStr))
@@ -206,8 +205,8 @@ namespace PelsaRo.Emis
                                 // Every public call depends on this, so changing which outcomes
                                 // count as success changes whether any EMIS call is made at all.
                                 manager.Audit.Add(Code.CC_GetSettingsDone_Success, "InitializeWithID Success - Outcome 4 - AutoLogin Success");
-                                this.GetSettingsDONE = new Utilities.Classes.Result<bool> { Success = true, Data = true, ResultCode = Code.CC_GetSettingsDone_Success };
-                                return this.GetSettingsDONE;
+                                this.settingsLoaded = new Result<bool> { Success = true, Data = true, ResultCode = Code.CC_GetSettingsDone_Success };
+                                return this.settingsLoaded;
                             default:
                                 Result = "InitializeWithID Failed - Outcome: " + ComValue(outcome) + " Error:" + ComValue(displayText);
                                 break;
@@ -224,19 +223,19 @@ namespace PelsaRo.Emis
                 }
 
                 manager.Audit.Add(Code.CC_GetSettingsDone_Failed, Result);
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, Result);
-                this.GetSettingsDONE = new Utilities.Classes.Result<bool> { Success = false, Data = false, ErrorMessage = Result, ResultCode = Code.CC_GetSettingsDone_Failed };
-                return this.GetSettingsDONE;
+                Log.Write(LogLevel.Error, Result);
+                this.settingsLoaded = new Result<bool> { Success = false, Data = false, ErrorMessage = Result, ResultCode = Code.CC_GetSettingsDone_Failed };
+                return this.settingsLoaded;
             }
             else
             {
-                return this.GetSettingsDONE;
+                return this.settingsLoaded;
             }
         }
-        public Utilities.Classes.Result<int> GetCurrentSelection()
+        public Result<int> GetCurrentSelection()
         {
             string Result;
-            Utilities.Classes.Result<bool> EmisInit = GetSettings();
+            Result<bool> EmisInit = GetSettings();
             if (EmisInit.Success)
             {
                 object matchedDetailsXML;
@@ -252,8 +251,6 @@ namespace PelsaRo.Emis
                 if (ComValue(displayText) == "2" && !string.IsNullOrEmpty(ComValue(matchedDetailsXML)) && ComValue(matchedDetailsXML).IndexOf("Session has expired", StringComparison.Ordinal) != -1)
                 {
                     // Session has expired, we need to Initialise again and reconnect
-                    string username = XMLFactory.tbUsername;
-                    string salt = XMLFactory.validationSalt;
                     string supplierID = XMLFactory.SupplierID;
                     string webServerAddress = XMLFactory.tbWebServerAddress;
                     string cdb = XMLFactory.CDB;
@@ -261,7 +258,7 @@ namespace PelsaRo.Emis
                     // Re-initialising replaces SessionID, and the retry below uses the new value.
                     // This happens once only. If the retry also fails, its outcome falls through
                     // to the switch like any other failure.
-                    emis.InitializeWithID(SystemType, webServerAddress, UCI, VolGroup, (string)cdb, (string)supplierID, out CDB, out ProductNm, out Version, out LoginID, out matchedDetailsXML, out displayText, out SessionID);
+                    emis.InitializeWithID(SystemType, webServerAddress, UCI, VolGroup, cdb, supplierID, out CDB, out ProductNm, out Version, out LoginID, out matchedDetailsXML, out displayText, out SessionID);
 
                     // Once initialised we want to relogin and try again
                     emis.GetCurrentPatientID((string)SessionID, out currentPtID, out matchedDetailsXML, out displayText);
@@ -283,7 +280,7 @@ namespace PelsaRo.Emis
                         {
                             // On success, ErrorMessage carries the outcome text, here "1", rather
                             // than an error.
-                            return new Utilities.Classes.Result<int> { Success = true, Data = currentPtID, ErrorMessage = ComValue(displayText), ResultCode = Code.CC_Results_Success };
+                            return new Result<int> { Success = true, Data = currentPtID, ErrorMessage = ComValue(displayText), ResultCode = Code.CC_Results_Success };
                         }
 
                     case "2":
@@ -299,20 +296,20 @@ namespace PelsaRo.Emis
                         break;
                 }
 
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, Result);
-                return new Utilities.Classes.Result<int> { Success = false, ErrorMessage = Result, ResultCode = Code.CC_Results_Failed };
+                Log.Write(LogLevel.Error, Result);
+                return new Result<int> { Success = false, ErrorMessage = Result, ResultCode = Code.CC_Results_Failed };
             }
             else
             {
                 Result = $"EMIS Interface Error - GetCurrentPatientID" + EmisInit.ErrorMessage;
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, Result);
-                return new Utilities.Classes.Result<int> { Success = false, ErrorMessage = Result, ResultCode = Code.CC_Results_Failed };
+                Log.Write(LogLevel.Error, Result);
+                return new Result<int> { Success = false, ErrorMessage = Result, ResultCode = Code.CC_Results_Failed };
             }
         }
-        public Utilities.Classes.Result<string> GetMatchedPatient(string MatchTerm)
+        public Result<string> GetMatchedPatient(string MatchTerm)
         {
             string Result;
-            Utilities.Classes.Result<bool> EmisInit = GetSettings();
+            Result<bool> EmisInit = GetSettings();
             if (EmisInit.Success)
             {
                 object emisDataResult;
@@ -326,15 +323,13 @@ namespace PelsaRo.Emis
                 if (displayText.ToString() == "2" && !string.IsNullOrEmpty(ComValue(emisDataResult)) && ComValue(emisDataResult).IndexOf("Session has expired", StringComparison.Ordinal) != -1)
                 {
                     // Session has expired, we need to Initialise again and reconnect
-                    string username = XMLFactory.tbUsername;
-                    string salt = XMLFactory.validationSalt;
                     string supplierID = XMLFactory.SupplierID;
                     string webServerAddress = XMLFactory.tbWebServerAddress;
                     string cdb = XMLFactory.CDB;
 
                     // The outcome and error text land in displayText and emisDataResult here, in
                     // that order. The session-expiry check above relies on this.
-                    emis.InitializeWithID(SystemType, webServerAddress, UCI, VolGroup, (string)cdb, (string)supplierID, out CDB, out ProductNm, out Version, out LoginID, out emisDataResult, out displayText, out SessionID);
+                    emis.InitializeWithID(SystemType, webServerAddress, UCI, VolGroup, cdb, supplierID, out CDB, out ProductNm, out Version, out LoginID, out emisDataResult, out displayText, out SessionID);
 
                     // Once initialised we want to relogin and try again
                     emis.GetMatchedPatient((string)SessionID, MatchTerm, out matchedDetailsXML, out emisDataResult, out displayText);
@@ -354,7 +349,7 @@ namespace PelsaRo.Emis
                         // without being logged or audited.
                         if (string.IsNullOrWhiteSpace(resultString))
                         {
-                            return new Utilities.Classes.Result<string>
+                            return new Result<string>
                             {
                                 Success = false,
                                 ErrorMessage = "GetMatchedPatient returned an empty response.",
@@ -365,9 +360,9 @@ namespace PelsaRo.Emis
                         {
                             // Debug output is written at Error level, and the patient XML is
                             // passed through Crypto.EncryptGlobal before it reaches the log.
-                            Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, $"DEBUG EMIS Interface Data Return GetMatched:" + Crypto.EncryptGlobal(resultString));
+                            Log.Write(LogLevel.Error, $"DEBUG EMIS Interface Data Return GetMatched:" + Crypto.EncryptGlobal(resultString));
                         }
-                        return new Utilities.Classes.Result<string>
+                        return new Result<string>
                         {
                             Success = true,
                             Data = resultString,
@@ -386,20 +381,20 @@ namespace PelsaRo.Emis
                         Result = $"GetMatchedPatient Failed - Outcome: " + ComValue(displayText) + " Error: Access Denied " + ComValue(emisDataResult);
                         break;
                 }
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, Result);
-                return new Utilities.Classes.Result<string> { Success = false, ErrorMessage = Result, ResultCode = Code.CC_GetMatchedPatientFailedExcp };
+                Log.Write(LogLevel.Error, Result);
+                return new Result<string> { Success = false, ErrorMessage = Result, ResultCode = Code.CC_GetMatchedPatientFailedExcp };
             }
             else
             {
                 Result = $"EMIS Interface Error - GetMatchedPatient " + EmisInit.ErrorMessage;
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, Result);
-                return new Utilities.Classes.Result<string> { Success = false, ErrorMessage = Result, ResultCode = Code.CC_GetMatchedPatientFailedExcp };
+                Log.Write(LogLevel.Error, Result);
+                return new Result<string> { Success = false, ErrorMessage = Result, ResultCode = Code.CC_GetMatchedPatientFailedExcp };
             }
         }
         public XElement GetCurrentDemographics(string PID)
         {
             string Result;
-            Utilities.Classes.Result<bool> EmisInit = GetSettings();
+            Result<bool> EmisInit = GetSettings();
             if (EmisInit.Success)
             {
                 // PID must parse as an int, because the EMIS read methods take a numeric patient
@@ -472,7 +467,7 @@ namespace PelsaRo.Emis
         // as a ClientIntegrationResponse/Response/ErrorMessage element rather than an exception.
         Handle:
             manager.Audit.Add(Code.CC_Results_Failed, Result);
-            Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, Result);
+            Log.Write(LogLevel.Error, Result);
             return ErrorMessageXML(Result);
         }
         /// <summary>
@@ -483,7 +478,7 @@ namespace PelsaRo.Emis
         {
             XElement OrgV2;
             string Result;
-            Utilities.Classes.Result<bool> EmisInit = GetSettings();
+            Result<bool> EmisInit = GetSettings();
             if (EmisInit.Success)
             {
                 object emisDataResult;
@@ -527,7 +522,7 @@ namespace PelsaRo.Emis
                     OrgV2 = XElement.Parse(resultString);
                     if (XMLFactory.ClinDebug)
                     {
-                        Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, $"DEBUG EMIS Interface Data Return GetOrgv2:" + Crypto.EncryptGlobal(OrgV2.ToString()));
+                        Log.Write(LogLevel.Error, $"DEBUG EMIS Interface Data Return GetOrgv2:" + Crypto.EncryptGlobal(OrgV2.ToString()));
                     }
                     return OrgV2;
                 }
@@ -539,9 +534,8 @@ namespace PelsaRo.Emis
 
         Handle:
             manager.Audit.Add(Code.CC_SetOrgIDFailed, Result);
-            Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, Result);
-            OrgV2 = ErrorMessageXML(Result);
-            return OrgV2;
+            Log.Write(LogLevel.Error, Result);
+            return ErrorMessageXML(Result);
         }
         /// <summary>
         /// Reads the coded medical record for a numeric PID. Failures are audited under the
@@ -551,7 +545,7 @@ namespace PelsaRo.Emis
         {
             XElement Mr;
             string Result;
-            Utilities.Classes.Result<bool> EmisInit = GetSettings();
+            Result<bool> EmisInit = GetSettings();
             if (EmisInit.Success)
             {
                 if (!int.TryParse(PID, out int pID))
@@ -602,10 +596,10 @@ namespace PelsaRo.Emis
                             goto Handle;
                         }
 
-                        Mr = System.Xml.Linq.XElement.Parse(resultString);
+                        Mr = XElement.Parse(resultString);
                         if (XMLFactory.ClinDebug)
                         {
-                            Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, $"DEBUG EMIS Interface Data Return GetMR:" + Crypto.EncryptGlobal(Mr.ToString()));
+                            Log.Write(LogLevel.Error, $"DEBUG EMIS Interface Data Return GetMR:" + Crypto.EncryptGlobal(Mr.ToString()));
                         }
                         return Mr;
                     }
@@ -618,38 +612,37 @@ namespace PelsaRo.Emis
 
         Handle:
             manager.Audit.Add(Code.CC_EBCS_CreateFileRecord_Failed, Result);
-            Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, Result);
-            Mr = ErrorMessageXML(Result);
-            return Mr;
+            Log.Write(LogLevel.Error, Result);
+            return ErrorMessageXML(Result);
         }
-        public Result<bool> CreateFileSummary(string NHS, string PID, Utilities.Classes.PelsaRoClinData PelsaRoClinData, [Optional] int CallType)
+        public Result<bool> CreateFileSummary(string NHS, string PID, PelsaRoClinData PelsaRoClinData, [Optional] int CallType)
         {
             // The GetSettings result is not checked here. FileRecord calls GetSettings again and
             // decides on that result.
-            Utilities.Classes.Result<bool> EmisInit = GetSettings();
+            Result<bool> EmisInit = GetSettings();
             // The first argument to UpdateRecord is 1 here and 0 in CreateNewPt. It is passed as
             // it stands and is not interpreted in this file.
-            System.Xml.Linq.XElement FileRec = XMLFactory.UpdateRecord(1, PID, PelsaRoClinData, CallType);
+            XElement FileRec = XMLFactory.UpdateRecord(1, PID, PelsaRoClinData, CallType);
             if (XMLFactory.ClinDebug)
             {
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, $"DEBUG EMIS Interface Data Input - CreateFileSummary:" + Crypto.EncryptGlobal(FileRec.ToString()));
+                Log.Write(LogLevel.Error, $"DEBUG EMIS Interface Data Input - CreateFileSummary:" + Crypto.EncryptGlobal(FileRec.ToString()));
             }
             return FileRecord(PID, FileRec.ToString());
         }
         public Result<bool> CreateNewPt(string NHS, string PID, int targetSystolic = 0, int targetDiastolic = 0)
         {
-            Utilities.Classes.Result<bool> EmisInit = GetSettings();
+            Result<bool> EmisInit = GetSettings();
             // Targets of zero or less become empty strings, so the default arguments file no
             // target values. For example, 140 and 0 give TargetSBP "140" and TargetDBP "".
-            var PelsaRoClinData = new Utilities.Classes.PelsaRoClinData
+            var PelsaRoClinData = new PelsaRoClinData
             {
                 TargetSBP = targetSystolic > 0 ? targetSystolic.ToString() : string.Empty,
                 TargetDBP = targetDiastolic > 0 ? targetDiastolic.ToString() : string.Empty
             };
-            System.Xml.Linq.XElement FileRec = XMLFactory.UpdateRecord(0, PID, PelsaRoClinData, 0);
+            XElement FileRec = XMLFactory.UpdateRecord(0, PID, PelsaRoClinData, 0);
             if (XMLFactory.ClinDebug)
             {
-                Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, $"DEBUG EMIS Interface Data Input - CreateNewPt:" + Crypto.EncryptGlobal(FileRec.ToString()));
+                Log.Write(LogLevel.Error, $"DEBUG EMIS Interface Data Input - CreateNewPt:" + Crypto.EncryptGlobal(FileRec.ToString()));
             }
             return FileRecord(PID, FileRec.ToString());
         }
@@ -660,8 +653,8 @@ namespace PelsaRo.Emis
         public Result<bool> FileRecord(string PID, string ClientIntegrationRequest)
         {
             string Result;
-            string _sAppName = "PASS";
-            Utilities.Classes.Result<bool> EmisInit = GetSettings();
+            string appName = "PASS";
+            Result<bool> EmisInit = GetSettings();
             // These are initialised to null so that LogEmisError can receive them from the catch
             // block even when the call threw before setting them.
             object emisDataResult = null;
@@ -679,14 +672,14 @@ namespace PelsaRo.Emis
                 {
                     try
                     {
-                        emis.FileRecord((string)SessionID, _sAppName, PID, ClientIntegrationRequest, "", out emisDataResult, out responseCode);
+                        emis.FileRecord((string)SessionID, appName, PID, ClientIntegrationRequest, "", out emisDataResult, out responseCode);
                     }
-                    catch (System.Exception e)
+                    catch (Exception e)
                     {
                         Result = $"FileRecord Exception for PID:{PID} - " + e.Message;
                         LogEmisError("FileRecord", Result, ClientIntegrationRequest, responseCode, emisDataResult, e);
                         manager.Audit.Add(Code.CC_EBCS_CreateFileRecord_Failed, Result);
-                        return new Utilities.Classes.Result<bool> { Success = false, Data = false, ErrorMessage = Result, ResultCode = Code.CC_EBCS_CreateFileRecord_FailedExcp };
+                        return new Result<bool> { Success = false, Data = false, ErrorMessage = Result, ResultCode = Code.CC_EBCS_CreateFileRecord_FailedExcp };
                     }
                     // responseCode.ToString() throws if the call returned without setting a code.
                     // That exception is outside the try block above.
@@ -698,7 +691,7 @@ namespace PelsaRo.Emis
 
                         case "1":
                             manager.Audit.Add(Code.CC_EBCS_MR_Success, "FileRecord - Success - PID:" + PID);
-                            return new Utilities.Classes.Result<bool> { Success = true, Data = true, ResultCode = Code.CC_EBCS_CreateFileRecordSuccess };
+                            return new Result<bool> { Success = true, Data = true, ResultCode = Code.CC_EBCS_CreateFileRecordSuccess };
 
                         case "2":
                             Result = $"FileRecord Failed - Outcome 2 - Error: Access Denied " + ComValue(emisDataResult);
@@ -718,7 +711,7 @@ namespace PelsaRo.Emis
         Handle:
             manager.Audit.Add(Code.CC_EBCS_CreateFileRecord_Failed, Result);
             LogEmisError("FileRecord", Result, ClientIntegrationRequest, responseCode, emisDataResult);
-            return new Utilities.Classes.Result<bool> { Success = false, Data = false, ErrorMessage = Result, ResultCode = Code.CC_EBCS_CreateFileRecord_FailedExcp };
+            return new Result<bool> { Success = false, Data = false, ErrorMessage = Result, ResultCode = Code.CC_EBCS_CreateFileRecord_FailedExcp };
         }
         /// <summary>
         /// Builds one error line from the parts that are present. The stack trace and the payload
@@ -739,14 +732,14 @@ namespace PelsaRo.Emis
             {
                 detail += $" | Exception: {exception.Message}";
             }
-            PelsaRo.Utilities.Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, detail);
+            Log.Write(LogLevel.Error, detail);
             if (exception != null && exception.StackTrace != null)
             {
-                PelsaRo.Utilities.Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, exception.StackTrace);
+                Log.Write(LogLevel.Error, exception.StackTrace);
             }
             if (!string.IsNullOrWhiteSpace(payload))
             {
-                PelsaRo.Utilities.Log.Write(Microsoft.Extensions.Logging.LogLevel.Error, $"EMIS {operation} payload (encrypted): " + Crypto.EncryptGlobal(payload));
+                Log.Write(LogLevel.Error, $"EMIS {operation} payload (encrypted): " + Crypto.EncryptGlobal(payload));
             }
         }
         /// <summary>
@@ -755,10 +748,9 @@ namespace PelsaRo.Emis
         /// </summary>
         private XElement ErrorMessageXML(string ErrorMessageText)
         {
-            var Xmlok = new XElement("ClientIntegrationResponse", new XElement("Response",
+            return new XElement("ClientIntegrationResponse", new XElement("Response",
                          new XElement("ErrorMessage",
                              ErrorMessageText)));
-            return Xmlok;
         }
         /// <summary>
         /// Turns COM out values, including null, into strings. A null value becomes "", which falls

@@ -66,20 +66,20 @@ namespace PelsaRo.Emis
             {
                 return CreateMissingElementResult<List<SiteListClass>>("LocationTypeList", Audit.Code.NHS_Record_Requested);
             }
-            List<Classes.LocationType> LocationTypes = new List<Classes.LocationType>();
+            List<LocationType> LocationTypes = new List<LocationType>();
             foreach (XElement element in locationTypeList.Elements("LocationType"))
             {
-                LocationTypes.Add(new Classes.LocationType(element));
+                LocationTypes.Add(new LocationType(element));
             }
             XElement? locationList = resultElement.XPathSelectElement("//LocationList");
             if (locationList == null)
             {
                 return CreateMissingElementResult<List<SiteListClass>>("LocationList", Audit.Code.NHS_Record_Requested);
             }
-            List<Classes.Location> Locations = new List<Classes.Location>();
+            List<Location> Locations = new List<Location>();
             foreach (XElement element in locationList.Elements("Location"))
             {
-                Locations.Add(new Classes.Location(element));
+                Locations.Add(new Location(element));
                 SiteListClass siteListClass = new SiteListClass();
                 // A missing LocationTypeID or DBID gives an empty key, which matches only a
                 // location type whose RefID is also empty.
@@ -111,7 +111,7 @@ namespace PelsaRo.Emis
         {
             return new Result<ISite?>()
             {
-                Data = new Classes.Site(),
+                Data = new Site(),
                 Success = false
             };
         }
@@ -291,7 +291,7 @@ namespace PelsaRo.Emis
             }
 
             string text = string.Empty;
-            bool v = false;
+            bool found = false;
             // No ConsultationList means no iterations, which leads to one of the two "not found"
             // results below.
             foreach (XElement element in medicalRecord.Element("ConsultationList")?.Elements("Consultation") ?? Enumerable.Empty<XElement>())
@@ -301,7 +301,7 @@ namespace PelsaRo.Emis
                 // consultation belongs to the app. The marker may appear anywhere in that text.
                 if (!string.IsNullOrEmpty(DescriptiveText) && DescriptiveText.IndexOf("**PelsaRo**") != -1)
                 {
-                    string DescriptiveText2 = string.Empty;
+                    string consultationText = string.Empty;
                     // Each element adds its DisplayTerm line and then its text line, each with a
                     // leading space and a trailing newline. For example, "BP check" and "Target
                     // 140/90" give " BP check\n Target 140/90\n". Text lines that contain the
@@ -309,27 +309,27 @@ namespace PelsaRo.Emis
                     foreach (XElement element2 in element.Element("ElementList")?.Elements("ConsultationElement") ?? Enumerable.Empty<XElement>())
                     {
                         string DisplayTerm = element2.Element("Event")?.Element("DisplayTerm")?.Value ?? string.Empty;
-                        string DescriptiveText3 = element2.Element("Event")?.Element("DescriptiveText")?.Value ?? string.Empty;
+                        string elementText = element2.Element("Event")?.Element("DescriptiveText")?.Value ?? string.Empty;
                         if (!string.IsNullOrEmpty(DisplayTerm))
                         {
-                            DescriptiveText2 = DescriptiveText2 + " " + DisplayTerm + "\n";
+                            consultationText = consultationText + " " + DisplayTerm + "\n";
                         }
 
-                        if (!string.IsNullOrEmpty(DescriptiveText3) && DescriptiveText3.IndexOf("**PelsaRo**") == -1)
+                        if (!string.IsNullOrEmpty(elementText) && elementText.IndexOf("**PelsaRo**") == -1)
                         {
-                            DescriptiveText2 = DescriptiveText2 + " " + DescriptiveText3 + "\n";
+                            consultationText = consultationText + " " + elementText + "\n";
                         }
                     }
 
-                    v = true;
+                    found = true;
                     // This is overwritten on each match, so with several matching consultations
                     // the one that comes last in the list wins, not necessarily the newest by
                     // date.
-                    text = DescriptiveText2;
+                    text = consultationText;
                 }
             }
 
-            if (v)
+            if (found)
             {
                 return new Result<string?>()
                 {
@@ -615,15 +615,15 @@ namespace PelsaRo.Emis
 
             // The patient id comes back as an integer and is turned into text here. A successful
             // call therefore always yields a non-empty string.
-            string ReturnValue = response.Data.ToString();
+            string patientId = response.Data.ToString();
 
-            if (!string.IsNullOrEmpty(ReturnValue))
+            if (!string.IsNullOrEmpty(patientId))
             {
-                Audit.Add(Audit.Code.EMIS_Current_Patient_found, "Success:Emis.Interop.PatientAPI.GetCurrentPatient for EMIS User: " + XMLFactory.tbUsername + " and PatientID: " + ReturnValue);
+                Audit.Add(Audit.Code.EMIS_Current_Patient_found, "Success:Emis.Interop.PatientAPI.GetCurrentPatient for EMIS User: " + XMLFactory.tbUsername + " and PatientID: " + patientId);
                 return new Result<string>()
                 {
                     Success = true,
-                    Data = ReturnValue,
+                    Data = patientId,
                     ResultCode = Audit.Code.Success
                 };
             }
@@ -656,7 +656,7 @@ namespace PelsaRo.Emis
             {
                 string errorMessage = "GetMatchedPatient returned an empty response body from EMIS for MatchTerm: " + MatchTerm;
                 Audit.Add(Audit.Code.EMIS_GetMatchedPatient_Result_Invalid, errorMessage);
-                PelsaRo.Utilities.Log.Write(LogLevel.Error, errorMessage);
+                Log.Write(LogLevel.Error, errorMessage);
                 return new Result<List<Pt>?>()
                 {
                     Success = false,
@@ -676,7 +676,7 @@ namespace PelsaRo.Emis
             {
                 string errorMessage = "GetMatchedPatient returned invalid XML for MatchTerm: " + MatchTerm + ". " + ex.Message + ". XML preview: " + BuildXmlPreview(responseText);
                 Audit.Add(Audit.Code.EMIS_GetMatchedPatient_Result_Invalid, errorMessage);
-                PelsaRo.Utilities.Log.Write(LogLevel.Error, errorMessage);
+                Log.Write(LogLevel.Error, errorMessage);
                 return new Result<List<Pt>?>()
                 {
                     Success = false,
@@ -696,21 +696,19 @@ namespace PelsaRo.Emis
                 };
             }
 
-            string PNasText = responseText.ToString();
-
             // The namespace is stripped only now, so that the //PatientList XPath can match
             // unprefixed names.
-            string PNasText2 = PNasText.Replace("xmlns=\"http://www.e-mis.com/emisopen/MedicalRecord\"", "");
-            List<Pt> PTList = new List<Pt>();
+            string strippedXml = responseText.Replace("xmlns=\"http://www.e-mis.com/emisopen/MedicalRecord\"", "");
+            List<Pt> patients = new List<Pt>();
             try
             {
-                XElement results = XElement.Parse(PNasText2);
+                XElement results = XElement.Parse(strippedXml);
                 XElement resultsList = results.XPathSelectElement("//PatientList");
                 if (resultsList == null)
                 {
-                    string errorMessage = "GetMatchedPatient XML was valid but missing //PatientList for MatchTerm: " + MatchTerm + ". XML preview: " + BuildXmlPreview(PNasText2);
+                    string errorMessage = "GetMatchedPatient XML was valid but missing //PatientList for MatchTerm: " + MatchTerm + ". XML preview: " + BuildXmlPreview(strippedXml);
                     Audit.Add(Audit.Code.EMIS_GetMatchedPatient_Result_Invalid, errorMessage);
-                    PelsaRo.Utilities.Log.Write(LogLevel.Error, errorMessage);
+                    Log.Write(LogLevel.Error, errorMessage);
                     return new Result<List<Pt>?>()
                     {
                         Success = false,
@@ -722,14 +720,14 @@ namespace PelsaRo.Emis
                 // counts as success.
                 foreach (XElement element in resultsList.Elements("Patient"))
                 {
-                    PTList.Add(new PtUser(element));
+                    patients.Add(new PtUser(element));
                 }
             }
             catch (System.Xml.XmlException exception)
             {
-                string errorMessage = "Failed to parse patient list XML for MatchTerm: " + MatchTerm + ". " + exception.Message + ". XML preview: " + BuildXmlPreview(PNasText2);
+                string errorMessage = "Failed to parse patient list XML for MatchTerm: " + MatchTerm + ". " + exception.Message + ". XML preview: " + BuildXmlPreview(strippedXml);
                 Audit.Add(Audit.Code.EMIS_GetMatchedPatient_Result_Invalid, errorMessage);
-                PelsaRo.Utilities.Log.Write(LogLevel.Error, errorMessage);
+                Log.Write(LogLevel.Error, errorMessage);
                 return new Result<List<Pt>?>()
                 {
                     Success = false,
@@ -738,13 +736,13 @@ namespace PelsaRo.Emis
                 };
             }
 
-            if (!string.IsNullOrEmpty(PNasText))
+            if (!string.IsNullOrEmpty(responseText))
             {
                 Audit.Add(Audit.Code.EMIS_GetMatchedPatient_Found_Patient, "Success:Emis.Interop.PatientAPI.GetMatchedPatient for EMIS User: " + XMLFactory.tbUsername + " and MatchTerm: " + MatchTerm);
                 return new Result<List<Pt>?>()
                 {
                     Success = true,
-                    Data = PTList,
+                    Data = patients,
                     ResultCode = Audit.Code.EMIS_GetMatchedPatient_Found_Patient
                 };
             }
@@ -870,7 +868,7 @@ namespace PelsaRo.Emis
 
             XElement? successElement = GetChildElement(response, "Success");
             if (successElement != null &&
-                string.Equals(successElement.Value, "False", System.StringComparison.OrdinalIgnoreCase))
+                string.Equals(successElement.Value, "False", StringComparison.OrdinalIgnoreCase))
             {
                 // ErrorMessage is known to be absent at this point, so this failure carries a null
                 // message.
@@ -894,7 +892,7 @@ namespace PelsaRo.Emis
         {
             string errorMessage = "EMIS response did not contain the expected " + elementName + " element.";
             Audit.Add(resultCode, errorMessage);
-            PelsaRo.Utilities.Log.Write(LogLevel.Error, errorMessage);
+            Log.Write(LogLevel.Error, errorMessage);
             return new Result<T?>()
             {
                 Success = false,

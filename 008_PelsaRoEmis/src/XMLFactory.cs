@@ -167,7 +167,7 @@ namespace PelsaRo.Emis
         public static XElement UpdateRecord(int Type, string NHS, PelsaRoClinData PelsaRoClinData, int CallType = 0)
         {
             url = new Uri("http://" + tbWebServerAddress + "/ITK");
-            string root;
+            string templatePath;
             // An average counts only if both values parse as integers above zero; "0", blank or
             // non-numeric text means no average.
             bool hasAverage = int.TryParse(PelsaRoClinData.AvSBP, out int sbp) && sbp > 0 &&
@@ -190,24 +190,24 @@ namespace PelsaRo.Emis
             {
                 // Type 0 and any unknown type both use the problem template.
                 case 0:
-                    root = rootpath + "XML/FileRecord_ProblemRequest.xml";
+                    templatePath = rootpath + "XML/FileRecord_ProblemRequest.xml";
                     break;
                 case 1:
-                    root = rootpath + "XML/FileRecord_Summary.xml";
+                    templatePath = rootpath + "XML/FileRecord_Summary.xml";
                     break;
                 case 2:
-                    root = rootpath + "XML/FileRecord_Summary_noBP.xml";
+                    templatePath = rootpath + "XML/FileRecord_Summary_noBP.xml";
                     break;
                 case 3:
-                    root = rootpath + "XML/FileRecord_Summary_onlyBP.xml";
+                    templatePath = rootpath + "XML/FileRecord_Summary_onlyBP.xml";
                     break;
                 default:
-                    root = rootpath + "XML/FileRecord_ProblemRequest.xml";
+                    templatePath = rootpath + "XML/FileRecord_ProblemRequest.xml";
                     break;
             }
 
             string xml = "";
-            using (StreamReader streamReader = new StreamReader(new FileStream(root, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            using (StreamReader streamReader = new StreamReader(new FileStream(templatePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 xml = streamReader.ReadToEnd();
             }
@@ -230,10 +230,8 @@ namespace PelsaRo.Emis
             xml = xml.Replace("<!--EmisTestHarness:GUID9-->", Guid.NewGuid().ToString());
             xml = xml.Replace("<!--EmisTestHarness:GUID10-->", Guid.NewGuid().ToString());
             xml = xml.Replace("<!--EmisTestHarness:GUID11-->", Guid.NewGuid().ToString());
-            // Placeholder names look swapped against the values: UserID receives PersonGUID and
-            // UserGUID receives PersonRefID.
-            xml = xml.Replace("<!--EmisTestHarness:UserID-->", PersonGUID);
-            xml = xml.Replace("<!--EmisTestHarness:UserGUID-->", PersonRefID);
+            xml = xml.Replace("<!--EmisTestHarness:UserID-->", PersonRefID);
+            xml = xml.Replace("<!--EmisTestHarness:UserGUID-->", PersonGUID);
             xml = xml.Replace("<!--EmisTestHarness:LocationRefID-->", LocationRefID);
             xml = xml.Replace("<!--EmisTestHarness:LocationGUID-->", LocationGUID);
             // Names are free text, escaped like the BP values below.
@@ -291,10 +289,10 @@ namespace PelsaRo.Emis
                             new XElement(ns + "GUID", Guid.NewGuid().ToString()),
                             new XElement(ns + "AssignedDate", codedEvent.OccurredOn.ToString("dd/MM/yyyy")),
                             new XElement(ns + "AuthorID",
-                                new XElement(ns + "RefID", PersonGUID)),
+                                new XElement(ns + "RefID", PersonRefID)),
                             new XElement(ns + "OriginalAuthor",
                                 new XElement(ns + "User",
-                                    new XElement(ns + "RefID", PersonGUID))),
+                                    new XElement(ns + "RefID", PersonRefID))),
                             new XElement(ns + "DisplayTerm", codedEvent.Description),
                             addCommentText ? new XElement(ns + "DescriptiveText", commentText) : null,
                             CodeElement("Code"),

@@ -14,11 +14,11 @@ namespace PelsaRo.Emis.Classes
         /// <summary>
         /// Missing elements, or a null site, give empty strings rather than nulls.
         /// </summary>
-        public Location(XElement site)
+        public Location(XElement location)
         {
-            LocationName = site?.Element("LocationName")?.Value ?? string.Empty;
-            LocationRefID = site?.Element("RefID")?.Value ?? string.Empty;
-            LocationGUID = site?.Element("GUID")?.Value ?? string.Empty;
+            LocationName = location?.Element("LocationName")?.Value ?? string.Empty;
+            LocationRefID = location?.Element("RefID")?.Value ?? string.Empty;
+            LocationGUID = location?.Element("GUID")?.Value ?? string.Empty;
         }
     }
 }

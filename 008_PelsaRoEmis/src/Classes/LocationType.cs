@@ -15,11 +15,11 @@ namespace PelsaRo.Emis.Classes
         /// Reads the Description element, not a LocationName, for the type's text; anything missing
         /// becomes an empty string.
         /// </summary>
-        public LocationType(XElement site)
+        public LocationType(XElement locationType)
         {
-            LocationTypeDescription = site?.Element("Description")?.Value ?? string.Empty;
-            LocationTypeRefID = site?.Element("RefID")?.Value ?? string.Empty;
-            LocationTypeGUID = site?.Element("GUID")?.Value ?? string.Empty;
+            LocationTypeDescription = locationType?.Element("Description")?.Value ?? string.Empty;
+            LocationTypeRefID = locationType?.Element("RefID")?.Value ?? string.Empty;
+            LocationTypeGUID = locationType?.Element("GUID")?.Value ?? string.Empty;
         }
     }
 }
