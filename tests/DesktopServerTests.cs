@@ -71,14 +71,14 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
     public async Task Unauthorised_RefreshesFirst_ThenSignsInWhenTheRefreshFails()
     {
         NotificationIcon.OptBPT = "expired";
-        Assert.True((await Api("api/clinician/getdetails", APIType.APIGET, "{}")).Success);
+        Assert.True((await Api("api/clinician/getdetails", APIType.GetData, "{}")).Success);
         Assert.NotEqual("expired", NotificationIcon.OptBPT);
 
         var opened = PelsaRoServerStandIn.OpenedCount;
         NotificationIcon.OptBPT = "expired";
         NotificationIcon.OptBPR = "revoked";
         Assert.False((await WebAPI.Refresh()).Success);
-        Assert.True((await Api("api/clinician/getdetails", APIType.APIGET, "{}")).Success);
+        Assert.True((await Api("api/clinician/getdetails", APIType.GetData, "{}")).Success);
         Assert.Contains("/connect/authorize", PelsaRoServerStandIn.WaitForOpenedUrl("/connect/authorize", opened));
     }
 
@@ -89,13 +89,13 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         Assert.True(demographics.Success);
         Assert.True(Settings.Current.HasMultiplePractices);
         Assert.Equal(("prac-1", "Y01234", "Moss"), (Settings.Current.CurrentPractice.Id, Settings.Current.CurrentPractice.OdsCode, Settings.Current.CurrentClinicianSurname));
-        Assert.Equal("Y01234", JObject.Parse((await Api("api/clinician/getdetails", APIType.APIGET, "{}")).Data)["odsCode"]);
-        Assert.Equal(2, (int)JObject.Parse((await Api("api/clinician/notifications/count", APIType.Read, "")).Data)["unreadCount"]!);
+        Assert.Equal("Y01234", JObject.Parse((await Api("api/clinician/getdetails", APIType.GetData, "{}")).Data)["odsCode"]);
+        Assert.Equal(2, (int)JObject.Parse((await Api("api/clinician/notifications/count", APIType.NotifyCount, "")).Data)["unreadCount"]!);
 
         var other = demographics.Data.FindPractice("prac-2")!;
         Settings.Current.SetCurrentPractice(other.Id, other.Name, other.OdsCode, other.DefaultTargetSystolic, other.DefaultTargetDiastolic, other.TargetBpOverAge, other.OverAgeTargetSystolic, other.OverAgeTargetDiastolic);
         await Settings.Current.GetCurrentPracticeOdsCodeEncAsync();
-        Assert.Equal("B86001", JObject.Parse((await Api("api/clinician/getdetails", APIType.APIGET, "{}")).Data)["odsCode"]);
+        Assert.Equal("B86001", JObject.Parse((await Api("api/clinician/getdetails", APIType.GetData, "{}")).Data)["odsCode"]);
         Assert.Equal(12, Settings.Current.ODSCodeEnc.Length);
         Assert.Equal(140, Settings.Current.GetPracticeTargetBP().Systolic);
 
@@ -153,14 +153,14 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
             Assert.Equal(["Riverside Medical Practice (Y01234)", "Hillside Surgery (B86001)"], practices);
             Assert.Equal("Hillside Surgery", label);
             Assert.Equal("prac-2", Settings.Load().CurrentPractice.Id);
-            Assert.Equal("B86001", JObject.Parse(Api("api/clinician/getdetails", APIType.APIGET, "{}").Result.Data)["odsCode"]);
+            Assert.Equal("B86001", JObject.Parse(Api("api/clinician/getdetails", APIType.GetData, "{}").Result.Data)["odsCode"]);
 
             // Back to the first practice from Settings' practice list; the site ID follows it.
             var (form, settingsUi) = DesktopClinicalTests.OpenWindow<SettingsUI>(() => new SettingsUI().Show(), _ => { });
             form.BeginInvoke(new Action(() => DesktopClinicalTests.Field<System.Windows.Forms.ComboBox>(form, "ComboCurrentPractice").SelectedIndex = 0));
             for (int i = 0; i < 200 && (Settings.Current.CurrentPractice.Id != "prac-1" || Settings.Current.ODSCodeEnc == ""); i++) Thread.Sleep(50);
             Assert.Equal(("prac-1", "Y01234"), (Settings.Load().CurrentPractice.Id, Settings.Load().User.Username));
-            Assert.Equal("Y01234", JObject.Parse(Api("api/clinician/getdetails", APIType.APIGET, "{}").Result.Data)["odsCode"]);
+            Assert.Equal("Y01234", JObject.Parse(Api("api/clinician/getdetails", APIType.GetData, "{}").Result.Data)["odsCode"]);
             form.BeginInvoke(new Action(form.Dispose));
             Assert.True(settingsUi.Join(10000));
         }
@@ -263,16 +263,16 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
     [Fact]
     public async Task NewPatient_IsFoundBySearch_AndAddRxDraftIsStored()
     {
-        var created = await Api("api/clinician/patient/create", APIType.POST, new PelsaRo.Utilities.Classes.PelsaRoNewPt
+        var created = await Api("api/clinician/patient/create", APIType.PostData, new PelsaRo.Utilities.Classes.PelsaRoNewPt
         {
             firstName = "Nia", lastName = "Hart", nhsNumber = "9999999999", clinicalSystemId = "CS-9", practiceId = "prac-1", platform = "Desktop", targetSystolic = 135, targetDiastolic = 85
         });
         var id = (string)JObject.Parse(created.Data)["id"]!;
         var found = await NotificationIcon.GetPelsaRoCorePtID("9999999999", "Hart");
         Assert.Equal(id, found.Data);
-        Assert.Equal("A patient with this NHS number is already registered.", (string)JObject.Parse((await Api("api/clinician/patient/create", APIType.POST, new { nhsNumber = "9999999999" })).Data)["error"]!);
+        Assert.Equal("A patient with this NHS number is already registered.", (string)JObject.Parse((await Api("api/clinician/patient/create", APIType.PostData, new { nhsNumber = "9999999999" })).Data)["error"]!);
 
-        var drafts = await Api("api/clinician/patient/medication/import-drafts", APIType.POST, new { patientId = id, source = "Desktop Clinical System", medications = Array.Empty<object>() });
+        var drafts = await Api("api/clinician/patient/medication/import-drafts", APIType.PostData, new { patientId = id, source = "Desktop Clinical System", medications = Array.Empty<object>() });
         Assert.StartsWith("d-", (string)JObject.Parse(drafts.Data).SelectToken("data.importDraftId")!);
         Assert.True((await WebAPI.RefreshMedicationCatalogCache(new Progress<int>())).Success);
         Assert.True(MedicationCatalogCache.IsCatalogCurrent("{\"version\":\"2024.05\"}"));

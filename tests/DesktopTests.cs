@@ -144,15 +144,9 @@ public class DesktopWebApiTests
         Settings.Current.SetCurrentPractice("practice-7", "Oak", "B1", null, null, null, null, null);
         var cases = new (APIType Type, object Data, string Method, string Path)[]
         {
-            (APIType.POST, new { a = 1 }, "POST", "/api/x"),
-            (APIType.APIPOST, new { a = 1 }, "POST", "/api/x"),
             (APIType.PostData, new { a = 1 }, "POST", "/api/x"),
-            (APIType.GET, "?patientId=5", "GET", "/api/x?patientId=5"),
             (APIType.GetWithParameter, "?patientId=5", "GET", "/api/x?patientId=5"),
-            (APIType.Get, "", "GET", "/api/x"),
-            (APIType.APIGET, "{}", "GET", "/api/x"),
             (APIType.GetData, "{}", "GET", "/api/x"),
-            (APIType.Read, "", "GET", "/api/x"),
             (APIType.NotifyCount, "", "GET", "/api/x"),
         };
         foreach (var c in cases)
@@ -170,7 +164,7 @@ public class DesktopWebApiTests
     public async Task UnauthorisedNotificationCount_StopsWithoutSignIn_AndServerErrorsComeBack()
     {
         PelsaRo.Utilities.Classes.Result<string> result = null!;
-        await Serve(HttpStatusCode.Unauthorized, async () => result = await WebAPI.TryAPI("api/clinician/notifications/count", APIType.Read, "", new Progress<int>()));
+        await Serve(HttpStatusCode.Unauthorized, async () => result = await WebAPI.TryAPI("api/clinician/notifications/count", APIType.NotifyCount, "", new Progress<int>()));
         Assert.False(result.Success);
         Assert.Equal(PelsaRo.Utilities.Audit.Code.Unauthorized, result.ResultCode);
 

@@ -12,13 +12,6 @@ namespace PelsaRo.Utilities
         PostData,
         GetWithParameter,
         GetData,
-        NotifyCount,
-        // The names callers use for the same kinds of request.
-        POST = PostData,
-        APIPOST = PostData,
-        GET = GetWithParameter,
-        Get = GetData,
-        APIGET = GetData,
-        Read = NotifyCount
+        NotifyCount
     }
 }

@@ -40,8 +40,8 @@ namespace PelsaRo.Utilities
 			if( string.IsNullOrWhiteSpace(s) )
 				return "";
 			string t = RemoveDiacritics(s.Trim().ToUpperInvariant());
-			t = System.Text.RegularExpressions.Regex.Replace(t, @"\s+", " ");
-			t = System.Text.RegularExpressions.Regex.Replace(t, @"[^\p{L}\p{N}\s\-']", "");
+			t = Regex.Replace(t, @"\s+", " ");
+			t = Regex.Replace(t, @"[^\p{L}\p{N}\s\-']", "");
 			return t;
 		}
 

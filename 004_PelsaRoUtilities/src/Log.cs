@@ -10,7 +10,7 @@ namespace PelsaRo.Utilities
 			public Exception Exception { get; set; }
 		}
 
-		public static Microsoft.Extensions.Logging.ILogger? Logger { get; set; }
+		public static ILogger? Logger { get; set; }
 
 		public static event EventHandler OnLogException;
 
@@ -32,7 +32,7 @@ namespace PelsaRo.Utilities
 		/// The compiler fills in the caller details, so callers pass only the level and message.
 		/// </summary>
 		public static void Write(
-			Microsoft.Extensions.Logging.LogLevel logLevel,
+			LogLevel logLevel,
 			string message,
 			[CallerLineNumber] int lineNumber = 0,
 			[CallerMemberName] string? callerFunction = null,
@@ -45,7 +45,7 @@ namespace PelsaRo.Utilities
 				if(Logger == null) { return; }
 				// Source location is added whenever Trace is enabled, whatever the level of this
 				// message.
-				if(Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Trace))
+				if(Logger.IsEnabled(LogLevel.Trace))
 				{
 					Logger.Log(logLevel, message + "\r\t[Line: " + lineNumber + "   File: " + callerFile + "   Function: " + callerFunction + "]");
 				}

@@ -13,7 +13,7 @@ namespace PelsaRo.Desktop
         {
             try
             {
-                var result = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/ClinicalFilingAttempt", PelsaRo.Utilities.APIType.POST, payload, new Progress<int>()));
+                var result = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/ClinicalFilingAttempt", PelsaRo.Utilities.APIType.PostData, payload, new Progress<int>()));
                 if (!result.Success) return new Result<JObject> { Success = false, ErrorMessage = result.ErrorMessage ?? "Unable to update filing history in Core." };
 
                 var json = JObject.Parse(result.Data ?? "{}");

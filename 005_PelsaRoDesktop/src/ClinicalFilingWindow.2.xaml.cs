@@ -361,7 +361,7 @@ namespace PelsaRo.Desktop
             }
 
             var progress = new Progress<int>();
-            var coreResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/SetDetails", APIType.POST, candidate.ToCoreDetailsPayload(), progress));
+            var coreResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/SetDetails", APIType.PostData, candidate.ToCoreDetailsPayload(), progress));
             if (!coreResult.Success)
             {
                 return new Result<string> { Success = false, ErrorMessage = coreResult.ErrorMessage ?? "Failed to save matched details to PelsaRo Core.", ResultCode = coreResult.ResultCode, StatusCode = coreResult.StatusCode };

@@ -21,19 +21,19 @@ namespace PelsaRo.Desktop
             var progress = new Progress<int>();
             string patientQuery = "?patientId=" + Uri.EscapeDataString(patientId);
 
-            var medicationResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/medication/List", APIType.GET, patientQuery, progress));
+            var medicationResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/medication/List", APIType.GetWithParameter, patientQuery, progress));
             if (!medicationResult.Success)
                 return new Result<PelsaRoClinData> { Success = false, ErrorMessage = medicationResult.ErrorMessage, ResultCode = medicationResult.ResultCode, StatusCode = medicationResult.StatusCode };
 
-            var targetResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/reading/Target", APIType.GET, patientQuery, progress));
+            var targetResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/reading/Target", APIType.GetWithParameter, patientQuery, progress));
             if (!targetResult.Success)
                 return new Result<PelsaRoClinData> { Success = false, ErrorMessage = targetResult.ErrorMessage, ResultCode = targetResult.ResultCode, StatusCode = targetResult.StatusCode };
 
-            var averageResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/reading/Average", APIType.GET, patientQuery, progress));
+            var averageResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/reading/Average", APIType.GetWithParameter, patientQuery, progress));
             if (!averageResult.Success)
                 return new Result<PelsaRoClinData> { Success = false, ErrorMessage = averageResult.ErrorMessage, ResultCode = averageResult.ResultCode, StatusCode = averageResult.StatusCode };
 
-            var lastResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/reading/Last", APIType.GET, patientQuery, progress));
+            var lastResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/reading/Last", APIType.GetWithParameter, patientQuery, progress));
             if (!lastResult.Success)
                 return new Result<PelsaRoClinData> { Success = false, ErrorMessage = lastResult.ErrorMessage, ResultCode = lastResult.ResultCode, StatusCode = lastResult.StatusCode };
 

@@ -111,7 +111,7 @@ namespace PelsaRo.Desktop
                 if (string.IsNullOrWhiteSpace(odsCodeEnc))
                 {
                     var progress = new Progress<int>();
-                    var clinicianResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/getdetails", APIType.APIGET, "{}", progress));
+                    var clinicianResult = await Task.Run(() => WebAPI.TryAPI("api/clinician/getdetails", APIType.GetData, "{}", progress));
                     if (!clinicianResult.Success || string.IsNullOrWhiteSpace(clinicianResult.Data))
                     {
                         Splash.CloseForm();
@@ -130,7 +130,7 @@ namespace PelsaRo.Desktop
                     {
                         otptqua = odsCode
                     };
-                    var encryptionResult = await Task.Run(() => WebAPI.TryAPI("api/practice/patient/EncryptUniqueCode", APIType.APIPOST, payload, progress));
+                    var encryptionResult = await Task.Run(() => WebAPI.TryAPI("api/practice/patient/EncryptUniqueCode", APIType.PostData, payload, progress));
                     if (!encryptionResult.Success || string.IsNullOrWhiteSpace(encryptionResult.Data))
                     {
                         Splash.CloseForm();

@@ -480,7 +480,7 @@ namespace PelsaRo.Desktop
 
                     Result<string> result = await WebAPI.TryAPI(
                         "api/clinician/notifications/count" + practiceIdQuery,
-                        APIType.Read,
+                        APIType.NotifyCount,
                         body: "",
                         progress).ConfigureAwait(false);
 

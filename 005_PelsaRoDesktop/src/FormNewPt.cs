@@ -621,7 +621,7 @@ namespace PelsaRo.Desktop
 
                     // The outcome is read from WebAPI.API_Success and WebAPI_Data rather than from
                     // conResponse.
-                    var conResponse = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/create", APIType.POST, newPatient, progress));
+                    var conResponse = await Task.Run(() => WebAPI.TryAPI("api/clinician/patient/create", APIType.PostData, newPatient, progress));
 
                     // Cancel is re-enabled as soon as the request returns, whatever the outcome.
                     buttonCancel.Enabled = true;
@@ -873,7 +873,7 @@ namespace PelsaRo.Desktop
 
                 var importResult = await WebAPI.TryAPI(
                     "api/clinician/patient/medication/import-drafts",
-                    APIType.POST,
+                    APIType.PostData,
                     importCommand,
                     progress);
 

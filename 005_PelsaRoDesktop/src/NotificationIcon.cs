@@ -832,7 +832,7 @@ namespace PelsaRo.Desktop
                 {
                     result = await WebAPI.TryAPI(
                         "api/clinician/patient/searchpatient",
-                        Utilities.APIType.GET,
+                        Utilities.APIType.GetWithParameter,
                         "?patientId=" + PID_BrowserExt,
                         progress);
                 }
@@ -840,7 +840,7 @@ namespace PelsaRo.Desktop
                 {
                     result = await WebAPI.TryAPI(
                         "api/clinician/patient/searchpatient",
-                        Utilities.APIType.GET,
+                        Utilities.APIType.GetWithParameter,
                         "?surname=" + Uri.EscapeDataString(PtLastName ?? string.Empty),
                         progress);
                 }

@@ -218,7 +218,7 @@ namespace PelsaRo.Desktop
 
             try
             {
-                var result = await Task.Run(() => WebAPI.TryAPI("api/practice/patient/EncryptUniqueCode", APIType.APIPOST,
+                var result = await Task.Run(() => WebAPI.TryAPI("api/practice/patient/EncryptUniqueCode", APIType.PostData,
                     new { otptqua = CurrentPractice.OdsCode }, new Progress<int>()));
                 if (result.Success && !string.IsNullOrWhiteSpace(result.Data))
                 {

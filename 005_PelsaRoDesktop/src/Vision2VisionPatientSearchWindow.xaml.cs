@@ -46,7 +46,7 @@ public partial class ClinicalFilingWindow : Window, INotifyPropertyChanged
         if (_currentMode == ClinicalFilingViewMode.Lifestyle)
         {
             string path = "api/clinician/patient/LifestyleFilingQueue?pendingOnly=true" + practiceQuerySuffix;
-            Result<string> lifestyleResult = await Task.Run(() => WebAPI.TryAPI(path, APIType.Get, string.Empty, progress));
+            Result<string> lifestyleResult = await Task.Run(() => WebAPI.TryAPI(path, APIType.GetData, string.Empty, progress));
             if (!lifestyleResult.Success)
             {
                 return new Result<ClinicalFilingCandidateViewModel[]>
@@ -79,7 +79,7 @@ public partial class ClinicalFilingWindow : Window, INotifyPropertyChanged
         while (fetchedCount < totalCount)
         {
             string apiPath = GetApiPathForCurrentMode(practiceQuerySuffix, page);
-            Result<string> pageResult = await Task.Run(() => WebAPI.TryAPI(apiPath, APIType.Get, string.Empty, progress));
+            Result<string> pageResult = await Task.Run(() => WebAPI.TryAPI(apiPath, APIType.GetData, string.Empty, progress));
             if (!pageResult.Success)
             {
                 return new Result<ClinicalFilingCandidateViewModel[]>
@@ -141,7 +141,7 @@ public partial class ClinicalFilingWindow : Window, INotifyPropertyChanged
         try
         {
             var progress = new Progress<int>();
-            Result<string> result = await Task.Run(() => WebAPI.TryAPI(GetNotesApiPath(candidate.PatientId), APIType.Get, string.Empty, progress));
+            Result<string> result = await Task.Run(() => WebAPI.TryAPI(GetNotesApiPath(candidate.PatientId), APIType.GetData, string.Empty, progress));
             if (!result.Success)
             {
                 candidate.FailNotePreviewLoad("Unable to load notes: " + (result.ErrorMessage ?? "Unknown error") + "\n\nLeft-click to open Notes or right-click to add a note.");

@@ -24,7 +24,7 @@ namespace PelsaRo.Utilities.Security
 				// DES takes an 8-byte key, built from the first 8 characters of the ID. An ID
 				// shorter than 8 characters, including an empty one when no processor is found,
 				// throws and ends in the catch.
-				byKey = System.Text.Encoding.UTF8.GetBytes(cpudata.Substring(0, 8));
+				byKey = Encoding.UTF8.GetBytes(cpudata.Substring(0, 8));
 				using(DES des = DES.Create())
 				{
 					byte[] inputByteArray = Encoding.UTF8.GetBytes(strText);
@@ -57,7 +57,7 @@ namespace PelsaRo.Utilities.Security
 			byte[] IV = { 0x12, 0x34, 0x56, 0x78, 0x90, 0xAB, 0xCD, 0xEF };
 			try
 			{
-				byKey = System.Text.Encoding.UTF8.GetBytes(cpudata.Substring(0, 8));
+				byKey = Encoding.UTF8.GetBytes(cpudata.Substring(0, 8));
 				using(DES des = DES.Create())
 				{
 					byte[] inputByteArray = Encoding.UTF8.GetBytes(strText);
@@ -85,17 +85,15 @@ namespace PelsaRo.Utilities.Security
 			byte[] IV = { 0x12, 0x34, 0x56, 0x78, 0x90, 0xAB, 0xCD, 0xEF };
 			try
 			{
-				byKey = System.Text.Encoding.UTF8.GetBytes(cpudata.Substring(0, 8));
+				byKey = Encoding.UTF8.GetBytes(cpudata.Substring(0, 8));
 				using(DES des = DES.Create())
 				{
-					byte[] inputByteArray;
-
-					inputByteArray = Convert.FromBase64String(strText);
+					byte[] inputByteArray = Convert.FromBase64String(strText);
 					MemoryStream ms = new MemoryStream();
 					CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(byKey, IV), CryptoStreamMode.Write);
 					cs.Write(inputByteArray, 0, inputByteArray.Length);
 					cs.FlushFinalBlock();
-					return System.Text.Encoding.UTF8.GetString(ms.ToArray());
+					return Encoding.UTF8.GetString(ms.ToArray());
 				}
 			}
 			catch(Exception x)
