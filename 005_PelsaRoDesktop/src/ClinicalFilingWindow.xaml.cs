@@ -466,12 +466,12 @@ namespace PelsaRo.Desktop
             var queryParts = new List<string>();
 
             // Server-side filters used by breach and blood queues.
-            if (_rxVisualFilter is not (RxVisualFilter.All or RxVisualFilter.None))
+            if (_rxVisualFilter != RxVisualFilter.All)
             {
                 queryParts.Add("rxFilter=" + Uri.EscapeDataString(_rxVisualFilter.ToString().ToLowerInvariant()));
             }
 
-            if (_currentMode == ClinicalFilingViewMode.AboveTarget && _clinicalFilingVisualFilter != ClinicalFilingVisualFilter.All)
+            if (_currentMode == ClinicalFilingViewMode.AboveTarget && _clinicalFilingVisualFilter != ClinicalFilingVisualFilter.Off)
             {
                 var clinicalFilingValue = _clinicalFilingVisualFilter == ClinicalFilingVisualFilter.NeedsFiling
                     ? "needs-filing"
@@ -677,7 +677,7 @@ namespace PelsaRo.Desktop
                                     // The payload hash is sent with the completion call so Core
                                     // can tie the completion to the data that was actually filed.
                                     var payload = (patientId: candidate.PatientId, payloadHash: candidate.ClinicalFilingPayloadHash);
-                                    var coreResult = await Task.Run(async () => await Manager.filingcomplete(NotificationIcon.Core, payload, progress, 3));
+                                    var coreResult = await Task.Run(async () => await Manager.FilingComplete(NotificationIcon.Core, payload, progress, 3));
                                     if (coreResult.Success)
                                     {
                                         candidate.Status = ClinicalFilingStatus.Success;

@@ -30,10 +30,7 @@ public partial class ClinicalFilingWindow : Window, INotifyPropertyChanged
         Pink,
         Orange,
         Purple,
-        White,
-        // No badge, which is also "no filter".
-        None = All,
-        Off = All
+        White
     }
 
     private async Task<Result<ClinicalFilingCandidateViewModel[]>> LoadFilingCandidatesAsync()

@@ -24,9 +24,8 @@ namespace PelsaRo.Desktop
             Off = 0,
             NeedsFiling = 1,
             FilingCurrent = 2,
-            // The other names callers use for "no filter".
-            All = Off,
-            None = Off
+            // The filter buttons' Tag for "no filter".
+            All = Off
         }
 
         /// <summary>
@@ -37,7 +36,7 @@ namespace PelsaRo.Desktop
         {
             if (_currentMode != ClinicalFilingViewMode.AboveTarget)
             {
-                return _rxVisualFilter == RxVisualFilter.Off || GetDisplayedRxFilter(candidate) == _rxVisualFilter;
+                return _rxVisualFilter == RxVisualFilter.All || GetDisplayedRxFilter(candidate) == _rxVisualFilter;
             }
 
             var clinicalMatches = _clinicalFilingVisualFilter switch
@@ -53,7 +52,7 @@ namespace PelsaRo.Desktop
                 return false;
             }
 
-            return _rxVisualFilter == RxVisualFilter.Off || GetDisplayedRxFilter(candidate) == _rxVisualFilter;
+            return _rxVisualFilter == RxVisualFilter.All || GetDisplayedRxFilter(candidate) == _rxVisualFilter;
         }
 
         /// <summary>
@@ -83,7 +82,7 @@ namespace PelsaRo.Desktop
                 return RxVisualFilter.White;
             }
 
-            return RxVisualFilter.None;
+            return RxVisualFilter.All;
         }
 
         private void AnnounceFilterResult()
@@ -92,7 +91,7 @@ namespace PelsaRo.Desktop
             // counts only in AboveTarget mode, while the Rx filter counts in every mode.
             bool filterIsActive =
                 (_currentMode == ClinicalFilingViewMode.AboveTarget && _clinicalFilingVisualFilter != ClinicalFilingVisualFilter.Off) ||
-                _rxVisualFilter != RxVisualFilter.Off;
+                _rxVisualFilter != RxVisualFilter.All;
 
             StatusText.Text = filterIsActive
                 ? $"Showing {DisplayedCandidates.Count} of {Candidates.Count} patient(s). Hidden patients have been unselected."
@@ -507,7 +506,7 @@ namespace PelsaRo.Desktop
             // Flag changes re-filter only while an Rx filter is on, because they can change the
             // row's displayed colour.
             bool rxFilterPropertyChanged =
-                _rxVisualFilter != RxVisualFilter.Off &&
+                _rxVisualFilter != RxVisualFilter.All &&
                 e.PropertyName is nameof(ClinicalFilingCandidateViewModel.PatientDoesNotHaveCorrectMedication)
                                 or nameof(ClinicalFilingCandidateViewModel.HasUnfiledMedicationChange)
                                 or nameof(ClinicalFilingCandidateViewModel.HasTitratingMedication)
@@ -776,7 +775,7 @@ namespace PelsaRo.Desktop
             // "No filter" has several names (All, None, Off) and ToString may give any of them; its
             // palette button is tagged All.
             HighlightPaletteChoice(RxFilterOptionsPanel, _rxVisualFilter == RxVisualFilter.All ? "All" : _rxVisualFilter.ToString());
-            HighlightPaletteChoice(ClinicalFilingFilterOptionsPanel, _clinicalFilingVisualFilter == ClinicalFilingVisualFilter.All ? "All" : _clinicalFilingVisualFilter.ToString());
+            HighlightPaletteChoice(ClinicalFilingFilterOptionsPanel, _clinicalFilingVisualFilter == ClinicalFilingVisualFilter.Off ? "All" : _clinicalFilingVisualFilter.ToString());
         }
     }
 }

@@ -87,7 +87,7 @@ public partial class ClinicalFilingWindow : Window, INotifyPropertyChanged
 
     private void UpdateRxFilterVisual()
     {
-        bool filtered = _rxVisualFilter != RxVisualFilter.None;
+        bool filtered = _rxVisualFilter != RxVisualFilter.All;
         // The funnel icon and the coloured badge are mutually exclusive, so exactly one is visible
         // in the header.
         RxFilterHeaderFunnel.Visibility = filtered ? Visibility.Collapsed : Visibility.Visible;
@@ -120,7 +120,7 @@ public partial class ClinicalFilingWindow : Window, INotifyPropertyChanged
 
     private void UpdateClinicalFilingFilterVisual()
     {
-        bool filtered = _clinicalFilingVisualFilter != ClinicalFilingVisualFilter.None;
+        bool filtered = _clinicalFilingVisualFilter != ClinicalFilingVisualFilter.Off;
         ClinicalFilingFilterHeaderFunnel.Visibility = filtered ? Visibility.Collapsed : Visibility.Visible;
         ClinicalFilingFilterHeaderBadge.Visibility = filtered ? Visibility.Visible : Visibility.Collapsed;
         if (!filtered)

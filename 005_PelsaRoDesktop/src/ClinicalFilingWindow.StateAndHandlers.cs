@@ -31,7 +31,7 @@ namespace PelsaRo.Desktop
         private bool _updatingPracticeSelection;
         private ClinicalFilingViewMode _currentMode = ClinicalFilingViewMode.AboveTarget;
         private ClinicalFilingVisualFilter _clinicalFilingVisualFilter = ClinicalFilingVisualFilter.Off;
-        private RxVisualFilter _rxVisualFilter = RxVisualFilter.Off;
+        private RxVisualFilter _rxVisualFilter = RxVisualFilter.All;
         private string _selectedReasonFilter = AllReasonFilterValue;
         private Dictionary<string, int> _reasonFilterCounts = new(StringComparer.OrdinalIgnoreCase);
         private int _lastNavigationEventTimestamp;
@@ -402,7 +402,7 @@ namespace PelsaRo.Desktop
         /// </summary>
         private static class Manager
         {
-            public static async Task<Result<JObject>> filingcomplete(string core, (string patientId, string payloadHash) payload, IProgress<int> progress, int callType)
+            public static async Task<Result<JObject>> FilingComplete(string core, (string patientId, string payloadHash) payload, IProgress<int> progress, int callType)
             {
                 if (string.IsNullOrWhiteSpace(core))
                 {
