@@ -18,7 +18,7 @@ namespace PelsaRo.Desktop
             // Docs: https://docs.microsoft.com/en-us/dotnet/api/system.security.cryptography.des.createencryptor
             //       https://docs.microsoft.com/en-us/dotnet/api/system.security.cryptography.cryptostream
             var key = new byte[20];
-            var vi = new byte[] { 0x12, 0x34, 0x56, 0x78, 0x90, 0xAB, 0xCD, 0xEF };
+            var iv = new byte[] { 0x12, 0x34, 0x56, 0x78, 0x90, 0xAB, 0xCD, 0xEF };
 
             try
             {
@@ -27,7 +27,7 @@ namespace PelsaRo.Desktop
                 {
                     var rawData = Encoding.UTF8.GetBytes(strText);
                     var memoryStream = new System.IO.MemoryStream();
-                    var cryptoStream = new CryptoStream(memoryStream, des.CreateEncryptor(key, vi), CryptoStreamMode.Write);
+                    var cryptoStream = new CryptoStream(memoryStream, des.CreateEncryptor(key, iv), CryptoStreamMode.Write);
                     cryptoStream.Write(rawData, 0, rawData.Length);
                     cryptoStream.FlushFinalBlock();
 
@@ -52,7 +52,7 @@ namespace PelsaRo.Desktop
         {
             var prcsrId = "KEY_HERE";
             var key = new byte[20];
-            var vi = new byte[] { 0x12, 0x34, 0x56, 0x78, 0x90, 0xAB, 0xCD, 0xEF };
+            var iv = new byte[] { 0x12, 0x34, 0x56, 0x78, 0x90, 0xAB, 0xCD, 0xEF };
             try
             {
                 key = Encoding.UTF8.GetBytes(prcsrId.Substring(0, 8));
@@ -60,7 +60,7 @@ namespace PelsaRo.Desktop
                 {
                     var rawData = Encoding.UTF8.GetBytes(strText);
                     var memoryStream = new System.IO.MemoryStream();
-                    var cryptoStream = new CryptoStream(memoryStream, des.CreateEncryptor(key, vi), CryptoStreamMode.Write);
+                    var cryptoStream = new CryptoStream(memoryStream, des.CreateEncryptor(key, iv), CryptoStreamMode.Write);
                     cryptoStream.Write(rawData, 0, rawData.Length);
                     cryptoStream.FlushFinalBlock();
 
@@ -103,8 +103,7 @@ namespace PelsaRo.Desktop
                     cryptoStream.Write(inputByteArray, 0, inputByteArray.Length);
                     cryptoStream.FlushFinalBlock();
 
-                    var encoding = Encoding.UTF8;
-                    return encoding.GetString(memoryStream.ToArray());
+                    return Encoding.UTF8.GetString(memoryStream.ToArray());
                 }
             }
             catch (System.Exception ex)

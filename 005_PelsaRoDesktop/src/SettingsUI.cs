@@ -52,10 +52,10 @@ public class SettingsUI : Form
     RadioButton _radioUsePersonalTarget;
     Label _labelSyncedPreferencesStatus;
     bool forceConnectionStart = false;
-    private const string FileName = "ActiveUsers.json";
+    private const string ActiveUsersFileName = "ActiveUsers.json";
     private const string SitesFileName = "Sites.json";
-    private string ActiveUsersFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelsaRo", "ActiveUsers.json");
-    private string SitesFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelsaRo", "Sites.json");
+    private string ActiveUsersFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelsaRo", ActiveUsersFileName);
+    private string SitesFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelsaRo", SitesFileName);
     private List<GP> GPUsersList = new();
     private List<SiteListClass> SiteList = new();
     private IContainer components = null;
