@@ -745,12 +745,12 @@ namespace PelsaRo.Desktop
             if (PID?.Success == true && !string.IsNullOrWhiteSpace(PID.Data))
             {
                 // Demographics are read on the calling thread, unlike the selection lookup above.
-                var CurrentSelection = Manager.GetCurrentDemographics(PID.Data.ToString());
+                var CurrentSelection = Manager.GetCurrentDemographics(PID.Data);
 
                 if (CurrentSelection?.Success == true)
                 {
                     var FileSummaryClinPt = new FileSummaryClinPt();
-                    FileSummaryClinPt.ClinSysID = PID.Data.ToString();
+                    FileSummaryClinPt.ClinSysID = PID.Data;
                     // Example: a date of birth of 5 March 1960 becomes "1960 Mar 05". The month
                     // name comes from the current culture, which is why the constructor warns when
                     // the system is not en-GB.
