@@ -28,8 +28,8 @@ namespace PelsaRo.Semble
         public static string APIKey = "";
 
         /// <summary>
-        /// Once set to true by GetSettings it is never reset to false, even if a later settings
-        /// load turns it off.
+        /// Follows the ClinDebug setting whenever GetSettings finds it, so it can be switched off
+        /// again.
         /// </summary>
         public static bool ClinDebug = false;
         public static string tbWebServerAddress = "";
@@ -290,8 +290,8 @@ namespace PelsaRo.Semble
 
 
         /// <summary>
-        /// Copies the host Settings into ConnectionSettings. An empty or missing value leaves the earlier
-        /// value in place. This runs before every HTTP call.
+        /// Copies the host Settings into ConnectionSettings. An empty or missing value leaves the
+        /// earlier value in place. This runs before every HTTP call.
         /// </summary>
         private Result<bool> GetSettings()
         {
