@@ -125,7 +125,7 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         Assert.True(ui.Join(10000));
     }
 
-    /// <summary>The tray's menu, opened once signed in: Switch Practice lists both practices and a click selects one.</summary>
+    /// <summary>The tray's menu, opened signed in, and again once its practice list is laid out: Switch Practice lists both practices and a click selects one.</summary>
     [Fact]
     public void SwitchPractice_FromTheTrayMenu_SelectsThatPractice()
     {
@@ -137,8 +137,13 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
             System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             new NotificationIcon();
             var menu = NotificationIcon.TrayIcon.ContextMenuStrip;
-            typeof(System.Windows.Forms.ToolStripDropDown).GetMethod("OnOpening", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(menu, [new System.ComponentModel.CancelEventArgs()]);
-            var items = ((System.Windows.Forms.ToolStripMenuItem)menu.Items.Cast<System.Windows.Forms.ToolStripItem>().Single(i => i.Text == "Switch Practice")).DropDownItems.Cast<System.Windows.Forms.ToolStripItem>().ToList();
+            void Open() => typeof(System.Windows.Forms.ToolStripDropDown).GetMethod("OnOpening", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(menu, [new System.ComponentModel.CancelEventArgs()]);
+            var switchPractice = (System.Windows.Forms.ToolStripMenuItem)menu.Items.Cast<System.Windows.Forms.ToolStripItem>().Single(i => i.Text == "Switch Practice");
+            Open();
+            switchPractice.DropDown.PerformLayout();
+            // Opened again after its practice list has been laid out, the menu rebuilds that list.
+            Open();
+            var items = switchPractice.DropDownItems.Cast<System.Windows.Forms.ToolStripItem>().ToList();
             practices.AddRange(items.Select(p => p.Text));
             items.Last().PerformClick();
             for (int i = 0; i < 200 && menu.Items[1].Text != "Hillside Surgery"; i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }

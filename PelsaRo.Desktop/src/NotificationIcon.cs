@@ -413,11 +413,13 @@ namespace PelsaRo.Desktop
         private void RebuildPracticeMenu()
         {
             // Old items, with the fonts made for them, are released first so repeated openings
-            // neither add duplicates nor leak.
+            // neither add duplicates nor leak. Each item goes before its font: leaving the list
+            // measures its text with that font.
             foreach (var oldItem in MenuSwitchPractice.DropDownItems.Cast<ToolStripItem>().ToList())
             {
-                oldItem.Font.Dispose();
+                var oldFont = oldItem.Font;
                 oldItem.Dispose();
+                oldFont.Dispose();
             }
             MenuSwitchPractice.DropDownItems.Clear();
 
