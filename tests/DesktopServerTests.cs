@@ -277,6 +277,17 @@ public class DesktopServerTests(PelsaRoServerStandIn server) : IClassFixture<Pel
         Assert.Equal(id, found.Data);
         Assert.Equal("A patient with this NHS number is already registered.", (string)JObject.Parse((await Api("api/clinician/patient/create", APIType.PostData, new { nhsNumber = "9999999999" })).Data)["error"]!);
 
+        // Registered before any practice is chosen: a blank practiceId and no practice header. The
+        // patient lands in the practice a search falls back to.
+        var chosen = Settings.Current.CurrentPractice;
+        Settings.Current.CurrentPractice = new();
+        try
+        {
+            var unplaced = await Api("api/clinician/patient/create", APIType.PostData, new PelsaRo.Utilities.Classes.PelsaRoNewPt { firstName = "Raj", lastName = "Patel", nhsNumber = "9485762313", practiceId = "" });
+            Assert.Equal((string)JObject.Parse(unplaced.Data)["id"]!, (await NotificationIcon.GetPelsaRoCorePtID("9485762313", "Patel")).Data);
+        }
+        finally { Settings.Current.CurrentPractice = chosen; }
+
         var drafts = await Api("api/clinician/patient/medication/import-drafts", APIType.PostData, new { patientId = id, source = "Desktop Clinical System", medications = Array.Empty<object>() });
         Assert.StartsWith("d-", (string)JObject.Parse(drafts.Data).SelectToken("data.importDraftId")!);
         Assert.True((await WebAPI.RefreshMedicationCatalogCache(new Progress<int>())).Success);
